@@ -1,0 +1,20 @@
+#!/usr/bin/env bash
+# Builds the solution, starts the SQL Server stand-in on a fresh database file loaded with the schema,
+# runs the test suite under Mono, and stops the stand-in.
+set -euo pipefail
+cd "$(dirname "$0")"
+dotnet build MCMS.slnx -c Release -nologo -v q
+[ -f tests/BLL.Tests/BLL.Tests.csproj ] || { echo "no test project yet: build only"; exit 0; }
+port=14333
+work=$(mktemp -d)
+dotnet stubs/SqlServer/bin/Release/net10.0/SqlServer.dll "$port" "$work/mcms.db" src/MCMS.BOL/Database/Schema.sql > "$work/server.log" 2>&1 &
+server=$!
+trap 'kill $server 2>/dev/null || true' EXIT
+for _ in $(seq 1 60); do
+    grep -q "listening" "$work/server.log" && break
+    kill -0 $server 2>/dev/null || { cat "$work/server.log"; exit 1; }
+    sleep 1
+done
+grep -q "listening" "$work/server.log" || { cat "$work/server.log"; exit 1; }
+packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
+mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/BLL.Tests/bin/Release/net48/BLL.Tests.dll
