@@ -17,4 +17,10 @@ for _ in $(seq 1 60); do
 done
 grep -q "listening" "$work/server.log" || { cat "$work/server.log"; exit 1; }
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
-mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/BLL.Tests/bin/Release/net48/BLL.Tests.dll
+status=0
+mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/BLL.Tests/bin/Release/net48/BLL.Tests.dll \
+    | tee "$work/tests.log" || status=$?
+# The closing line in the plain form: N passed, N failed, N skipped.
+sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' "$work/tests.log" \
+    | awk '{ printf "%d passed, %d failed, %d skipped\n", $1 - $2 - $3 - $4, $2 + $3, $4 }'
+exit $status

@@ -10,10 +10,8 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Text;
 using System.Text.RegularExpressions;
-using BLL.ListManager;
 using MCMS.BOL.DataSourceManager;
 using MCMS.Common;
-using MCMS.Common.Enums;
 using MCMS.Common.Exceptions;
 using MCMS.Common.Extension;
 using MCMS.Common.Helper;
@@ -633,7 +631,7 @@ namespace BLL.DataSourceManager
 
         private static DataTable AssistedLink(DataTable dataTable)
         {
-            var contanisSluglist = ListManager.ListManager.GetAllList()
+            var contanisSluglist = ListManager.GetAllList()
                .Where(i => i.Type == 3).ToList();
             if (!contanisSluglist.Any())
             {

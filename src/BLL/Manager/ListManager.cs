@@ -23,7 +23,6 @@ using ExpressionEvaluator;
 using System.Transactions;
 using MCMS.Common.Runtime;
 using MCMS.Common.Runtime.EventChange;
-using MCMS.Common.Models.ViewModels.Helpers.Grid;
 
 namespace BLL
 {

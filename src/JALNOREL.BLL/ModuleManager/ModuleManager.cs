@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
-using JALNOREL.BOL;
-using JALNOREL.Common.Models.ViewModels;
+using MCMS.BOL;
+using MCMS.Common.Models.ViewModels;
 using Omu.ValueInjecter;
-using JALNOREL.Common.Models.DbModels;
-using JALNOREL.Common.Extension;
+using MCMS.Common.Models.DbModels;
+using MCMS.Common.Extension;
 using System.Linq.Expressions;
 
 namespace BLL

@@ -1,8 +1,8 @@
-using JALNOREL.BOL;
-using JALNOREL.Common.Extension;
-using JALNOREL.Common.Helper;
-using JALNOREL.Common.Models.DbModels;
-using JALNOREL.Common.Models.ViewModels;
+using MCMS.BOL;
+using MCMS.Common.Extension;
+using MCMS.Common.Helper;
+using MCMS.Common.Models.DbModels;
+using MCMS.Common.Models.ViewModels;
 using Omu.ValueInjecter;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,6 @@
-using JALNOREL.BOL;
-using JALNOREL.Common.Models.DbModels;
-using JALNOREL.Common.Models.ViewModels;
+using MCMS.BOL;
+using MCMS.Common.Models.DbModels;
+using MCMS.Common.Models.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,0 +1,128 @@
+using System;
+using System.Collections.Generic;
+using System.Data.Entity;
+using System.Data.Entity.Core.Objects;
+using System.Data.Entity.Infrastructure;
+using System.Linq;
+using System.Linq.Expressions;
+
+namespace MCMS.BOL
+{
+    // The members every BSO offers on its own entity; each BSO owns one context.
+    public abstract class BaseBSO<TEntity> : IDisposable where TEntity : class
+    {
+        protected BaseBSO()
+        {
+            Context = new MCMSContext();
+        }
+
+        protected MCMSContext Context { get; private set; }
+
+        protected DbSet<TEntity> Set
+        {
+            get { return Context.Set<TEntity>(); }
+        }
+
+        public TEntity Find(Expression<Func<TEntity, bool>> predicate)
+        {
+            return Set.FirstOrDefault(predicate);
+        }
+
+        public T Find<T>(Expression<Func<T, bool>> predicate) where T : class
+        {
+            return Context.Set<T>().FirstOrDefault(predicate);
+        }
+
+        public IQueryable<TEntity> GetAll()
+        {
+            return Set;
+        }
+
+        public IQueryable<TEntity> GetAll(Expression<Func<TEntity, bool>> predicate)
+        {
+            return Set.Where(predicate);
+        }
+
+        public List<TEntity> GetList(Expression<Func<TEntity, bool>> predicate)
+        {
+            return Set.Where(predicate).ToList();
+        }
+
+        public List<TEntity> GetList<TKey>(Expression<Func<TEntity, bool>> predicate, Expression<Func<TEntity, TKey>> orderBy)
+        {
+            return Set.Where(predicate).OrderBy(orderBy).ToList();
+        }
+
+        // Returns the number of rows saved; a Guid key left empty is generated here and can be read back.
+        public int Insert(TEntity entity)
+        {
+            var key = typeof(TEntity).GetProperty("Id");
+            if (key != null && key.PropertyType == typeof(Guid) && (Guid)key.GetValue(entity) == Guid.Empty)
+            {
+                key.SetValue(entity, Guid.NewGuid());
+            }
+            Set.Add(entity);
+            return Context.SaveChanges();
+        }
+
+        // Overwrites every column of the row with the entity's values, whether the entity is tracked or not.
+        public int Update(TEntity entity)
+        {
+            if (Context.Entry(entity).State == EntityState.Detached)
+            {
+                var tracked = Tracked(entity);
+                if (tracked != null)
+                {
+                    Context.Entry(tracked).CurrentValues.SetValues(entity);
+                    Context.Entry(tracked).State = EntityState.Modified;
+                }
+                else
+                {
+                    Context.Entry(entity).State = EntityState.Modified;
+                }
+            }
+            return Context.SaveChanges();
+        }
+
+        public bool Delete(TEntity entity)
+        {
+            var target = Tracked(entity) ?? entity;
+            if (Context.Entry(target).State == EntityState.Detached)
+            {
+                Set.Attach(target);
+            }
+            Set.Remove(target);
+            return Context.SaveChanges() > 0;
+        }
+
+        // True also when nothing matched; a failure throws.
+        public bool Delete(Expression<Func<TEntity, bool>> predicate)
+        {
+            Set.RemoveRange(Set.Where(predicate).ToList());
+            Context.SaveChanges();
+            return true;
+        }
+
+        public int CountOfRecord(Expression<Func<TEntity, bool>> predicate)
+        {
+            return Set.Count(predicate);
+        }
+
+        public void Dispose()
+        {
+            Context.Dispose();
+        }
+
+        // The instance this context already tracks under the entity's key, if any.
+        private TEntity Tracked(TEntity entity)
+        {
+            var objectContext = ((IObjectContextAdapter)Context).ObjectContext;
+            var entitySet = objectContext.CreateObjectSet<TEntity>().EntitySet;
+            var key = objectContext.CreateEntityKey(entitySet.EntityContainer.Name + "." + entitySet.Name, entity);
+            ObjectStateEntry entry;
+            return objectContext.ObjectStateManager.TryGetObjectStateEntry(key, out entry) && entry.Entity != entity
+                ? (TEntity)entry.Entity
+                : null;
+        }
+    }
+}
