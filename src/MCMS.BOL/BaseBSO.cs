@@ -5,6 +5,7 @@ using System.Data.Entity.Core.Objects;
 using System.Data.Entity.Infrastructure;
 using System.Linq;
 using System.Linq.Expressions;
+using System.Transactions;
 
 namespace MCMS.BOL
 {
@@ -106,6 +107,21 @@ namespace MCMS.BOL
         public int CountOfRecord(Expression<Func<TEntity, bool>> predicate)
         {
             return Set.Count(predicate);
+        }
+
+        // Runs the work in one transaction: the caller's ambient one if there is one, else a local transaction.
+        protected void InTransaction(Action work)
+        {
+            if (Transaction.Current != null)
+            {
+                work();
+                return;
+            }
+            using (var transaction = Context.Database.BeginTransaction())
+            {
+                work();
+                transaction.Commit();
+            }
         }
 
         public void Dispose()

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
-using System.Transactions;
 using MCMS.Common.Extension;
 using MCMS.Common.Models.DbModels;
 using MCMS.Common.Models.Enumeration;
@@ -80,56 +79,47 @@ namespace MCMS.BOL
                 work.Add(Tuple.Create(state, column, stored));
             }
 
-            using (var scope = new TransactionScope())
+            InTransaction(() =>
             {
-                Context.Database.Connection.Open();
-                try
+                foreach (var item in work)
                 {
-                    foreach (var item in work)
+                    var column = item.Item2;
+                    var stored = item.Item3;
+                    var entity = ListSql.ToEntity(column);
+                    var table = item.Item1 == ColumnState.NewTable
+                        ? null
+                        : Context.Set<MList>().Where(l => l.Id == column.ListId).Select(l => l.TableName).Single();
+                    switch (item.Item1)
                     {
-                        var column = item.Item2;
-                        var stored = item.Item3;
-                        var entity = ListSql.ToEntity(column);
-                        var table = item.Item1 == ColumnState.NewTable
-                            ? null
-                            : Context.Set<MList>().Where(l => l.Id == column.ListId).Select(l => l.TableName).Single();
-                        switch (item.Item1)
-                        {
-                            case ColumnState.NewTable:
-                                Set.Add(entity);
-                                break;
-                            case ColumnState.Added:
-                                Alter(table, "ADD [" + entity.FieldName + "] " + ListSql.SqlType(entity) + " NULL");
-                                Set.Add(entity);
-                                break;
-                            case ColumnState.Modified:
-                                if (!stored.IsSystem && stored.FieldName != entity.FieldName)
-                                {
-                                    Rename(table, stored.FieldName, entity.FieldName);
-                                    Rename(table + "History", stored.FieldName, entity.FieldName);
-                                }
-                                if (!stored.IsSystem && ListSql.SqlType(stored) != ListSql.SqlType(entity))
-                                {
-                                    Alter(table, "ALTER COLUMN [" + entity.FieldName + "] " + ListSql.SqlType(entity) + " NULL");
-                                }
-                                Context.Entry(stored).CurrentValues.SetValues(entity);
-                                break;
-                            case ColumnState.Deleted:
-                                Alter(table, "DROP COLUMN [" + stored.FieldName + "]");
-                                var relations = Context.Set<ListRelation>();
-                                relations.RemoveRange(relations.Where(r => r.ListColumnId == stored.Id).ToList());
-                                Set.Remove(stored);
-                                break;
-                        }
+                        case ColumnState.NewTable:
+                            Set.Add(entity);
+                            break;
+                        case ColumnState.Added:
+                            Alter(table, "ADD [" + entity.FieldName + "] " + ListSql.SqlType(entity) + " NULL");
+                            Set.Add(entity);
+                            break;
+                        case ColumnState.Modified:
+                            if (!stored.IsSystem && stored.FieldName != entity.FieldName)
+                            {
+                                Rename(table, stored.FieldName, entity.FieldName);
+                                Rename(table + "History", stored.FieldName, entity.FieldName);
+                            }
+                            if (!stored.IsSystem && ListSql.SqlType(stored) != ListSql.SqlType(entity))
+                            {
+                                Alter(table, "ALTER COLUMN [" + entity.FieldName + "] " + ListSql.SqlType(entity) + " NULL");
+                            }
+                            Context.Entry(stored).CurrentValues.SetValues(entity);
+                            break;
+                        case ColumnState.Deleted:
+                            Alter(table, "DROP COLUMN [" + stored.FieldName + "]");
+                            var relations = Context.Set<ListRelation>();
+                            relations.RemoveRange(relations.Where(r => r.ListColumnId == stored.Id).ToList());
+                            Set.Remove(stored);
+                            break;
                     }
-                    Context.SaveChanges();
                 }
-                finally
-                {
-                    Context.Database.Connection.Close();
-                }
-                scope.Complete();
-            }
+                Context.SaveChanges();
+            });
             return true;
         }
 

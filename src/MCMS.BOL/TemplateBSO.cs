@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Transactions;
 using MCMS.Common.Models.ViewModels;
 
 namespace MCMS.BOL.Template
@@ -15,41 +14,32 @@ namespace MCMS.BOL.Template
         // Inserts the template (TemplateId 0) or updates it, then replaces its areas and data rows, in one transaction.
         public void InsertUpdateTemplate(TemplatesView template, List<TemplateAreaView> areas, List<TemplateDatasView> datas)
         {
-            using (var scope = new TransactionScope())
+            InTransaction(() =>
             {
-                Context.Database.Connection.Open();
-                try
+                if (template.TemplateId == 0)
                 {
-                    if (template.TemplateId == 0)
-                    {
-                        Insert(template);
-                    }
-                    else
-                    {
-                        Update(template);
-                    }
-                    var areaSet = Context.Set<TemplateAreaView>();
-                    var dataSet = Context.Set<TemplateDatasView>();
-                    areaSet.RemoveRange(areaSet.Where(a => a.TemplateId == template.TemplateId).ToList());
-                    dataSet.RemoveRange(dataSet.Where(d => d.TemplateId == template.TemplateId).ToList());
-                    foreach (var area in areas ?? new List<TemplateAreaView>())
-                    {
-                        area.TemplateId = template.TemplateId;
-                        areaSet.Add(area);
-                    }
-                    foreach (var data in datas ?? new List<TemplateDatasView>())
-                    {
-                        data.TemplateId = template.TemplateId;
-                        dataSet.Add(data);
-                    }
-                    Context.SaveChanges();
+                    Insert(template);
                 }
-                finally
+                else
                 {
-                    Context.Database.Connection.Close();
+                    Update(template);
                 }
-                scope.Complete();
-            }
+                var areaSet = Context.Set<TemplateAreaView>();
+                var dataSet = Context.Set<TemplateDatasView>();
+                areaSet.RemoveRange(areaSet.Where(a => a.TemplateId == template.TemplateId).ToList());
+                dataSet.RemoveRange(dataSet.Where(d => d.TemplateId == template.TemplateId).ToList());
+                foreach (var area in areas ?? new List<TemplateAreaView>())
+                {
+                    area.TemplateId = template.TemplateId;
+                    areaSet.Add(area);
+                }
+                foreach (var data in datas ?? new List<TemplateDatasView>())
+                {
+                    data.TemplateId = template.TemplateId;
+                    dataSet.Add(data);
+                }
+                Context.SaveChanges();
+            });
         }
     }
 

@@ -1,0 +1,570 @@
+using System.Globalization;
+
+namespace SqlServerStandIn;
+
+// DDL (tsql.md D1-D6): tables, indexes, column changes, sp_rename, stored procedures.
+public sealed partial class Session
+{
+    static readonly string[] TableConstraintWords = { "CONSTRAINT", "PRIMARY", "UNIQUE", "FOREIGN", "CHECK", "INDEX" };
+
+    void Ddl(List<Tok> src)
+    {
+        var t = new List<Tok>(src);
+        NormalizeNames(t);
+        if (t.Count > 1 && t[1].IsAny("PROC", "PROCEDURE"))
+        {
+            if (t[0].Is("DROP"))
+            {
+                DropProcedure(t);
+            }
+            else
+            {
+                CreateProcedure(src);
+            }
+            return;
+        }
+        RemoveHints(t);
+        RewriteFunctions(t);
+        var kw = t[0].Text.ToUpperInvariant();
+        if (kw == "CREATE" && t[1].Is("TABLE"))
+        {
+            CreateTable(t);
+        }
+        else if (kw == "CREATE" && (t.FindIndex(x => x.Is("INDEX")) is int ix && ix > 0 && ix <= 3))
+        {
+            CreateIndex(t);
+        }
+        else if (kw == "ALTER" && t[1].Is("TABLE"))
+        {
+            AlterTable(t);
+        }
+        else if (kw == "DROP" && t[1].Is("INDEX"))
+        {
+            var name = t[t.Count - 1];
+            int on = Lexer.Find(t, 2, t.Count, "ON");
+            Exec("DROP INDEX " + (on > 0 ? t[on - 1] : name).Sql());
+        }
+        else if (kw == "DROP" && t[1].IsAny("TABLE", "VIEW"))
+        {
+            int k = 2;
+            bool ifExists = t.Count > 4 && t[2].Is("IF") && t[3].Is("EXISTS");
+            k += ifExists ? 2 : 0;
+            foreach (var item in Lexer.SplitCommas(t, k, t.Count))
+            {
+                Exec("DROP " + t[1].Text + (ifExists ? " IF EXISTS " : " ") + Lexer.Join(item));
+            }
+        }
+        else
+        {
+            throw Unsupported(src);
+        }
+    }
+
+    void CreateTable(List<Tok> t)
+    {
+        string table = t[2].Text;
+        int open = 3;
+        if (!t[open].IsOp("("))
+        {
+            throw Unsupported(t);
+        }
+        int close = Lexer.Match(t, open);
+        var items = Lexer.SplitCommas(t, open + 1, close);
+        string identityCol = null;
+        long seed = 1;
+        foreach (var item in items)
+        {
+            int id = item.FindIndex(x => x.Is("IDENTITY"));
+            if (id > 0 && !IsTableConstraint(item))
+            {
+                identityCol = item[0].Text;
+                if (id + 2 < item.Count && item[id + 1].IsOp("("))
+                {
+                    seed = long.Parse(item[id + 2].Text, CultureInfo.InvariantCulture);
+                }
+            }
+        }
+        var defs = new List<string>();
+        foreach (var item in items)
+        {
+            if (IsTableConstraint(item))
+            {
+                var c = TableConstraint(item, identityCol);
+                if (c != null)
+                {
+                    defs.Add(c);
+                }
+            }
+            else
+            {
+                defs.Add(ColumnDefinition(item, identityCol));
+            }
+        }
+        Exec("CREATE TABLE " + t[2].Sql() + " (" + string.Join(", ", defs) + ")");
+        if (identityCol != null && seed != 1)
+        {
+            Exec("INSERT INTO sqlite_sequence(name, seq) VALUES ('" + table.Replace("'", "''") + "', " + (seed - 1) + ")");
+        }
+    }
+
+    static bool IsTableConstraint(List<Tok> item) => item.Count > 0 && item[0].Kind == TokKind.Word && item[0].IsAny(TableConstraintWords);
+
+    static string TableConstraint(List<Tok> item, string identityCol)
+    {
+        var c = item.Where(x => !x.IsAny("CLUSTERED", "NONCLUSTERED")).ToList();
+        int pk = c.FindIndex(x => x.Is("PRIMARY"));
+        if (pk >= 0 && identityCol != null)
+        {
+            int open = c.FindIndex(pk, x => x.IsOp("("));
+            var cols = c.GetRange(open + 1, Lexer.Match(c, open) - open - 1).Where(x => x.IsName && !x.IsAny("ASC", "DESC")).ToList();
+            if (cols.Count == 1 && cols[0].NameIs(identityCol))
+            {
+                return null;
+            }
+        }
+        StripOnFilegroup(c);
+        return Lexer.Join(c);
+    }
+
+    static void StripOnFilegroup(List<Tok> c)
+    {
+        for (int i = 0; i + 1 < c.Count; i++)
+        {
+            if ((c[i].Is("ON") && c[i + 1].NameIs("PRIMARY")) || c[i].Is("TEXTIMAGE_ON"))
+            {
+                c.RemoveRange(i, 2);
+                i--;
+            }
+        }
+    }
+
+    // D1: one column definition -> SQLite (declared type carries the T-SQL type).
+    static string ColumnDefinition(List<Tok> item, string identityCol)
+    {
+        var name = item[0];
+        int typeEnd = 2;
+        if (item.Count > 2 && item[2].IsOp("("))
+        {
+            typeEnd = Lexer.Match(item, 2) + 1;
+        }
+        var type = TsqlType.Parse(item, 1, typeEnd);
+        var rest = new List<Tok>();
+        bool identity = identityCol != null && name.NameIs(identityCol);
+        for (int k = typeEnd; k < item.Count; k++)
+        {
+            var x = item[k];
+            if (x.Is("IDENTITY"))
+            {
+                if (k + 1 < item.Count && item[k + 1].IsOp("("))
+                {
+                    k = Lexer.Match(item, k + 1);
+                }
+            }
+            else if (x.IsAny("CLUSTERED", "NONCLUSTERED", "ROWGUIDCOL", "SPARSE"))
+            {
+            }
+            else if (x.Is("COLLATE"))
+            {
+                k++;
+            }
+            else if (x.Is("NOT") && k + 2 < item.Count && item[k + 1].Is("FOR") && item[k + 2].Is("REPLICATION"))
+            {
+                k += 2;
+            }
+            else if (identity && x.Is("PRIMARY") && k + 1 < item.Count && item[k + 1].Is("KEY"))
+            {
+                k++;
+            }
+            else
+            {
+                rest.Add(x);
+            }
+        }
+        string decl = identity ? "INTEGER PRIMARY KEY AUTOINCREMENT" : type.Declaration();
+        return name.Sql() + " " + decl + (rest.Count > 0 ? " " + Lexer.Join(rest) : "");
+    }
+
+    void CreateIndex(List<Tok> t)
+    {
+        var c = t.Where(x => !x.IsAny("CLUSTERED", "NONCLUSTERED")).ToList();
+        int inc = c.FindIndex(x => x.Is("INCLUDE"));
+        if (inc > 0)
+        {
+            c.RemoveRange(inc, Lexer.Match(c, inc + 1) - inc + 1);
+        }
+        StripOnFilegroup(c);
+        Exec(Lexer.Join(c));
+    }
+
+    void AlterTable(List<Tok> t)
+    {
+        var table = t[2];
+        int k = 3;
+        if (t[k].Is("WITH") && t[k + 1].IsAny("CHECK", "NOCHECK"))
+        {
+            k += 2;
+        }
+        if (t[k].IsAny("CHECK", "NOCHECK") && t[k + 1].Is("CONSTRAINT"))
+        {
+            return;
+        }
+        if (t[k].Is("ADD"))
+        {
+            var items = Lexer.SplitCommas(t, k + 1, t.Count);
+            foreach (var item in items)
+            {
+                if (IsTableConstraint(item))
+                {
+                    AddConstraint(table.Text, item);
+                    continue;
+                }
+                if (item[0].Is("COLUMN"))
+                {
+                    item.RemoveAt(0);
+                }
+                string def = ColumnDefinition(item, null);
+                try
+                {
+                    Exec("ALTER TABLE " + table.Sql() + " ADD COLUMN " + def);
+                }
+                catch (Microsoft.Data.Sqlite.SqliteException e) when (e.Message.Contains("non-constant default") || e.Message.Contains("NOT NULL"))
+                {
+                    Rebuild(table.Text, list => list.Add(Lexer.Tokenize(def)), null);
+                }
+            }
+            return;
+        }
+        if (t[k].Is("DROP"))
+        {
+            k += t[k + 1].Is("COLUMN") ? 2 : 1;
+            foreach (var item in Lexer.SplitCommas(t, k, t.Count))
+            {
+                Exec("ALTER TABLE " + table.Sql() + " DROP COLUMN " + item[item.Count - 1].Sql());
+            }
+            return;
+        }
+        if (t[k].Is("ALTER") && t[k + 1].Is("COLUMN"))
+        {
+            var col = t[k + 2];
+            var item = t.GetRange(k + 2, t.Count - k - 2);
+            var type = TsqlType.Parse(item, 1, item.Count > 2 && item[2].IsOp("(") ? Lexer.Match(item, 2) + 1 : 2);
+            string def = ColumnDefinition(item, null);
+            Rebuild(table.Text, list =>
+            {
+                int i = list.FindIndex(x => !IsTableConstraint(x) && x[0].NameIs(col.Text));
+                if (i < 0)
+                {
+                    throw new SqlError(4924, "ALTER TABLE ALTER COLUMN failed because column '" + col.Text + "' does not exist in table '" + table.Text + "'.");
+                }
+                var old = list[i];
+                var keep = new List<Tok>();
+                int d = old.FindIndex(x => x.Is("DEFAULT"));
+                if (d > 0)
+                {
+                    int e = d + 1 < old.Count && old[d + 1].IsOp("(") ? Lexer.Match(old, d + 1) : d + 1;
+                    keep.AddRange(old.GetRange(d, e - d + 1));
+                }
+                var nt = Lexer.Tokenize(def);
+                nt.AddRange(keep);
+                list[i] = nt;
+            }, new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { { col.Text, "tsql_cast(" + col.Sql() + ", '" + type + "')" } });
+            return;
+        }
+        throw Unsupported(t);
+    }
+
+    void AddConstraint(string table, List<Tok> item)
+    {
+        var c = item.Where(x => !x.IsAny("CLUSTERED", "NONCLUSTERED")).ToList();
+        StripOnFilegroup(c);
+        if (c.Any(x => x.Is("PRIMARY")) && HasIdentity(table))
+        {
+            return;
+        }
+        Rebuild(table, list => list.Add(c), null);
+    }
+
+    // Rebuilds a table from its stored definition, edited (column type change, constraint added or dropped).
+    void Rebuild(string table, Action<List<List<Tok>>> edit, Dictionary<string, string> copyExpr)
+    {
+        var sql = Scalar("SELECT sql FROM sqlite_master WHERE type = 'table' AND name = @a0 COLLATE NOCASE", table) as string;
+        if (sql == null)
+        {
+            throw new SqlError(4902, "Cannot find the object \"" + table + "\".");
+        }
+        var toks = Lexer.Tokenize(sql);
+        table = toks[2].Text;
+        int open = toks.FindIndex(x => x.IsOp("("));
+        var items = Lexer.SplitCommas(toks, open + 1, Lexer.Match(toks, open));
+        var oldCols = items.Where(x => !IsTableConstraint(x)).Select(x => x[0].Text).ToList();
+        edit(items);
+        var newCols = items.Where(x => !IsTableConstraint(x)).Select(x => x[0].Text).ToList();
+        var copy = newCols.Where(n => oldCols.Contains(n, StringComparer.OrdinalIgnoreCase)).ToList();
+        string tmp = new Tok(TokKind.Id, "__rebuild_" + table).Sql();
+        var indexes = new List<string>();
+        using (var c = db.CreateCommand())
+        {
+            c.CommandText = "SELECT sql FROM sqlite_master WHERE type = 'index' AND tbl_name = @t AND sql IS NOT NULL";
+            c.Parameters.AddWithValue("@t", table);
+            using (var r = c.ExecuteReader())
+            {
+                while (r.Read())
+                {
+                    indexes.Add(r.GetString(0));
+                }
+            }
+        }
+        var seq = Scalar("SELECT seq FROM sqlite_sequence WHERE name = @a0", table);
+        bool own = transaction == null;
+        if (own)
+        {
+            Exec("PRAGMA foreign_keys = OFF");
+            Exec("BEGIN IMMEDIATE");
+        }
+        try
+        {
+            Exec("CREATE TABLE " + tmp + " (" + string.Join(", ", items.Select(Lexer.Join)) + ")");
+            string cols = string.Join(", ", copy.Select(n => new Tok(TokKind.Id, n).Sql()));
+            string exprs = string.Join(", ", copy.Select(n => copyExpr != null && copyExpr.TryGetValue(n, out var e) ? e : new Tok(TokKind.Id, n).Sql()));
+            Exec("INSERT INTO " + tmp + " (" + cols + ") SELECT " + exprs + " FROM " + new Tok(TokKind.Id, table).Sql());
+            Exec("DROP TABLE " + new Tok(TokKind.Id, table).Sql());
+            Exec("ALTER TABLE " + tmp + " RENAME TO " + new Tok(TokKind.Id, table).Sql());
+            foreach (var ix in indexes)
+            {
+                Exec(ix);
+            }
+            if (seq != null)
+            {
+                Exec("UPDATE sqlite_sequence SET seq = max(seq, " + Convert.ToInt64(seq) + ") WHERE name = '" + table.Replace("'", "''") + "'");
+            }
+            if (own)
+            {
+                Exec("COMMIT");
+            }
+        }
+        catch
+        {
+            if (own)
+            {
+                TryExec("ROLLBACK");
+            }
+            throw;
+        }
+        finally
+        {
+            if (own)
+            {
+                Exec("PRAGMA foreign_keys = ON");
+            }
+        }
+    }
+
+    // D5: sp_rename 'table.column', 'new', 'COLUMN' or sp_rename 'old', 'new'.
+    void Rename(string objName, string newName, string objType)
+    {
+        var parts = Lexer.Tokenize(objName).Where(x => x.IsName).Select(x => x.Text).ToList();
+        if (parts.Count > 1 && parts[0].Equals("dbo", StringComparison.OrdinalIgnoreCase))
+        {
+            parts.RemoveAt(0);
+        }
+        var nn = new Tok(TokKind.Id, newName).Sql();
+        if (parts.Count == 2 && (objType == null || objType.Equals("COLUMN", StringComparison.OrdinalIgnoreCase)))
+        {
+            Exec("ALTER TABLE " + new Tok(TokKind.Id, parts[0]).Sql() + " RENAME COLUMN " + new Tok(TokKind.Id, parts[1]).Sql() + " TO " + nn);
+        }
+        else if (parts.Count == 1)
+        {
+            Exec("ALTER TABLE " + new Tok(TokKind.Id, parts[0]).Sql() + " RENAME TO " + nn);
+        }
+        else
+        {
+            throw new SqlError(15248, "Either the parameter @objname is ambiguous or the claimed @objtype (" + objType + ") is wrong.");
+        }
+    }
+
+    // EXEC proc args / EXEC sp_rename 'a', 'b', 'COLUMN'.
+    void ExecText(List<Tok> st, TdsWriter w, int doneToken, int more)
+    {
+        int k = 1;
+        var nameToks = new List<Tok>();
+        while (k < st.Count && (st[k].IsName || st[k].IsOp(".")))
+        {
+            nameToks.Add(st[k++]);
+        }
+        if (nameToks.Count == 0)
+        {
+            throw Unsupported(st);
+        }
+        var ps = new List<Param>();
+        foreach (var arg in Lexer.SplitCommas(st, k, st.Count))
+        {
+            var p = new Param { Name = "" };
+            var e = arg;
+            if (arg.Count >= 3 && arg[0].Kind == TokKind.Var && arg[1].IsOp("="))
+            {
+                p.Name = arg[0].Text;
+                e = arg.GetRange(2, arg.Count - 2);
+            }
+            var sel = new List<Tok> { new Tok(TokKind.Word, "SELECT") };
+            sel.AddRange(e);
+            using (var c = Command(Translate(sel)))
+            {
+                var v = c.ExecuteScalar();
+                p.Value = v is DBNull ? null : v;
+            }
+            ps.Add(p);
+        }
+        if (!RunProcedure(nameToks[nameToks.Count - 1].Text, ps, w))
+        {
+            throw new SqlError(50000, "The procedure failed.");
+        }
+        w.Done(doneToken, more, 0, 0);
+    }
+
+    void CreateProcedure(List<Tok> st)
+    {
+        var nt = new List<Tok>(st);
+        NormalizeNames(nt);
+        string name = nt[2].Text;
+        int asIdx = Lexer.Find(nt, 3, nt.Count, "AS");
+        if (asIdx < 0)
+        {
+            throw Unsupported(st);
+        }
+        var decls = new List<(string, string, bool, string)>();
+        int ps = 3;
+        int pe = asIdx;
+        if (ps < asIdx && nt[ps].IsOp("("))
+        {
+            pe = Lexer.Match(nt, ps);
+            ps++;
+        }
+        foreach (var it in Lexer.SplitCommas(nt, ps, pe))
+        {
+            if (it.Count < 2 || it[0].Kind != TokKind.Var)
+            {
+                continue;
+            }
+            int eq = it.FindIndex(x => x.IsOp("="));
+            int end = eq >= 0 ? eq : it.FindIndex(x => x.IsAny("OUTPUT", "OUT", "READONLY"));
+            var type = TsqlType.Parse(it, it[1].Is("AS") ? 2 : 1, end < 0 ? it.Count : end);
+            bool output = it.Any(x => x.IsAny("OUTPUT", "OUT"));
+            string dflt = eq >= 0 ? it[eq + 1].Text : null;
+            decls.Add((it[0].Text, type.Declaration().Split(' ')[0], output, dflt));
+        }
+        string definition = string.Join(" ", st.Select(x => x.Sql()));
+        bool alter = st[0].Is("ALTER");
+        if (!alter && Scalar("SELECT count(*) FROM __tsql_procs WHERE name = @a0", name) is long n && n > 0)
+        {
+            throw new SqlError(2714, "There is already an object named '" + name + "' in the database.");
+        }
+        Scalar("DELETE FROM __tsql_procs WHERE name = @a0", name);
+        Scalar("DELETE FROM __tsql_params WHERE proc = @a0", name);
+        Scalar("INSERT INTO __tsql_procs (name, definition, created) VALUES (@a0, @a1, @a2)", name, definition, Conv.DateText(DateTime.Now));
+        for (int i = 0; i < decls.Count; i++)
+        {
+            Scalar("INSERT INTO __tsql_params (proc, ordinal, name, decl, is_output, dflt) VALUES (@a0, @a1, @a2, @a3, @a4, @a5)",
+                name, i + 1, decls[i].Item1, decls[i].Item2, decls[i].Item3 ? 1 : 0, decls[i].Item4);
+        }
+    }
+
+    void DropProcedure(List<Tok> t)
+    {
+        var name = t[t.Count - 1].Text;
+        if (Scalar("DELETE FROM __tsql_procs WHERE name = @a0 RETURNING name", name) == null && !t.Any(x => x.Is("EXISTS")))
+        {
+            throw new SqlError(3701, "Cannot drop the procedure '" + name + "', because it does not exist or you do not have permission.");
+        }
+        Scalar("DELETE FROM __tsql_params WHERE proc = @a0", name);
+    }
+
+    // D6: run a stored procedure by name with the RPC's (or EXEC's) arguments.
+    bool RunProcedure(string name, List<Param> args, TdsWriter w)
+    {
+        try
+        {
+            if (name.Equals("sp_rename", StringComparison.OrdinalIgnoreCase))
+            {
+                string Arg(int i, string n)
+                {
+                    var p = args.FirstOrDefault(a => a.Name.Equals(n, StringComparison.OrdinalIgnoreCase)) ?? (i < args.Count && args[i].Name == "" ? args[i] : null);
+                    return p?.Value as string;
+                }
+                Rename(Arg(0, "@objname"), Arg(1, "@newname"), Arg(2, "@objtype"));
+                return true;
+            }
+            var def = Scalar("SELECT definition FROM __tsql_procs WHERE name = @a0", name) as string;
+            if (def == null)
+            {
+                throw new SqlError(2812, "Could not find stored procedure '" + name + "'.");
+            }
+            vars.Clear();
+            using (var c = db.CreateCommand())
+            {
+                c.CommandText = "SELECT name, decl, dflt FROM __tsql_params WHERE proc = @p ORDER BY ordinal";
+                c.Parameters.AddWithValue("@p", name);
+                using (var r = c.ExecuteReader())
+                {
+                    int pos = 0;
+                    while (r.Read())
+                    {
+                        string pn = r.GetString(0);
+                        var type = TsqlType.FromDeclared(r.GetString(1)) ?? new TsqlType("nvarchar", -1);
+                        var given = args.FirstOrDefault(a => a.Name.Equals(pn, StringComparison.OrdinalIgnoreCase))
+                            ?? (pos < args.Count && args[pos].Name == "" ? args[pos] : null);
+                        pos++;
+                        object value;
+                        if (given != null)
+                        {
+                            value = given.Value;
+                        }
+                        else if (!r.IsDBNull(2))
+                        {
+                            value = r.GetString(2).Equals("NULL", StringComparison.OrdinalIgnoreCase) ? null : r.GetString(2);
+                        }
+                        else
+                        {
+                            throw new SqlError(201, "Procedure or function '" + name + "' expects parameter '" + pn + "', which was not supplied.");
+                        }
+                        vars[pn] = new Param { Name = pn, Type = type, Value = Conv.To(value, type) };
+                    }
+                }
+            }
+            var toks = Lexer.Tokenize(def);
+            int a = Lexer.Find(toks, 3, toks.Count, "AS");
+            var body = toks.GetRange(a + 1, toks.Count - a - 1);
+            if (body.Count > 1 && body[0].Is("BEGIN") && !body[1].IsAny("TRAN", "TRANSACTION") && body[body.Count - 1].Is("END"))
+            {
+                body = body.GetRange(1, body.Count - 2);
+            }
+            var saveNoCount = noCount;
+            try
+            {
+                foreach (var st in Lexer.Split(body))
+                {
+                    long mark = w.Position;
+                    try
+                    {
+                        Execute(st, w, 0xFF, DoneMore);
+                    }
+                    catch (Exception e)
+                    {
+                        w.Truncate(mark);
+                        WriteError(w, e, Lexer.Join(st));
+                        return false;
+                    }
+                }
+            }
+            finally
+            {
+                noCount = saveNoCount;
+            }
+            return true;
+        }
+        catch (Exception e)
+        {
+            WriteError(w, e, "EXEC " + name);
+            return false;
+        }
+    }
+}
