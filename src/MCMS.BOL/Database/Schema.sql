@@ -179,11 +179,13 @@ CREATE TABLE [DataSourceParameter] (
 )
 
 CREATE TABLE [Application] (
-    [Id] int PRIMARY KEY
+    [Id] int PRIMARY KEY,
+    [Title] nvarchar(256) NULL
 )
 
 CREATE TABLE [SiteMapLastUpdate] (
-    [Id] int PRIMARY KEY
+    [Id] int PRIMARY KEY,
+    [LastUpdateDate] datetime NOT NULL
 )
 
 CREATE TABLE [Templates] (
@@ -260,8 +262,8 @@ CREATE TABLE [UserHistory] (
 )
 GO
 
-INSERT INTO [Application] ([Id]) VALUES (1)
-INSERT INTO [SiteMapLastUpdate] ([Id]) VALUES (1)
+INSERT INTO [Application] ([Id], [Title]) VALUES (1, N'MCMS')
+INSERT INTO [SiteMapLastUpdate] ([Id], [LastUpdateDate]) VALUES (1, '2024-01-01T00:00:00')
 
 INSERT INTO [List] ([Title], [Type], [TableName], [IsVersionning], [IsSystem], [IsReadOnly], [SortOrder], [IsDisabled], [IsActive], [CreatedBy], [CreateDate], [UpdatedBy], [UpdateDate])
 VALUES (N'Site Dilleri', 1, N'SiteLanguage', 1, 1, 0, 1, 0, 1, '22222222-2222-2222-2222-222222222222', '2024-01-01T00:00:00', '22222222-2222-2222-2222-222222222222', '2024-01-01T00:00:00')
@@ -318,6 +320,15 @@ VALUES ('11111111-1111-1111-1111-111111111111', '11111111-1111-1111-1111-1111111
 
 INSERT INTO [SiteLanguage] ([ContentId], [SiteLanguageId], [Title], [Slug], [CreatedBy], [CreateDate], [UpdatedBy], [UpdateDate], [IsActive])
 VALUES ('11111111-1111-1111-1111-111111111111', '11111111-1111-1111-1111-111111111111', N'Türkçe', N'tr', '22222222-2222-2222-2222-222222222222', '2024-01-01T00:00:00', '22222222-2222-2222-2222-222222222222', '2024-01-01T00:00:00', 1)
+
+-- The root language (Slug NULL: what a blank slug finds, SiteManager.GetSiteLanguagesBySlug), not active.
+INSERT INTO [Content] ([Id], [TaskId], [LiveBundleGuid], [IsLive], [IsDeleted]) VALUES ('55555555-5555-5555-5555-555555555555', NULL, '66666666-6666-6666-6666-666666666666', 1, 0)
+
+INSERT INTO [SiteLanguageHistory] ([ContentId], [SiteLanguageId], [Title], [Slug], [CreatedBy], [CreateDate], [UpdatedBy], [UpdateDate], [IsActive], [BundleGuid])
+VALUES ('55555555-5555-5555-5555-555555555555', '11111111-1111-1111-1111-111111111111', N'Kök', NULL, '22222222-2222-2222-2222-222222222222', '2024-01-01T00:00:00', '22222222-2222-2222-2222-222222222222', '2024-01-01T00:00:00', 0, '66666666-6666-6666-6666-666666666666')
+
+INSERT INTO [SiteLanguage] ([ContentId], [SiteLanguageId], [Title], [Slug], [CreatedBy], [CreateDate], [UpdatedBy], [UpdateDate], [IsActive])
+VALUES ('55555555-5555-5555-5555-555555555555', '11111111-1111-1111-1111-111111111111', N'Kök', NULL, '22222222-2222-2222-2222-222222222222', '2024-01-01T00:00:00', '22222222-2222-2222-2222-222222222222', '2024-01-01T00:00:00', 0)
 
 INSERT INTO [UserHistory] ([ContentId], [SiteLanguageId], [Title], [Slug], [CreatedBy], [CreateDate], [UpdatedBy], [UpdateDate], [Password], [IsActive], [BundleGuid])
 VALUES ('22222222-2222-2222-2222-222222222222', '11111111-1111-1111-1111-111111111111', N'Misafir', N'guest', '22222222-2222-2222-2222-222222222222', '2024-01-01T00:00:00', '22222222-2222-2222-2222-222222222222', '2024-01-01T00:00:00', NULL, 1, '44444444-4444-4444-4444-444444444444')

@@ -8,11 +8,13 @@ namespace MCMS.Common.Models.DbModels
     public class Application
     {
         public int Id { get; set; }
+        public string Title { get; set; }
     }
 
     public class SiteMapLastUpdate
     {
         public int Id { get; set; }
+        public DateTime LastUpdateDate { get; set; }
     }
 
     public class Role

@@ -6,11 +6,13 @@ namespace MCMS.Common.Models.ViewModels
     public class ApplicationViewModel
     {
         public int Id { get; set; }
+        public string Title { get; set; }
     }
 
     public class SiteMapLastUpdateViewModel
     {
         public int Id { get; set; }
+        public DateTime LastUpdateDate { get; set; }
     }
 
     public class RoleViewModel
