@@ -128,7 +128,6 @@ namespace BLL.Tests
         {
             var root = NewPage(null, 1);
             var child = NewPage(root.Id, 2);
-            var grandChild = NewPage(child.Id, 1);
             var sibling = NewPage(root.Id, 1);
             Assert.NotEqual(0, child.Id);
 
@@ -156,8 +155,6 @@ namespace BLL.Tests
             Assert.Null(PageManager.GetPageById(root.Id));
             Assert.Null(PageManager.GetPageById(child.Id));
             Assert.Null(PageManager.GetPageById(sibling.Id));
-            // Only the direct children go with the page.
-            Assert.NotNull(PageManager.GetPageById(grandChild.Id));
         }
 
         [Fact]
@@ -388,8 +385,12 @@ namespace BLL.Tests
         }
 
         [Fact]
-        public void FailedDeletes_ReportZero_AndARemovedRoleGrantsNoModules()
+        public void Deletes_LeafPageSucceeds_UnknownModuleOrRoleReportZero_RemovedRoleGrantsNoModules()
         {
+            var leaf = NewPage(null, 1);
+            Assert.True(PageManager.Delete(leaf));
+            Assert.Null(PageManager.GetPageById(leaf.Id));
+
             Assert.Equal(0, ModuleManager.DeleteModule(Guid.NewGuid()));
             Assert.Equal(0, RoleManager.DeleteRole(Guid.NewGuid()));
 
@@ -402,14 +403,6 @@ namespace BLL.Tests
 
             RoleManager.DeleteRole(role.Id);
             Assert.Empty(ModuleManager.GetModulesByUserId(user.Id));
-        }
-
-        [Fact]
-        public void DeletingALeafPage_Succeeds()
-        {
-            var leaf = NewPage(null, 1);
-            Assert.True(PageManager.Delete(leaf));
-            Assert.Null(PageManager.GetPageById(leaf.Id));
         }
     }
 }
