@@ -192,6 +192,7 @@ namespace MCMS.Common.Models.DbModels
         public int ListId { get; set; }
         public Guid RoleId { get; set; }
         public int Order { get; set; }
+        public string Title { get; set; }
     }
 
     public class ListRelation

@@ -203,6 +203,7 @@ namespace MCMS.Common.Models.ViewModels
         public int ListId { get; set; }
         public Guid RoleId { get; set; }
         public int Order { get; set; }
+        public string Title { get; set; }
     }
 
     public class ListForeignKeyValueViewModel
