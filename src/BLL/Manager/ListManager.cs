@@ -925,13 +925,13 @@ namespace BLL
 
                             if (listColumn.IsMultiLanguage)
                             {
-                                command.CommandText +=" AND Id Not IN  (SELECT Id FROM [SlugTest] WHERE  (contentId=@contentId AND siteLanguageId=@sitelanguageId) ) ";
+                                command.CommandText +=" AND Id Not IN  (SELECT Id FROM [" + list.TableName + "] WHERE  (contentId=@contentId AND siteLanguageId=@sitelanguageId) ) ";
                                 command.Parameters.AddWithValue("contentId", contentId);
                                 command.Parameters.AddWithValue("sitelanguageId", siteLanguageId);
                             }
                             else
                             {
-                                command.CommandText += "  AND Id Not IN  (SELECT Id FROM [SlugTest] WHERE  (contentId=@contentId) )  ";
+                                command.CommandText += "  AND Id Not IN  (SELECT Id FROM [" + list.TableName + "] WHERE  (contentId=@contentId) )  ";
                                 command.Parameters.AddWithValue("contentId", contentId);
                             }
                             
@@ -2643,7 +2643,7 @@ Where Id=@p0
         #endregion
 
         #region Delete  &  UnPublish
-        public static UpdateResult DeleteListItemSiteLanguage(int listId, Guid contentId, int siteLanguageId,Guid userId)
+        public static UpdateResult DeleteListItemSiteLanguage(int listId, Guid contentId, Guid siteLanguageId,Guid userId)
         {
             UpdateResult result = new UpdateResult
             {
