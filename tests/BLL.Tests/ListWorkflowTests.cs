@@ -442,6 +442,29 @@ namespace BLL.Tests
         }
 
         [Fact]
+        public void UnPublishListItem_OnTwoStepsWaitsForTheApproverAndRefusesARunningWorkflowOfAnotherKind()
+        {
+            UserViewModel user;
+            var list = NewWorkflowList(out user);
+            Guid approverRole;
+            var approver = NewUser(out approverRole);
+            AddStep(list.Id, approverRole, 2);
+            var live = AddAndApprove(list, user, "Yayında");
+            AssertSuccess(ListManager.UpdateAndApproveListItem(list.TableName, live, Tr, Values("Yayında"), approver.Id, null).ResultType, new List<Alert>());
+            var waiting = AddAndApprove(list, user, "Onayda");
+
+            var refused = ListManager.UnPublishListItem(list.Id, waiting, approver.Id);
+            var requested = ListManager.UnPublishListItem(list.Id, live, user.Id);
+
+            Assert.Equal("Başka bir amaçla başlatılan workflow içinde yayından kaldırma işlemi yapamazsınız", refused.Alerts.Single().Message);
+            AssertSuccess(requested.ResultType, requested.Alerts);
+            Assert.Equal("Yayında", ListManager.GetListItem(list.Id, 1)["Title"]);
+            AssertSuccess(ListManager.UpdateAndApproveListItem(list.TableName, live, Tr, Values("Yayında"), approver.Id, null).ResultType, new List<Alert>());
+            Assert.False(ListManager.GetContentById(live).IsLive);
+            Assert.Empty(ListManager.GetListItem(list.Id, 1));
+        }
+
+        [Fact]
         public void DeleteListItemSiteLanguage_RemovesOneLanguageFromTheDraft()
         {
             UserViewModel user;
