@@ -6,7 +6,7 @@ cd "$(dirname "$0")"
 dotnet build MCMS.slnx -c Release -nologo -v q
 [ -f tests/BLL.Tests/BLL.Tests.csproj ] || { echo "no test project yet: build only"; exit 0; }
 port=${MCMS_SQL_PORT:-14333}
-sed -i "s/127\.0\.0\.1,[0-9]*/127.0.0.1,$port/" tests/BLL.Tests/bin/Release/net48/BLL.Tests.dll.config
+sed -i "s/127\.0\.0\.1,[0-9]*/127.0.0.1,$port/" tests/BLL.Tests/bin/Release/net48/BLL.Tests.dll.config tests/BLL.Tests/bin/Release/net48/Web.config
 work=$(mktemp -d)
 dotnet stubs/SqlServer/bin/Release/net10.0/SqlServer.dll "$port" "$work/mcms.db" src/MCMS.BOL/Database/Schema.sql > "$work/server.log" 2>&1 &
 server=$!
