@@ -196,7 +196,7 @@ namespace BLL.DataSourceManager
                 }
                 else
                 {
-                    operationResult = CreateStoredProcedureParams(inParameters, dataSource.StoredProcedureName,
+                    operationResult = CreateStoredProcedureParams(InParameters, dataSource.StoredProcedureName,
                         DataSourceParameters);
                 }
             }
@@ -824,7 +824,7 @@ namespace BLL.DataSourceManager
         private string GetSelectOrder()
         {
             StringBuilder stringBuilder = new StringBuilder();
-            List<Sorting> list = JSonObject.Sorting.Where(i => i.Direction == SortDirection.Asc).ToList();
+            List<Sorting> list = JSonObject.Sorting.Where(i => i.Direction == SortDirection.Desc).ToList();
             if (list.Any())
             {
                 foreach (Sorting sorting in list)
@@ -836,7 +836,7 @@ namespace BLL.DataSourceManager
                 stringBuilder = stringBuilder.Remove(stringBuilder.Length - 1, 1);
                 stringBuilder.Append(" DESC");
             }
-            List<Sorting> list2 = JSonObject.Sorting.Where(i => i.Direction == SortDirection.Desc || i.Direction == SortDirection.None).ToList();
+            List<Sorting> list2 = JSonObject.Sorting.Where(i => i.Direction == SortDirection.Asc || i.Direction == SortDirection.None).ToList();
             if (list2.Any())
             {
                 if (list.Count != 0)
@@ -857,7 +857,7 @@ namespace BLL.DataSourceManager
         private string GetSelectTempOrder()
         {
             StringBuilder stringBuilder = new StringBuilder();
-            List<Sorting> list = JSonObject.Sorting.Where(i => i.Direction == SortDirection.Asc).ToList();
+            List<Sorting> list = JSonObject.Sorting.Where(i => i.Direction == SortDirection.Desc).ToList();
             if (list.Any())
             {
                 foreach (Sorting sorting in list)
@@ -870,7 +870,7 @@ namespace BLL.DataSourceManager
                 stringBuilder = stringBuilder.Remove(stringBuilder.Length - 1, 1);
                 stringBuilder.Append(" DESC");
             }
-            List<Sorting> list2 = JSonObject.Sorting.Where(i => i.Direction == SortDirection.Desc || i.Direction == SortDirection.None).ToList();
+            List<Sorting> list2 = JSonObject.Sorting.Where(i => i.Direction == SortDirection.Asc || i.Direction == SortDirection.None).ToList();
             if (list2.Any())
             {
                 if (list.Count != 0)
