@@ -561,7 +561,7 @@ namespace BLL.DataSourceManager
                             jSonObject.Limit = 1000;
                         }
                         totalPageCount = totalRow / jSonObject.Limit;
-                        currentPage = jSonObject.Paging.PageIndex;
+                        currentPage = jSonObject.Paging.PageIndex.ToValue(conditionParamsAndValues);
                     }
                     outNvc.Add("TotalRow", totalRow.ToString(CultureInfo.InvariantCulture));
                     outNvc.Add("TotalPage", totalPageCount.ToString(CultureInfo.InvariantCulture));

@@ -39,7 +39,7 @@ namespace BLL.DataSourceManager
                 operationN.Lists.Add(new List(tableNameForWhere));
 
                 var builder = new SqlGenerator();
-                var dtViewModelList = DataSourceManager.ToDataTable(builder.GetSql(operationN, conditionParamsAndValues).Entity)
+                var dtViewModelList = DataSourceManager.ToDataTable((SqlParam)builder.GetSql(operationN, conditionParamsAndValues).Entity)
                      .ToCollection<DataTableModel>();
 
                 var userId = jSonObject.User.ToValue(conditionParamsAndValues);
@@ -107,7 +107,7 @@ namespace BLL.DataSourceManager
 
                 var builder = new SqlGenerator();
 
-                List<DataTableModel> dtViewModelList = DataSourceManager.ToDataTable(builder.GetSql(operationN, conditionParamsAndValues).Entity)
+                List<DataTableModel> dtViewModelList = DataSourceManager.ToDataTable((SqlParam)builder.GetSql(operationN, conditionParamsAndValues).Entity)
                        .ToCollection<DataTableModel>();
 
 
