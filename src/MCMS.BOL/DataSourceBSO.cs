@@ -22,7 +22,7 @@ namespace MCMS.BOL.DataSourceManager
         // Runs the statement (or stored procedure) and returns its first result set.
         public DataTable ToDataTable(SqlParam sqlParam)
         {
-            var table = new DataTable();
+            var table = new DataTable("Table");
             using (var command = CreateCommand(sqlParam))
             using (var adapter = new SqlDataAdapter(command))
             {

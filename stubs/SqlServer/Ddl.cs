@@ -452,7 +452,7 @@ public sealed partial class Session
             string dflt = eq >= 0 ? it[eq + 1].Text : null;
             decls.Add((it[0].Text, type.Declaration().Split(' ')[0], output, dflt));
         }
-        string definition = string.Join(" ", st.Select(x => x.Sql()));
+        string definition = string.Join(" ", st.Select(x => x.Kind == TokKind.Hex ? "0x" + x.Text : x.Sql()));
         bool alter = st[0].Is("ALTER");
         if (!alter && Scalar("SELECT count(*) FROM __tsql_procs WHERE name = @a0", name) is long n && n > 0)
         {
