@@ -29,10 +29,10 @@ namespace BLL.Tests
             AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
             AppDomain.CurrentDomain.SetData(".appVPath", "/");
             AppDomain.CurrentDomain.SetData(".:!MonoAspNetHostedApp!:.", "yes");
-            // The request: SqlGenerator reads its User once the list cache is warm.
+            // A signed-in request: SqlGenerator reads its User once the list cache is warm, and reloads the lists for it.
             HttpContext.Current = new HttpContext(new HttpRequest("", "http://localhost/", ""), new HttpResponse(TextWriter.Null))
             {
-                User = new GenericPrincipal(new GenericIdentity(""), new string[0])
+                User = new GenericPrincipal(new GenericIdentity("admin"), new string[0])
             };
         }
 
@@ -137,6 +137,218 @@ namespace BLL.Tests
             var parameters = Dsm.GetProcedureParameters(name);
             Assert.Equal(new[] { "Title", "Count", "Price", "Day" }, parameters.Select(p => p.Name));
             Assert.Equal(new[] { 3, 21, 19, 9 }, parameters.Select(p => p.DataType));
+        }
+
+        // Job 3: one query, through the generator by data source, JSON object, id and key, and through GenerateSql.
+        [Fact]
+        public void GetSql_BuildsSelectsWritesAndProcedureCalls()
+        {
+            var t = NewList().TableName;
+            var query = new
+            {
+                Lists = new object[] { new { Name = t }, new { Name = "DataSource", JoinType = JoinType.Inner, On = t + ".Title = DataSource.Key" } },
+                Columns = new[] { new { Name = t + ".Title" }, new { Name = "DataSource.Query" } },
+                Filters = new[] { new { Column = t + ".Title", Criteria = "=", Value = "$title" } },
+                Sorting = new[] { new { Column = t + ".Title", Direction = SortDirection.Asc } },
+                Distinct = true
+            };
+            var model = NewDataSource(query);
+            var values = new NameValueCollection { { "title", "x" } };
+            var byModel = (SqlParam)new SqlGenerator().GetSql(model, values).Entity;
+            var json = JsonConvert.DeserializeObject<JSonObject>(model.Query);
+            Assert.Equal(byModel.SqlString, ((SqlParam)new SqlGenerator().GetSql(json, values).Entity).SqlString);
+            Assert.Equal(byModel.SqlString, ((SqlParam)new SqlGenerator().GetSql(model.Id, values).Entity).SqlString);
+            Assert.Equal(byModel.SqlString, ((SqlParam)new SqlGenerator().GetSql(model.Key, values).Entity).SqlString);
+            Assert.Equal(byModel.SqlString, Dsm.GenerateSql(model, values));
+            var sql = byModel.SqlString;
+            Assert.Contains("DISTINCT", sql);
+            Assert.Contains("INNER JOIN [DataSource] AS [DataSource] WITH (NOLOCK) ON [" + t + "History].[Title]=[DataSource].[Key]", sql);
+            Assert.Contains("[" + t + "History].[Title] = @title", sql);
+            Assert.Contains("ORDER BY  [TEMP].[Title] ASC", sql);
+            Assert.Equal("x", byModel.NameValues.Single(v => v.Name == "@title").Value);
+            Assert.Contains("[" + t + "History].[Title]  IS  NULL", Dsm.GenerateSql(model.Id));
+
+            Assert.Contains("COUNT(1)", Dsm.GenerateSql(new JSonObject { Lists = { new List(t) }, Count = true }));
+            var paged = Dsm.GenerateSql(new JSonObject { Lists = { new List(t) }, Paging = new Paging { PageIndex = "$page", PageItems = 5 } },
+                new NameValueCollection { { "page", "3" } });
+            Assert.Contains("PageRow >10", paged);
+            Assert.Contains("PageRow <=15", paged);
+
+            var insert = new JSonObject { Action = ActionType.Insert, Lists = { new List("DataSourceParameter") }, Columns = { new Column("Name", null) { Value = "$name" } } };
+            Assert.StartsWith("INSERT INTO DataSourceParameter([Name])", Dsm.GenerateSql(insert));
+            Assert.Contains("VALUES (@name)", Dsm.GenerateSql(insert));
+            var filter = new Filter { Column = "Name", Criteria = "=", Value = "$name" };
+            var update = new JSonObject { Action = ActionType.Update, Lists = { new List("DataSourceParameter") }, Columns = { new Column("DefaultValue", null) { Value = "$value" } }, Filters = { filter } };
+            Assert.StartsWith("UPDATE DataSourceParameter", Dsm.GenerateSql(update));
+            Assert.Contains("SET [DefaultValue]=@value", Dsm.GenerateSql(update));
+            var delete = new JSonObject { Action = ActionType.Delete, Lists = { new List("DataSourceParameter") }, Filters = { filter } };
+            Assert.Contains("DELETE FROM DataSourceParameter", Dsm.GenerateSql(delete));
+            Assert.Contains("WHERE Name", Dsm.GenerateSql(delete));
+
+            var procedure = NewProcedure("@Name nvarchar(50)", "SELECT @Name AS Name");
+            var call = NewDataSource("{}", DataSourceType.StoredProcedure, procedure);
+            Dsm.InsertDataSourceParameter(new DataSourceParameterViewModel { DataSourceId = call.Id, Name = "Name", DataType = 1 });
+            Assert.Equal(procedure, Dsm.GenerateSql(call.Id));
+            var callParam = (SqlParam)new SqlGenerator().GetSql(call, new NameValueCollection { { "Name", "y" } }).Entity;
+            Assert.Equal(CommandType.StoredProcedure, callParam.CommandType);
+            Assert.Equal("y", callParam.NameValues.Single(v => v.Name == "Name").Value);
+        }
+
+        // Job 3, errors: no FROM list, a second FROM list without On, a query that is not JSON, an unknown key or id.
+        [Fact]
+        public void GetSql_ReportsItsErrors()
+        {
+            var noFrom = new JSonObject { Lists = { new List("DataSource") { JoinType = JoinType.Inner, On = "DataSource.Id = DataSource.Id" } } };
+            Assert.Equal(ResultCode.SqlGeneratorJoinNotFrom, new SqlGenerator().GetSql(noFrom).ResultCode);
+            var noOn = new JSonObject { Lists = { new List("DataSource"), new List("DataSourceParameter") } };
+            Assert.Equal(ResultCode.SqlGeneratorJoinOnNull, new SqlGenerator().GetSql(noOn).ResultCode);
+            var notJson = NewDataSource("not json");
+            Assert.Equal(ResultCode.FoundNotJson, new SqlGenerator().GetSql(notJson).ResultCode);
+            Assert.Equal(ResultCode.SqlGeneratorQueryNotFound, new SqlGenerator().GetSql(Unique("none")).ResultCode);
+            Assert.Equal("Veri kaynağı bulunamadı", Dsm.GenerateSql(int.MaxValue));
+        }
+
+        // Job 4: the admin site reads each item's newest version in History, a page at a time, by key, id, view model and JSON object.
+        [Fact]
+        public void GetDataSourceResult_ReadsTheNewestVersionsPageByPage()
+        {
+            var list = NewList();
+            var t = list.TableName;
+            foreach (var title in new[] { "d", "a", "c" })
+            {
+                AddItem(list, title + t);
+            }
+            var b = AddItem(list, "b" + t);
+            var update = ListManager.UpdateAndApproveListItem(t, b, Tr, new NameValueCollection { { "Title", "b2" + t } }, Guest, null);
+            Assert.True(update.ResultType == ResultType.Success, string.Join(" ", update.Alerts.Select(a => a.Message)));
+
+            var model = NewDataSource(new
+            {
+                Lists = new[] { new { Name = t } }, Columns = new[] { new { Name = t + ".Title" } },
+                Sorting = new[] { new { Column = "Title", Direction = SortDirection.Asc } },
+                Paging = new { PageIndex = "$page", PageItems = 2 }, Limit = 2
+            });
+            Dsm.InsertDataSourceParameter(new DataSourceParameterViewModel { DataSourceId = model.Id, Name = "page", DataType = 21, DefaultValue = "1" });
+
+            var second = Run(Dsm.GetDataSourceViewModelByKey(model.Key), new NameValueCollection { { "page", "2" } });
+            Assert.Equal(new[] { "c" + t, "d" + t }, Titles(second));
+            Assert.Equal("4", second.OutParameters["TotalRow"]);
+            Assert.Equal("2", second.OutParameters["TotalPage"]);
+            Assert.Equal("2", second.OutParameters["CurrentPage"]);
+            Assert.Equal(new[] { "a" + t, "b2" + t }, Titles(Dsm.GetDataSourceResult(model.Id)));
+            Assert.Equal(new[] { "c" + t, "d" + t }, Titles(Dsm.GetDataSourceResult(model.Key, new NameValueCollection { { "page", "2" } })));
+
+            var one = Run(new JSonObject { Lists = { new List(t) }, Filters = { new Filter { Column = "ContentId", Value = "$id" } } },
+                new NameValueCollection { { "id", b.ToString() } });
+            Assert.Equal(new[] { "b2" + t }, Titles(one));
+            Assert.Equal("0", one.OutParameters["TotalPage"]);
+        }
+
+        // Job 4: the first table as JSON (files as mime*base64), CSV (without files) and gzipped XML, here from a stored procedure.
+        [Fact]
+        public void Outputs_WriteTheFirstTableAsJsonCsvAndExcel()
+        {
+            var procedure = NewProcedure("@Name nvarchar(50)", "SELECT @Name AS Name, CAST(0x89504E470D0A1A0A AS varbinary(8)) AS Logo");
+            var model = NewDataSource("{}", DataSourceType.StoredProcedure, procedure);
+            Dsm.InsertDataSourceParameter(new DataSourceParameterViewModel { DataSourceId = model.Id, Name = "Name", DataType = 1 });
+            var values = new NameValueCollection { { "Name", "Ayşe" } };
+
+            var json = Dsm.OutputAsJson(model, values, false, "yyyy-MM-dd");
+            Assert.True(json.ResultType == ResultType.Success, (string)json.Text);
+            Assert.Equal("[{\"Name\":\"Ayşe\",\"Logo\":\"image/png*iVBORw0KGgo=\"}]", (string)json.Entity);
+
+            Assert.Equal("Name\nAyşe\n", Dsm.OutputAsCsv(model.Key, ";", values).Replace("\r", ""));
+
+            var table = new DataTable();
+            using (var gzip = new GZipStream(new MemoryStream(Dsm.OutputAsExcel(model.Key, values)), CompressionMode.Decompress))
+            {
+                table.ReadXml(gzip);
+            }
+            Assert.Equal("Ayşe", table.Rows[0]["Name"]);
+        }
+
+        // Job 4: {{slug}} in a list marked ContainsVariable becomes the Value of that slug in a lookup list.
+        [Fact]
+        public void Select_ReplacesSlugsOfLookupListsInListsThatContainVariables()
+        {
+            var lookup = NewList(3);
+            var slug = Unique("v");
+            AddItem(lookup, "Dünya", slug, "World");
+            var list = NewList();
+            list.ContainsVariable = true;
+            ListManager.UpdateList(list);
+            AddItem(list, "Hello {{" + slug + "}} {{" + slug + "x}}");
+
+            var result = Run(new JSonObject { Lists = { new List(list.TableName) }, Columns = { new Column(list.TableName + ".Title", null) } });
+            Assert.Equal(new[] { "Hello World " + slug.ToLower() + "x" }, Titles(result));
+        }
+
+        // Job 5: Insert, Update and Delete on a plain table report the affected rows; Execute and ToDataTable run a statement.
+        [Fact]
+        public void Writes_OnAPlainTable_ReportAffectedRows()
+        {
+            var owner = NewDataSource("{}");
+            var name = Unique("n");
+            var values = new NameValueCollection { { "ds", owner.Id.ToString() }, { "name", name }, { "DefaultValue", "z" } };
+            var filter = new Filter { Column = "Name", Criteria = "=", Value = "$name" };
+            var insert = new JSonObject
+            {
+                Action = ActionType.Insert, Lists = { new List("DataSourceParameter") },
+                Columns = { new Column("DataSourceId", null) { Value = "$ds" }, new Column("Name", null) { Value = "$name" }, new Column("DataType", null) { Value = "1" },
+                    new Column("IsOut", null) { Value = "0" }, new Column("LookupListId", null) { Value = "0" } }
+            };
+            Assert.Equal("1", Run(insert, values).OutParameters["AffectedRow"]);
+            Assert.Equal(name, Dsm.GetDataSourceParametersByDataSourceId(owner.Id).Single().Name);
+
+            var update = new JSonObject { Action = ActionType.Update, Lists = { new List("DataSourceParameter") }, Columns = { new Column("DefaultValue", null) { Value = "$DefaultValue" } }, Filters = { filter } };
+            Assert.Equal("1", Run(update, values).OutParameters["AffectedRow"]);
+            var read = new SqlParam { SqlString = "SELECT [DefaultValue] FROM [DataSourceParameter] WHERE [DataSourceId] = @ds" };
+            read.NameValues.Add(new NameValue("@ds", owner.Id.ToString()));
+            Assert.Equal("z", Dsm.ToDataTable(read).Rows[0]["DefaultValue"]);
+
+            var delete = new JSonObject { Action = ActionType.Delete, Lists = { new List("DataSourceParameter") }, Filters = { filter } };
+            Assert.Equal("1", Run(delete, values).OutParameters["AffectedRow"]);
+            Assert.Empty(Dsm.GetDataSourceParametersByDataSourceId(owner.Id));
+            var none = new SqlParam { SqlString = "DELETE FROM [DataSourceParameter] WHERE [DataSourceId] = @ds", NameValues = read.NameValues };
+            Assert.Equal(0, Dsm.Execute(none));
+        }
+
+        // Job 5: on a list table the items are added, changed and deleted through the workflow, as the JSON's user or the guest.
+        [Fact]
+        public void Writes_OnAListTable_GoThroughTheWorkflow()
+        {
+            var list = NewList();
+            var t = list.TableName;
+            var insert = new JSonObject
+            {
+                Action = ActionType.Insert, Lists = { new List(t) }, User = "$user",
+                Columns = { new Column("Title", null) { Value = "$title" }, new Column("Slug", null) { Value = Unique("s") } }
+            };
+            var added = Run(insert, new NameValueCollection { { "title", "first" }, { "user", Guest.ToString() } }).OutParameters;
+            var id = Guid.Parse(added["ContentId"]);
+            Assert.True(int.Parse(added["InsertId"]) > 0);
+            var byId = new NameValueCollection { { "id", id.ToString() }, { "title", "second" } };
+            var filter = new Filter { Column = "ContentId", Criteria = "=", Value = "$id" };
+            var select = new JSonObject { Lists = { new List(t) }, Filters = { filter } };
+            Assert.Equal(new[] { "first" }, Titles(Run(select, byId)));
+
+            var update = new JSonObject { Action = ActionType.Update, Lists = { new List(t) }, Columns = { new Column("Title", null) { Value = "$title" } }, Filters = { filter } };
+            Assert.Equal("1", Run(update, byId).OutParameters["AffectedRow"]);
+            Assert.Equal(new[] { "second" }, Titles(Run(new JSonObject { Lists = { new List(t) }, Filters = { filter } }, byId)));
+
+            Run(new JSonObject { Action = ActionType.Delete, Lists = { new List(t) }, Filters = { filter } }, byId);
+            Assert.True(ListManager.GetContentById(id).IsDeleted);
+        }
+
+        // Job 5: without a workflow step for the user's roles, the list refuses the item and the result says why.
+        [Fact]
+        public void Writes_OnAListWithoutWorkflowForTheUser_Fail()
+        {
+            var list = NewList(workflow: false);
+            var insert = new JSonObject { Action = ActionType.Insert, Lists = { new List(list.TableName) }, Columns = { new Column("Title", null) { Value = "x" } } };
+            var result = Dsm.GetDataSourceResult(insert);
+            Assert.Equal(ResultCode.Failure, result.ResultCode);
+            Assert.Contains("WorkFlow tanımında bu task için yetkiniz bulunmamaktadır.", result.ResultMessage);
         }
     }
 }
