@@ -12,7 +12,6 @@ using MCMS.Common.Models.ViewModels;
 using MCMS.Common.Result;
 using Models.Enum;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using Xunit;
 using Dsm = BLL.DataSourceManager.DataSourceManager;
 
