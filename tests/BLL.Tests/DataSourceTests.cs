@@ -8,6 +8,7 @@ using System.Security.Principal;
 using System.Web;
 using BLL.DataSourceManager;
 using MCMS.Common;
+using MCMS.Common.Models.Enumeration;
 using MCMS.Common.Models.ViewModels;
 using MCMS.Common.Result;
 using Models.Enum;
@@ -24,8 +25,13 @@ namespace BLL.Tests
 
         public DataSourceTests()
         {
+            Host(AppDomain.CurrentDomain.BaseDirectory);
+        }
+
+        private static void Host(string appPath)
+        {
             // The hosting environment of the site: its application path, whose Web.config Mono's System.Web reads.
-            AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
+            AppDomain.CurrentDomain.SetData(".appPath", appPath);
             AppDomain.CurrentDomain.SetData(".appVPath", "/");
             AppDomain.CurrentDomain.SetData(".:!MonoAspNetHostedApp!:.", "yes");
             // A signed-in request: SqlGenerator reads its User once the list cache is warm, and reloads the lists for it.
@@ -241,6 +247,44 @@ namespace BLL.Tests
                 new NameValueCollection { { "id", b.ToString() } });
             Assert.Equal(new[] { "b2" + t }, Titles(one));
             Assert.Equal("0", one.OutParameters["TotalPage"]);
+        }
+
+        // Job 4: a live site (a second host, IsLiveSite=true) reads the published version from the live table; the admin site, the newer draft.
+        [Fact]
+        public void GetDataSourceResult_OnTheLiveSiteReadsThePublishedVersion()
+        {
+            var list = NewList();
+            var id = AddItem(list, "live");
+            TaskManager.TakeOver(list.Id, id, Guest, TaskType.Edit);
+            var draft = ListManager.UpdateListItem(list.Id, id, Tr, new NameValueCollection { { "Title", "draft" } }, UserManager.GetUserByUserId(Guest), null);
+            Assert.True(draft.ResultType == ResultType.Success, string.Join(" ", draft.Alerts.Select(a => a.Message)));
+            var key = NewDataSource(new { Lists = new[] { new { Name = list.TableName } }, Columns = new[] { new { Name = list.TableName + ".Title" } } }).Key;
+            Assert.Equal(new[] { "draft" }, Titles(Dsm.GetDataSourceResult(key)));
+
+            var site = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Unique("live"))).FullName;
+            var config = Path.Combine(site, "Web.config");
+            File.WriteAllText(config, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Web.config"))
+                .Replace("\"IsLiveSite\" value=\"false\"", "\"IsLiveSite\" value=\"true\""));
+            var live = AppDomain.CreateDomain("live", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config });
+            try
+            {
+                live.SetData("key", key);
+                live.DoCallBack(ReadAsLiveSite);
+                Assert.Equal(new[] { "live" }, (string[])live.GetData("titles"));
+            }
+            finally
+            {
+                AppDomain.Unload(live);
+                Directory.Delete(site, true);
+            }
+        }
+
+        // In the live site's domain: its application path is the directory of its Web.config.
+        private static void ReadAsLiveSite()
+        {
+            var domain = AppDomain.CurrentDomain;
+            Host(Path.GetDirectoryName(domain.SetupInformation.ConfigurationFile));
+            domain.SetData("titles", Titles(Dsm.GetDataSourceResult((string)domain.GetData("key"))));
         }
 
         // Job 4: the first table as JSON (files as mime*base64), CSV (without files) and gzipped XML, here from a stored procedure.
