@@ -1,58 +1,25 @@
-using System.Globalization;
-
 namespace SqlServerStandIn;
 
-// DDL (tsql.md D1-D6): tables, indexes, column changes, sp_rename, stored procedures.
+// DDL (tsql.md D1-D6): tables, column changes, sp_rename, stored procedures.
 public sealed partial class Session
 {
-    static readonly string[] TableConstraintWords = { "CONSTRAINT", "PRIMARY", "UNIQUE", "FOREIGN", "CHECK", "INDEX" };
-
     void Ddl(List<Tok> src)
     {
         var t = new List<Tok>(src);
         NormalizeNames(t);
-        if (t.Count > 1 && t[1].IsAny("PROC", "PROCEDURE"))
+        if (t.Count > 1 && t[0].Is("CREATE") && t[1].IsAny("PROC", "PROCEDURE"))
         {
-            if (t[0].Is("DROP"))
-            {
-                DropProcedure(t);
-            }
-            else
-            {
-                CreateProcedure(src);
-            }
+            CreateProcedure(src);
             return;
         }
-        RemoveHints(t);
-        RewriteFunctions(t);
         var kw = t[0].Text.ToUpperInvariant();
         if (kw == "CREATE" && t[1].Is("TABLE"))
         {
             CreateTable(t);
         }
-        else if (kw == "CREATE" && (t.FindIndex(x => x.Is("INDEX")) is int ix && ix > 0 && ix <= 3))
-        {
-            CreateIndex(t);
-        }
         else if (kw == "ALTER" && t[1].Is("TABLE"))
         {
             AlterTable(t);
-        }
-        else if (kw == "DROP" && t[1].Is("INDEX"))
-        {
-            var name = t[t.Count - 1];
-            int on = Lexer.Find(t, 2, t.Count, "ON");
-            Exec("DROP INDEX " + (on > 0 ? t[on - 1] : name).Sql());
-        }
-        else if (kw == "DROP" && t[1].IsAny("TABLE", "VIEW"))
-        {
-            int k = 2;
-            bool ifExists = t.Count > 4 && t[2].Is("IF") && t[3].Is("EXISTS");
-            k += ifExists ? 2 : 0;
-            foreach (var item in Lexer.SplitCommas(t, k, t.Count))
-            {
-                Exec("DROP " + t[1].Text + (ifExists ? " IF EXISTS " : " ") + Lexer.Join(item));
-            }
         }
         else
         {
@@ -62,7 +29,6 @@ public sealed partial class Session
 
     void CreateTable(List<Tok> t)
     {
-        string table = t[2].Text;
         int open = 3;
         if (!t[open].IsOp("("))
         {
@@ -71,71 +37,20 @@ public sealed partial class Session
         int close = Lexer.Match(t, open);
         var items = Lexer.SplitCommas(t, open + 1, close);
         string identityCol = null;
-        long seed = 1;
         foreach (var item in items)
         {
             int id = item.FindIndex(x => x.Is("IDENTITY"));
-            if (id > 0 && !IsTableConstraint(item))
+            if (id > 0)
             {
                 identityCol = item[0].Text;
-                if (id + 2 < item.Count && item[id + 1].IsOp("("))
-                {
-                    seed = long.Parse(item[id + 2].Text, CultureInfo.InvariantCulture);
-                }
             }
         }
         var defs = new List<string>();
         foreach (var item in items)
         {
-            if (IsTableConstraint(item))
-            {
-                var c = TableConstraint(item, identityCol);
-                if (c != null)
-                {
-                    defs.Add(c);
-                }
-            }
-            else
-            {
-                defs.Add(ColumnDefinition(item, identityCol));
-            }
+            defs.Add(ColumnDefinition(item, identityCol));
         }
         Exec("CREATE TABLE " + t[2].Sql() + " (" + string.Join(", ", defs) + ")");
-        if (identityCol != null && seed != 1)
-        {
-            Exec("INSERT INTO sqlite_sequence(name, seq) VALUES ('" + table.Replace("'", "''") + "', " + (seed - 1) + ")");
-        }
-    }
-
-    static bool IsTableConstraint(List<Tok> item) => item.Count > 0 && item[0].Kind == TokKind.Word && item[0].IsAny(TableConstraintWords);
-
-    static string TableConstraint(List<Tok> item, string identityCol)
-    {
-        var c = item.Where(x => !x.IsAny("CLUSTERED", "NONCLUSTERED")).ToList();
-        int pk = c.FindIndex(x => x.Is("PRIMARY"));
-        if (pk >= 0 && identityCol != null)
-        {
-            int open = c.FindIndex(pk, x => x.IsOp("("));
-            var cols = c.GetRange(open + 1, Lexer.Match(c, open) - open - 1).Where(x => x.IsName && !x.IsAny("ASC", "DESC")).ToList();
-            if (cols.Count == 1 && cols[0].NameIs(identityCol))
-            {
-                return null;
-            }
-        }
-        StripOnFilegroup(c);
-        return Lexer.Join(c);
-    }
-
-    static void StripOnFilegroup(List<Tok> c)
-    {
-        for (int i = 0; i + 1 < c.Count; i++)
-        {
-            if ((c[i].Is("ON") && c[i + 1].NameIs("PRIMARY")) || c[i].Is("TEXTIMAGE_ON"))
-            {
-                c.RemoveRange(i, 2);
-                i--;
-            }
-        }
     }
 
     // D1: one column definition -> SQLite (declared type carries the T-SQL type).
@@ -160,17 +75,6 @@ public sealed partial class Session
                     k = Lexer.Match(item, k + 1);
                 }
             }
-            else if (x.IsAny("CLUSTERED", "NONCLUSTERED", "ROWGUIDCOL", "SPARSE"))
-            {
-            }
-            else if (x.Is("COLLATE"))
-            {
-                k++;
-            }
-            else if (x.Is("NOT") && k + 2 < item.Count && item[k + 1].Is("FOR") && item[k + 2].Is("REPLICATION"))
-            {
-                k += 2;
-            }
             else if (identity && x.Is("PRIMARY") && k + 1 < item.Count && item[k + 1].Is("KEY"))
             {
                 k++;
@@ -184,53 +88,17 @@ public sealed partial class Session
         return name.Sql() + " " + decl + (rest.Count > 0 ? " " + Lexer.Join(rest) : "");
     }
 
-    void CreateIndex(List<Tok> t)
-    {
-        var c = t.Where(x => !x.IsAny("CLUSTERED", "NONCLUSTERED")).ToList();
-        int inc = c.FindIndex(x => x.Is("INCLUDE"));
-        if (inc > 0)
-        {
-            c.RemoveRange(inc, Lexer.Match(c, inc + 1) - inc + 1);
-        }
-        StripOnFilegroup(c);
-        Exec(Lexer.Join(c));
-    }
-
     void AlterTable(List<Tok> t)
     {
         var table = t[2];
         int k = 3;
-        if (t[k].Is("WITH") && t[k + 1].IsAny("CHECK", "NOCHECK"))
-        {
-            k += 2;
-        }
-        if (t[k].IsAny("CHECK", "NOCHECK") && t[k + 1].Is("CONSTRAINT"))
-        {
-            return;
-        }
         if (t[k].Is("ADD"))
         {
             var items = Lexer.SplitCommas(t, k + 1, t.Count);
             foreach (var item in items)
             {
-                if (IsTableConstraint(item))
-                {
-                    AddConstraint(table.Text, item);
-                    continue;
-                }
-                if (item[0].Is("COLUMN"))
-                {
-                    item.RemoveAt(0);
-                }
                 string def = ColumnDefinition(item, null);
-                try
-                {
-                    Exec("ALTER TABLE " + table.Sql() + " ADD COLUMN " + def);
-                }
-                catch (Microsoft.Data.Sqlite.SqliteException e) when (e.Message.Contains("non-constant default") || e.Message.Contains("NOT NULL"))
-                {
-                    Rebuild(table.Text, list => list.Add(Lexer.Tokenize(def)), null);
-                }
+                Exec("ALTER TABLE " + table.Sql() + " ADD COLUMN " + def);
             }
             return;
         }
@@ -251,7 +119,7 @@ public sealed partial class Session
             string def = ColumnDefinition(item, null);
             Rebuild(table.Text, list =>
             {
-                int i = list.FindIndex(x => !IsTableConstraint(x) && x[0].NameIs(col.Text));
+                int i = list.FindIndex(x => x[0].NameIs(col.Text));
                 if (i < 0)
                 {
                     throw new SqlError(4924, "ALTER TABLE ALTER COLUMN failed because column '" + col.Text + "' does not exist in table '" + table.Text + "'.");
@@ -273,18 +141,7 @@ public sealed partial class Session
         throw Unsupported(t);
     }
 
-    void AddConstraint(string table, List<Tok> item)
-    {
-        var c = item.Where(x => !x.IsAny("CLUSTERED", "NONCLUSTERED")).ToList();
-        StripOnFilegroup(c);
-        if (c.Any(x => x.Is("PRIMARY")) && HasIdentity(table))
-        {
-            return;
-        }
-        Rebuild(table, list => list.Add(c), null);
-    }
-
-    // Rebuilds a table from its stored definition, edited (column type change, constraint added or dropped).
+    // Rebuilds a table from its stored definition, edited (column type change).
     void Rebuild(string table, Action<List<List<Tok>>> edit, Dictionary<string, string> copyExpr)
     {
         var sql = Scalar("SELECT sql FROM sqlite_master WHERE type = 'table' AND name = @a0 COLLATE NOCASE", table) as string;
@@ -296,24 +153,11 @@ public sealed partial class Session
         table = toks[2].Text;
         int open = toks.FindIndex(x => x.IsOp("("));
         var items = Lexer.SplitCommas(toks, open + 1, Lexer.Match(toks, open));
-        var oldCols = items.Where(x => !IsTableConstraint(x)).Select(x => x[0].Text).ToList();
+        var oldCols = items.Select(x => x[0].Text).ToList();
         edit(items);
-        var newCols = items.Where(x => !IsTableConstraint(x)).Select(x => x[0].Text).ToList();
+        var newCols = items.Select(x => x[0].Text).ToList();
         var copy = newCols.Where(n => oldCols.Contains(n, StringComparer.OrdinalIgnoreCase)).ToList();
         string tmp = new Tok(TokKind.Id, "__rebuild_" + table).Sql();
-        var indexes = new List<string>();
-        using (var c = db.CreateCommand())
-        {
-            c.CommandText = "SELECT sql FROM sqlite_master WHERE type = 'index' AND tbl_name = @t AND sql IS NOT NULL";
-            c.Parameters.AddWithValue("@t", table);
-            using (var r = c.ExecuteReader())
-            {
-                while (r.Read())
-                {
-                    indexes.Add(r.GetString(0));
-                }
-            }
-        }
         var seq = Scalar("SELECT seq FROM sqlite_sequence WHERE name = @a0", table);
         bool own = transaction == null;
         if (own)
@@ -329,10 +173,6 @@ public sealed partial class Session
             Exec("INSERT INTO " + tmp + " (" + cols + ") SELECT " + exprs + " FROM " + new Tok(TokKind.Id, table).Sql());
             Exec("DROP TABLE " + new Tok(TokKind.Id, table).Sql());
             Exec("ALTER TABLE " + tmp + " RENAME TO " + new Tok(TokKind.Id, table).Sql());
-            foreach (var ix in indexes)
-            {
-                Exec(ix);
-            }
             if (seq != null)
             {
                 Exec("UPDATE sqlite_sequence SET seq = max(seq, " + Convert.ToInt64(seq) + ") WHERE name = '" + table.Replace("'", "''") + "'");
@@ -359,7 +199,7 @@ public sealed partial class Session
         }
     }
 
-    // D5: sp_rename 'table.column', 'new', 'COLUMN' or sp_rename 'old', 'new'.
+    // D5: sp_rename 'table.column', 'new', 'COLUMN'.
     void Rename(string objName, string newName, string objType)
     {
         var parts = Lexer.Tokenize(objName).Where(x => x.IsName).Select(x => x.Text).ToList();
@@ -371,10 +211,6 @@ public sealed partial class Session
         if (parts.Count == 2 && (objType == null || objType.Equals("COLUMN", StringComparison.OrdinalIgnoreCase)))
         {
             Exec("ALTER TABLE " + new Tok(TokKind.Id, parts[0]).Sql() + " RENAME COLUMN " + new Tok(TokKind.Id, parts[1]).Sql() + " TO " + nn);
-        }
-        else if (parts.Count == 1)
-        {
-            Exec("ALTER TABLE " + new Tok(TokKind.Id, parts[0]).Sql() + " RENAME TO " + nn);
         }
         else
         {
@@ -466,16 +302,6 @@ public sealed partial class Session
             Scalar("INSERT INTO __tsql_params (proc, ordinal, name, decl, is_output, dflt) VALUES (@a0, @a1, @a2, @a3, @a4, @a5)",
                 name, i + 1, decls[i].Item1, decls[i].Item2, decls[i].Item3 ? 1 : 0, decls[i].Item4);
         }
-    }
-
-    void DropProcedure(List<Tok> t)
-    {
-        var name = t[t.Count - 1].Text;
-        if (Scalar("DELETE FROM __tsql_procs WHERE name = @a0 RETURNING name", name) == null && !t.Any(x => x.Is("EXISTS")))
-        {
-            throw new SqlError(3701, "Cannot drop the procedure '" + name + "', because it does not exist or you do not have permission.");
-        }
-        Scalar("DELETE FROM __tsql_params WHERE proc = @a0", name);
     }
 
     // D6: run a stored procedure by name with the RPC's (or EXEC's) arguments.

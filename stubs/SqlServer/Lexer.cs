@@ -343,7 +343,7 @@ public static class Lexer
         }
         if (t.Is("WITH"))
         {
-            return next != null && (next.IsOp("(") || next.IsAny("CHECK", "NOCHECK"));
+            return next != null && next.IsOp("(");
         }
         if (t.IsAny("DELETE", "UPDATE"))
         {
@@ -351,7 +351,7 @@ public static class Lexer
         }
         if (t.IsAny("ALTER", "DROP"))
         {
-            return first.Is("ALTER") && next != null && next.IsAny("COLUMN", "CONSTRAINT");
+            return first.Is("ALTER") && next != null && next.Is("COLUMN");
         }
         return false;
     }

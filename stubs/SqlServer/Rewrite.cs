@@ -65,7 +65,7 @@ public sealed partial class Session
         }
     }
 
-    // L5: table hints WITH (NOLOCK, ...); also index options WITH (...) in DDL.
+    // L5: table hints WITH (NOLOCK, ...).
     static void RemoveHints(List<Tok> t)
     {
         for (int i = 1; i + 1 < t.Count; i++)
