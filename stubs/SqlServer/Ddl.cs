@@ -235,14 +235,8 @@ public sealed partial class Session
         foreach (var arg in Lexer.SplitCommas(st, k, st.Count))
         {
             var p = new Param { Name = "" };
-            var e = arg;
-            if (arg.Count >= 3 && arg[0].Kind == TokKind.Var && arg[1].IsOp("="))
-            {
-                p.Name = arg[0].Text;
-                e = arg.GetRange(2, arg.Count - 2);
-            }
             var sel = new List<Tok> { new Tok(TokKind.Word, "SELECT") };
-            sel.AddRange(e);
+            sel.AddRange(arg);
             using (var c = Command(Translate(sel)))
             {
                 var v = c.ExecuteScalar();
@@ -267,40 +261,28 @@ public sealed partial class Session
         {
             throw Unsupported(st);
         }
-        var decls = new List<(string, string, bool, string)>();
-        int ps = 3;
-        int pe = asIdx;
-        if (ps < asIdx && nt[ps].IsOp("("))
-        {
-            pe = Lexer.Match(nt, ps);
-            ps++;
-        }
-        foreach (var it in Lexer.SplitCommas(nt, ps, pe))
+        var decls = new List<(string, string, bool)>();
+        foreach (var it in Lexer.SplitCommas(nt, 3, asIdx))
         {
             if (it.Count < 2 || it[0].Kind != TokKind.Var)
             {
                 continue;
             }
-            int eq = it.FindIndex(x => x.IsOp("="));
-            int end = eq >= 0 ? eq : it.FindIndex(x => x.IsAny("OUTPUT", "OUT", "READONLY"));
+            int end = it.FindIndex(x => x.IsAny("OUTPUT", "OUT"));
             var type = TsqlType.Parse(it, it[1].Is("AS") ? 2 : 1, end < 0 ? it.Count : end);
-            bool output = it.Any(x => x.IsAny("OUTPUT", "OUT"));
-            string dflt = eq >= 0 ? it[eq + 1].Text : null;
-            decls.Add((it[0].Text, type.Declaration().Split(' ')[0], output, dflt));
+            bool output = end >= 0;
+            decls.Add((it[0].Text, type.Declaration().Split(' ')[0], output));
         }
         string definition = string.Join(" ", st.Select(x => x.Kind == TokKind.Hex ? "0x" + x.Text : x.Sql()));
-        bool alter = st[0].Is("ALTER");
-        if (!alter && Scalar("SELECT count(*) FROM __tsql_procs WHERE name = @a0", name) is long n && n > 0)
+        if (Scalar("SELECT count(*) FROM __tsql_procs WHERE name = @a0", name) is long n && n > 0)
         {
             throw new SqlError(2714, "There is already an object named '" + name + "' in the database.");
         }
-        Scalar("DELETE FROM __tsql_procs WHERE name = @a0", name);
-        Scalar("DELETE FROM __tsql_params WHERE proc = @a0", name);
         Scalar("INSERT INTO __tsql_procs (name, definition, created) VALUES (@a0, @a1, @a2)", name, definition, Conv.DateText(DateTime.Now));
         for (int i = 0; i < decls.Count; i++)
         {
-            Scalar("INSERT INTO __tsql_params (proc, ordinal, name, decl, is_output, dflt) VALUES (@a0, @a1, @a2, @a3, @a4, @a5)",
-                name, i + 1, decls[i].Item1, decls[i].Item2, decls[i].Item3 ? 1 : 0, decls[i].Item4);
+            Scalar("INSERT INTO __tsql_params (proc, ordinal, name, decl, is_output) VALUES (@a0, @a1, @a2, @a3, @a4)",
+                name, i + 1, decls[i].Item1, decls[i].Item2, decls[i].Item3 ? 1 : 0);
         }
     }
 
@@ -311,12 +293,8 @@ public sealed partial class Session
         {
             if (name.Equals("sp_rename", StringComparison.OrdinalIgnoreCase))
             {
-                string Arg(int i, string n)
-                {
-                    var p = args.FirstOrDefault(a => a.Name.Equals(n, StringComparison.OrdinalIgnoreCase)) ?? (i < args.Count && args[i].Name == "" ? args[i] : null);
-                    return p?.Value as string;
-                }
-                Rename(Arg(0, "@objname"), Arg(1, "@newname"), Arg(2, "@objtype"));
+                string Arg(int i) => i < args.Count ? args[i].Value as string : null;
+                Rename(Arg(0), Arg(1), Arg(2));
                 return true;
             }
             var def = Scalar("SELECT definition FROM __tsql_procs WHERE name = @a0", name) as string;
@@ -327,7 +305,7 @@ public sealed partial class Session
             vars.Clear();
             using (var c = db.CreateCommand())
             {
-                c.CommandText = "SELECT name, decl, dflt FROM __tsql_params WHERE proc = @p ORDER BY ordinal";
+                c.CommandText = "SELECT name, decl FROM __tsql_params WHERE proc = @p ORDER BY ordinal";
                 c.Parameters.AddWithValue("@p", name);
                 using (var r = c.ExecuteReader())
                 {
@@ -344,10 +322,6 @@ public sealed partial class Session
                         {
                             value = given.Value;
                         }
-                        else if (!r.IsDBNull(2))
-                        {
-                            value = r.GetString(2).Equals("NULL", StringComparison.OrdinalIgnoreCase) ? null : r.GetString(2);
-                        }
                         else
                         {
                             throw new SqlError(201, "Procedure or function '" + name + "' expects parameter '" + pn + "', which was not supplied.");
@@ -359,31 +333,19 @@ public sealed partial class Session
             var toks = Lexer.Tokenize(def);
             int a = Lexer.Find(toks, 3, toks.Count, "AS");
             var body = toks.GetRange(a + 1, toks.Count - a - 1);
-            if (body.Count > 1 && body[0].Is("BEGIN") && !body[1].IsAny("TRAN", "TRANSACTION") && body[body.Count - 1].Is("END"))
+            foreach (var st in Lexer.Split(body))
             {
-                body = body.GetRange(1, body.Count - 2);
-            }
-            var saveNoCount = noCount;
-            try
-            {
-                foreach (var st in Lexer.Split(body))
+                long mark = w.Position;
+                try
                 {
-                    long mark = w.Position;
-                    try
-                    {
-                        Execute(st, w, 0xFF, DoneMore);
-                    }
-                    catch (Exception e)
-                    {
-                        w.Truncate(mark);
-                        WriteError(w, e, Lexer.Join(st));
-                        return false;
-                    }
+                    Execute(st, w, 0xFF, DoneMore);
                 }
-            }
-            finally
-            {
-                noCount = saveNoCount;
+                catch (Exception e)
+                {
+                    w.Truncate(mark);
+                    WriteError(w, e, Lexer.Join(st));
+                    return false;
+                }
             }
             return true;
         }

@@ -9,15 +9,7 @@ public sealed partial class Session
     {
         public string Sql;
         public List<SqliteParameter> Params = new List<SqliteParameter>();
-        public string OutputInto;
     }
-
-    static readonly HashSet<string> SessionOptions = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
-    {
-        "ANSI_NULLS", "QUOTED_IDENTIFIER", "ANSI_PADDING", "ANSI_WARNINGS", "ARITHABORT", "CONCAT_NULL_YIELDS_NULL",
-        "NUMERIC_ROUNDABORT", "XACT_ABORT", "ANSI_NULL_DFLT_ON", "DATEFORMAT", "DATEFIRST", "LANGUAGE", "TRANSACTION",
-        "LOCK_TIMEOUT", "DEADLOCK_PRIORITY", "TEXTSIZE", "IMPLICIT_TRANSACTIONS", "CURSOR_CLOSE_ON_COMMIT", "ANSI_DEFAULTS"
-    };
 
     void Execute(List<Tok> st, TdsWriter w, int doneToken, int more)
     {
@@ -35,40 +27,12 @@ public sealed partial class Session
             case "CREATE":
             case "ALTER":
             case "DROP":
-            case "TRUNCATE":
                 Ddl(st);
                 break;
             case "EXEC":
             case "EXECUTE":
                 ExecText(st, w, doneToken, more);
                 return;
-            case "DECLARE":
-                Declare(st);
-                break;
-            case "SET":
-                SetStatement(st);
-                break;
-            case "BEGIN":
-            case "COMMIT":
-            case "ROLLBACK":
-                if (st.Count > 2 || (st.Count == 2 && !st[1].IsAny("TRAN", "TRANSACTION", "WORK")))
-                {
-                    throw Unsupported(st);
-                }
-                if (kw == "BEGIN")
-                {
-                    Exec("BEGIN IMMEDIATE");
-                    transaction = BitConverter.GetBytes(Interlocked.Increment(ref transactionCounter));
-                }
-                else if (transaction != null)
-                {
-                    transaction = null;
-                    Exec(kw);
-                }
-                break;
-            case "USE":
-            case "PRINT":
-                break;
             default:
                 throw Unsupported(st);
         }
@@ -76,50 +40,6 @@ public sealed partial class Session
     }
 
     static SqlError Unsupported(List<Tok> st) => new SqlError(102, "The stand-in cannot translate this statement: " + Lexer.Join(st));
-
-    void SetStatement(List<Tok> st)
-    {
-        if (st.Count >= 3 && st[1].Is("NOCOUNT"))
-        {
-            noCount = st[2].Is("ON");
-            return;
-        }
-        if (st.Count >= 2 && st[1].Kind == TokKind.Word && SessionOptions.Contains(st[1].Text))
-        {
-            return;
-        }
-        throw Unsupported(st);
-    }
-
-    // DECLARE @v type [= value], ... ; DECLARE @t TABLE (...) becomes a temporary table.
-    void Declare(List<Tok> st)
-    {
-        foreach (var item in Lexer.SplitCommas(st, 1, st.Count))
-        {
-            if (item.Count < 2 || item[0].Kind != TokKind.Var)
-            {
-                throw Unsupported(st);
-            }
-            var p = new Param { Name = item[0].Text };
-            int k = item[1].Is("AS") ? 2 : 1;
-            if (item[k].Is("TABLE"))
-            {
-                p.IsTable = true;
-                string name = TableVar(p.Name);
-                TryExec("DROP TABLE IF EXISTS temp.\"" + name + "\"");
-                var cols = Lexer.SplitCommas(item, k + 2, item.Count - 1)
-                    .Select(c => new Tok(TokKind.Id, c[0].Text).Sql() + " " + TsqlType.Parse(c, 1, c.Count).Declaration());
-                Exec("CREATE TEMP TABLE \"" + name + "\" (" + string.Join(", ", cols) + ")");
-            }
-            else
-            {
-                p.Type = TsqlType.Parse(item, k, item.Count);
-            }
-            vars[p.Name] = p;
-        }
-    }
-
-    static string TableVar(string name) => "__tv_" + name.TrimStart('@');
 
     SqliteCommand Command(Translated tr)
     {
@@ -160,18 +80,11 @@ public sealed partial class Session
                     data.Add(row);
                 }
                 rows = data.Count;
-                if (tr.OutputInto != null)
+                var cols = ResultColumns(st, reader, data);
+                w.ColMetadata(cols);
+                foreach (var row in data)
                 {
-                    CopyInto(tr.OutputInto, data);
-                }
-                else
-                {
-                    var cols = ResultColumns(st, reader, data);
-                    w.ColMetadata(cols);
-                    foreach (var row in data)
-                    {
-                        w.Row(cols, row);
-                    }
+                    w.Row(cols, row);
                 }
             }
             reader.Close();
@@ -186,29 +99,13 @@ public sealed partial class Session
             }
         }
         rowCount = kind == "SELECT" ? rows : Math.Max(0, changes);
-        if (kind == "SELECT" && tr.OutputInto == null)
+        if (kind == "SELECT")
         {
-            w.Done(doneToken, more | (noCount ? 0 : DoneCount), cmd, rows);
+            w.Done(doneToken, more | DoneCount, cmd, rows);
         }
         else
         {
-            w.Done(doneToken, more | (noCount ? 0 : DoneCount), cmd, rowCount);
-        }
-    }
-
-    void CopyInto(string table, List<object[]> data)
-    {
-        foreach (var row in data)
-        {
-            using (var c = db.CreateCommand())
-            {
-                c.CommandText = "INSERT INTO temp.\"" + table + "\" VALUES (" + string.Join(", ", row.Select((_, i) => "@c" + i)) + ")";
-                for (int i = 0; i < row.Length; i++)
-                {
-                    c.Parameters.AddWithValue("@c" + i, row[i] ?? DBNull.Value);
-                }
-                c.ExecuteNonQuery();
-            }
+            w.Done(doneToken, more | DoneCount, cmd, rowCount);
         }
     }
 

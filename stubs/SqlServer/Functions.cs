@@ -16,7 +16,7 @@ public static class Functions
 
     public const string InternalTables =
         "CREATE TABLE IF NOT EXISTS __tsql_procs (name TEXT PRIMARY KEY COLLATE NOCASE, definition TEXT, created TEXT);" +
-        "CREATE TABLE IF NOT EXISTS __tsql_params (proc TEXT COLLATE NOCASE, ordinal INTEGER, name TEXT, decl TEXT, is_output INTEGER, dflt TEXT);";
+        "CREATE TABLE IF NOT EXISTS __tsql_params (proc TEXT COLLATE NOCASE, ordinal INTEGER, name TEXT, decl TEXT, is_output INTEGER);";
 
     const string UserTables = "m.type IN ('table', 'view') AND m.name NOT LIKE 'sqlite%' AND substr(m.name, 1, 2) <> '__'";
 

@@ -233,8 +233,7 @@ public static class Lexer
 
     static readonly HashSet<string> StatementStarts = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
     {
-        "SELECT", "INSERT", "UPDATE", "DELETE", "DECLARE", "SET", "IF", "BEGIN", "COMMIT", "ROLLBACK", "EXEC",
-        "EXECUTE", "CREATE", "ALTER", "DROP", "TRUNCATE", "WITH", "PRINT", "RETURN", "USE", "MERGE"
+        "SELECT", "INSERT", "UPDATE", "DELETE", "EXEC", "EXECUTE", "CREATE", "ALTER", "DROP", "WITH"
     };
 
     // L4: split a batch into statements at ';' and before statement keywords at depth 0.
@@ -294,15 +293,11 @@ public static class Lexer
         {
             return false;
         }
-        if (cur[0].Is("IF"))
-        {
-            return true;
-        }
-        if (cur[0].IsAny("CREATE", "ALTER"))
+        if (cur[0].Is("CREATE"))
         {
             for (int k = 1; k < Math.Min(cur.Count, 4); k++)
             {
-                if (cur[k].IsAny("PROC", "PROCEDURE", "VIEW", "FUNCTION", "TRIGGER"))
+                if (cur[k].IsAny("PROC", "PROCEDURE"))
                 {
                     return true;
                 }
@@ -337,17 +332,9 @@ public static class Lexer
             }
             return false;
         }
-        if (t.Is("SET"))
-        {
-            return (first.Is("UPDATE") && !SeenAtDepth0(cur, "SET")) || prev.IsAny("DELETE", "UPDATE");
-        }
         if (t.Is("WITH"))
         {
             return next != null && next.IsOp("(");
-        }
-        if (t.IsAny("DELETE", "UPDATE"))
-        {
-            return prev.Is("ON");
         }
         if (t.IsAny("ALTER", "DROP"))
         {

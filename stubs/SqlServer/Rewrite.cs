@@ -24,7 +24,6 @@ public sealed partial class Session
             {
                 t.Insert(1, new Tok(TokKind.Word, "INTO"));
             }
-            tr.OutputInto = RewriteOutput(t);
         }
         else if (t[0].Is("DELETE") && !t[1].Is("FROM"))
         {
@@ -487,34 +486,6 @@ public sealed partial class Session
         return d;
     }
 
-    // S5: INSERT ... OUTPUT inserted.[c], ... INTO @t VALUES ... -> INSERT ... VALUES ... RETURNING "c", ...
-    static string RewriteOutput(List<Tok> t)
-    {
-        int o = Lexer.Find(t, 1, t.Count, "OUTPUT");
-        if (o < 0)
-        {
-            return null;
-        }
-        int into = Lexer.Find(t, o + 1, t.Count, "INTO");
-        if (into < 0 || t[into + 1].Kind != TokKind.Var)
-        {
-            throw new SqlError(102, "The stand-in supports OUTPUT only as OUTPUT inserted.col INTO @table.");
-        }
-        var cols = Lexer.SplitCommas(t, o + 1, into).Select(c => c[c.Count - 1]).ToList();
-        string target = TableVar(t[into + 1].Text);
-        t.RemoveRange(o, into + 2 - o);
-        t.Add(new Tok(TokKind.Word, "RETURNING"));
-        for (int i = 0; i < cols.Count; i++)
-        {
-            if (i > 0)
-            {
-                t.Add(new Tok(TokKind.Op, ","));
-            }
-            t.Add(new Tok(TokKind.Id, cols[i].Text));
-        }
-        return target;
-    }
-
     // S6: UPDATE T SET T.c = S.c FROM T INNER JOIN T AS S ON cond [WHERE w] -> UPDATE T SET c = S.c FROM T AS S WHERE cond AND w.
     static void RewriteUpdate(List<Tok> t)
     {
@@ -592,11 +563,6 @@ public sealed partial class Session
             if (!vars.TryGetValue(t[i].Text, out var p))
             {
                 throw new SqlError(137, "Must declare the scalar variable \"" + t[i].Text + "\".");
-            }
-            if (p.IsTable)
-            {
-                t[i] = new Tok(TokKind.Id, TableVar(p.Name));
-                continue;
             }
             if (!map.TryGetValue(p.Name, out var name))
             {

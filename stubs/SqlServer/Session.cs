@@ -19,7 +19,6 @@ public sealed partial class Session
     string database = "master";
     long? identity;
     long rowCount;
-    bool noCount;
     byte[] transaction;
     readonly Dictionary<string, Param> vars = new Dictionary<string, Param>(StringComparer.OrdinalIgnoreCase);
 
@@ -181,7 +180,6 @@ public sealed partial class Session
     {
         identity = null;
         rowCount = 0;
-        noCount = false;
         if (dropTransaction && transaction != null)
         {
             TryExec("ROLLBACK");

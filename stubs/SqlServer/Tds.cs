@@ -10,7 +10,6 @@ public sealed class Param
     public object Value;
     public TsqlType Type;
     public bool Output;
-    public bool IsTable;
 }
 
 // A result column: name and the T-SQL type it is sent as.
