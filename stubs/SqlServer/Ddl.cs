@@ -278,7 +278,7 @@ public sealed partial class Session
         {
             throw new SqlError(2714, "There is already an object named '" + name + "' in the database.");
         }
-        Scalar("INSERT INTO __tsql_procs (name, definition, created) VALUES (@a0, @a1, @a2)", name, definition, Conv.DateText(DateTime.Now));
+        Scalar("INSERT INTO __tsql_procs (name, definition) VALUES (@a0, @a1)", name, definition);
         for (int i = 0; i < decls.Count; i++)
         {
             Scalar("INSERT INTO __tsql_params (proc, ordinal, name, decl, is_output) VALUES (@a0, @a1, @a2, @a3, @a4)",

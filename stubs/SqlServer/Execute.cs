@@ -152,7 +152,7 @@ public sealed partial class Session
             }
             if (col.Type == null && infoSchema)
             {
-                col.Type = TsqlType.FromText(InfoSchemaTypes.TryGetValue(col.Name, out var it) ? it : "nvarchar(128)");
+                col.Type = TsqlType.FromText("nvarchar(128)");
             }
             if (col.Type == null)
             {
@@ -223,14 +223,6 @@ public sealed partial class Session
         }
         return new TsqlType(big ? "bigint" : "int");
     }
-
-    static readonly Dictionary<string, string> InfoSchemaTypes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
-    {
-        { "ORDINAL_POSITION", "int" }, { "CHARACTER_MAXIMUM_LENGTH", "int" }, { "CHARACTER_OCTET_LENGTH", "int" },
-        { "NUMERIC_PRECISION", "tinyint" }, { "NUMERIC_PRECISION_RADIX", "smallint" }, { "NUMERIC_SCALE", "int" },
-        { "DATETIME_PRECISION", "smallint" }, { "CREATED", "datetime" }, { "LAST_ALTERED", "datetime" },
-        { "IS_NULLABLE", "varchar(3)" }, { "ROUTINE_DEFINITION", "nvarchar(4000)" }, { "COLUMN_DEFAULT", "nvarchar(4000)" }
-    };
 
     // The outer select list of a statement: (name or null to keep SQLite's, type or null) per item; null when it has '*'.
     List<(string, TsqlType)> SelectItems(List<Tok> st)
@@ -310,13 +302,9 @@ public sealed partial class Session
         {
             if (f.Kind == TokKind.Var)
             {
-                if (f.Text.Equals("@@ROWCOUNT", StringComparison.OrdinalIgnoreCase) || f.Text.Equals("@@TRANCOUNT", StringComparison.OrdinalIgnoreCase))
+                if (f.Text.Equals("@@ROWCOUNT", StringComparison.OrdinalIgnoreCase))
                 {
                     return new TsqlType("int");
-                }
-                if (f.Text.Equals("@@IDENTITY", StringComparison.OrdinalIgnoreCase))
-                {
-                    return new TsqlType("numeric", 0, 38, 0);
                 }
                 return vars.TryGetValue(f.Text, out var p) ? p.Type : null;
             }
@@ -395,21 +383,12 @@ public sealed partial class Session
             case "COUNT":
             case "LEN":
             case "CHARINDEX":
-            case "DATALENGTH":
                 return new TsqlType("int");
             case "COUNT_BIG":
             case "ROW_NUMBER":
             case "RANK":
             case "DENSE_RANK":
                 return new TsqlType("bigint");
-            case "GETDATE":
-            case "GETUTCDATE":
-                return new TsqlType("datetime");
-            case "SYSDATETIME":
-            case "SYSUTCDATETIME":
-                return new TsqlType("datetime2");
-            case "NEWID":
-                return new TsqlType("uniqueidentifier");
             case "SCOPE_IDENTITY":
                 return new TsqlType("numeric", 0, 38, 0);
             case "LOWER":
@@ -418,10 +397,7 @@ public sealed partial class Session
             case "RTRIM":
             case "SUBSTRING":
             case "REPLACE":
-            case "LEFT":
-            case "RIGHT":
                 return new TsqlType("nvarchar", -1);
-            case "ISNULL":
             case "COALESCE":
             case "MIN":
             case "MAX":

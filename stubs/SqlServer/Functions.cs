@@ -15,32 +15,20 @@ public static class Functions
     static readonly ConcurrentDictionary<string, TsqlType> Types = new ConcurrentDictionary<string, TsqlType>();
 
     public const string InternalTables =
-        "CREATE TABLE IF NOT EXISTS __tsql_procs (name TEXT PRIMARY KEY COLLATE NOCASE, definition TEXT, created TEXT);" +
+        "CREATE TABLE IF NOT EXISTS __tsql_procs (name TEXT PRIMARY KEY COLLATE NOCASE, definition TEXT);" +
         "CREATE TABLE IF NOT EXISTS __tsql_params (proc TEXT COLLATE NOCASE, ordinal INTEGER, name TEXT, decl TEXT, is_output INTEGER);";
 
-    const string UserTables = "m.type IN ('table', 'view') AND m.name NOT LIKE 'sqlite%' AND substr(m.name, 1, 2) <> '__'";
+    const string UserTables = "m.type = 'table' AND m.name NOT LIKE 'sqlite%' AND substr(m.name, 1, 2) <> '__'";
 
-    static string TypeColumns(string decl)
-    {
-        return "tsql_typeinfo(" + decl + ", 0) AS DATA_TYPE, tsql_typeinfo(" + decl + ", 1) AS CHARACTER_MAXIMUM_LENGTH, tsql_typeinfo(" + decl
-            + ", 2) AS CHARACTER_OCTET_LENGTH, tsql_typeinfo(" + decl + ", 3) AS NUMERIC_PRECISION, tsql_typeinfo(" + decl
-            + ", 4) AS NUMERIC_PRECISION_RADIX, tsql_typeinfo(" + decl + ", 5) AS NUMERIC_SCALE, tsql_typeinfo(" + decl + ", 6) AS DATETIME_PRECISION";
-    }
-
-    // D7: the catalog views, answered from SQLite's schema and the procedure registry.
+    // D7: the catalog views (the columns the project's queries read), answered from SQLite's schema and the procedure registry.
     static readonly string Views =
-        "CREATE TEMP VIEW INFORMATION_SCHEMA_TABLES AS SELECT db_name() AS TABLE_CATALOG, 'dbo' COLLATE NOCASE AS TABLE_SCHEMA, m.name COLLATE NOCASE AS TABLE_NAME, "
-        + "CASE m.type WHEN 'view' THEN 'VIEW' ELSE 'BASE TABLE' END AS TABLE_TYPE FROM main.sqlite_master m WHERE " + UserTables + ";"
-        + "CREATE TEMP VIEW INFORMATION_SCHEMA_COLUMNS AS SELECT db_name() AS TABLE_CATALOG, 'dbo' COLLATE NOCASE AS TABLE_SCHEMA, m.name COLLATE NOCASE AS TABLE_NAME, "
-        + "p.name COLLATE NOCASE AS COLUMN_NAME, p.cid + 1 AS ORDINAL_POSITION, p.dflt_value AS COLUMN_DEFAULT, "
-        + "CASE WHEN p.\"notnull\" = 1 OR p.pk > 0 THEN 'NO' ELSE 'YES' END AS IS_NULLABLE, " + TypeColumns("p.type")
-        + ", NULL AS CHARACTER_SET_NAME, NULL AS COLLATION_NAME FROM main.sqlite_master m JOIN pragma_table_info(m.name) p WHERE " + UserTables + ";"
-        + "CREATE TEMP VIEW INFORMATION_SCHEMA_ROUTINES AS SELECT db_name() AS SPECIFIC_CATALOG, 'dbo' AS SPECIFIC_SCHEMA, name COLLATE NOCASE AS SPECIFIC_NAME, "
-        + "db_name() AS ROUTINE_CATALOG, 'dbo' AS ROUTINE_SCHEMA, name COLLATE NOCASE AS ROUTINE_NAME, 'PROCEDURE' AS ROUTINE_TYPE, "
-        + "substr(definition, 1, 4000) AS ROUTINE_DEFINITION, created AS CREATED, created AS LAST_ALTERED FROM main.__tsql_procs;"
-        + "CREATE TEMP VIEW INFORMATION_SCHEMA_PARAMETERS AS SELECT db_name() AS SPECIFIC_CATALOG, 'dbo' AS SPECIFIC_SCHEMA, proc COLLATE NOCASE AS SPECIFIC_NAME, "
-        + "ordinal AS ORDINAL_POSITION, CASE WHEN is_output = 1 THEN 'INOUT' ELSE 'IN' END AS PARAMETER_MODE, 'NO' AS IS_RESULT, "
-        + "'NO' AS AS_LOCATOR, name COLLATE NOCASE AS PARAMETER_NAME, " + TypeColumns("decl") + " FROM main.__tsql_params;";
+        "CREATE TEMP VIEW INFORMATION_SCHEMA_TABLES AS SELECT m.name COLLATE NOCASE AS TABLE_NAME FROM main.sqlite_master m WHERE " + UserTables + ";"
+        + "CREATE TEMP VIEW INFORMATION_SCHEMA_COLUMNS AS SELECT m.name COLLATE NOCASE AS TABLE_NAME, "
+        + "p.name COLLATE NOCASE AS COLUMN_NAME, p.cid + 1 AS ORDINAL_POSITION FROM main.sqlite_master m JOIN pragma_table_info(m.name) p WHERE " + UserTables + ";"
+        + "CREATE TEMP VIEW INFORMATION_SCHEMA_ROUTINES AS SELECT name COLLATE NOCASE AS ROUTINE_NAME, 'PROCEDURE' AS ROUTINE_TYPE FROM main.__tsql_procs;"
+        + "CREATE TEMP VIEW INFORMATION_SCHEMA_PARAMETERS AS SELECT proc COLLATE NOCASE AS SPECIFIC_NAME, "
+        + "ordinal AS ORDINAL_POSITION, CASE WHEN is_output = 1 THEN 'INOUT' ELSE 'IN' END AS PARAMETER_MODE, "
+        + "name COLLATE NOCASE AS PARAMETER_NAME, tsql_typeinfo(decl) AS DATA_TYPE FROM main.__tsql_params;";
 
     public static void Register(SqliteConnection c, Session s)
     {
@@ -51,25 +39,13 @@ public static class Functions
         c.CreateFunction("upper", (string v) => v?.ToUpperInvariant());
         c.CreateFunction("lower", (string v) => v?.ToLowerInvariant());
         c.CreateFunction("len", (object v) => v == null || v is DBNull ? null : (object)(long)Text(v).TrimEnd(' ').Length);
-        c.CreateFunction("datalength", (object v) => v == null || v is DBNull ? null : (object)(long)(v is byte[] b ? b.Length : v is string t ? t.Length * 2 : 8));
         c.CreateFunction("charindex", (object a, object b) => CharIndex(a, b, 1));
         c.CreateFunction("charindex", (object a, object b, long start) => CharIndex(a, b, start));
-        c.CreateFunction("getdate", () => Conv.DateText(DateTime.Now));
-        c.CreateFunction("sysdatetime", () => Conv.DateText(DateTime.Now));
-        c.CreateFunction("getutcdate", () => Conv.DateText(DateTime.UtcNow));
-        c.CreateFunction("sysutcdatetime", () => Conv.DateText(DateTime.UtcNow));
-        c.CreateFunction("newid", () => Guid.NewGuid().ToString("D"));
-        c.CreateFunction("newsequentialid", () => Guid.NewGuid().ToString("D"));
         c.CreateFunction("scope_identity", () => s?.Identity);
         c.CreateFunction("tsql_rowcount", () => s == null ? 0 : s.RowCount);
-        c.CreateFunction("tsql_trancount", () => s != null && s.InTransaction ? 1L : 0L);
-        c.CreateFunction("db_name", () => s == null ? "master" : s.Database);
-        c.CreateFunction("db_id", (string n) => 5L);
         c.CreateFunction("serverproperty", (string n) => ServerProperty(n));
         c.CreateFunction("tsql_cast", (object v, string type) => Cast(v, type));
-        c.CreateFunction("tsql_left", (string v, long n) => v == null ? null : v.Substring(0, (int)Math.Min(Math.Max(n, 0), v.Length)));
-        c.CreateFunction("tsql_right", (string v, long n) => v == null ? null : v.Substring(v.Length - (int)Math.Min(Math.Max(n, 0), v.Length)));
-        c.CreateFunction("tsql_typeinfo", (string decl, long field) => TypeInfo(decl, field));
+        c.CreateFunction("tsql_typeinfo", (string decl) => TsqlType.FromDeclared(decl)?.Name);
         using (var cmd = c.CreateCommand())
         {
             cmd.CommandText = "PRAGMA foreign_keys = ON;" + InternalTables + Views;
@@ -167,28 +143,7 @@ public static class Functions
         switch ((name ?? "").ToLowerInvariant())
         {
             case "engineedition": return 3L;
-            case "productversion": return "11.0.2100.60";
-            case "edition": return "Enterprise Edition";
             default: return null;
-        }
-    }
-
-    static object TypeInfo(string decl, long field)
-    {
-        var t = TsqlType.FromDeclared(decl);
-        if (t == null)
-        {
-            return null;
-        }
-        switch (field)
-        {
-            case 0: return t.Name;
-            case 1: return t.CharMaxLength;
-            case 2: return t.CharMaxLength is int n ? (n > 0 && (t.Name.StartsWith("n")) ? n * 2 : n) : (int?)null;
-            case 3: return t.NumericPrecision;
-            case 4: return t.NumericPrecision == null ? (int?)null : t.Name == "float" || t.Name == "real" ? 2 : 10;
-            case 5: return t.NumericScale;
-            default: return t.IsDate ? (t.Name == "datetime" ? 3 : t.Name == "date" || t.Name == "smalldatetime" ? 0 : 7) : (int?)null;
         }
     }
 }

@@ -88,18 +88,9 @@ public sealed partial class Session
                 switch (k.Text.ToUpperInvariant())
                 {
                     case "@@ROWCOUNT": fn = "tsql_rowcount"; break;
-                    case "@@IDENTITY": fn = "scope_identity"; break;
-                    case "@@TRANCOUNT": fn = "tsql_trancount"; break;
                     default: throw new SqlError(137, "The stand-in does not know " + k.Text + ".");
                 }
                 t[i] = new Tok(TokKind.Word, fn);
-                t.Insert(i + 1, new Tok(TokKind.Op, "("));
-                t.Insert(i + 2, new Tok(TokKind.Op, ")"));
-                continue;
-            }
-            if (k.Is("CURRENT_TIMESTAMP"))
-            {
-                t[i] = new Tok(TokKind.Word, "getdate");
                 t.Insert(i + 1, new Tok(TokKind.Op, "("));
                 t.Insert(i + 2, new Tok(TokKind.Op, ")"));
                 continue;
@@ -152,13 +143,6 @@ public sealed partial class Session
                     t.InsertRange(i, repl);
                     break;
                 }
-                case "LEFT":
-                case "RIGHT":
-                    t[i] = new Tok(TokKind.Word, "tsql_" + k.Text.ToLowerInvariant());
-                    break;
-                case "ISNULL":
-                    t[i] = new Tok(TokKind.Word, "ifnull");
-                    break;
                 case "SUBSTRING":
                     t[i] = new Tok(TokKind.Word, "substr");
                     break;
@@ -263,7 +247,7 @@ public sealed partial class Session
 
     static readonly HashSet<string> StringFunctions = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
     {
-        "lower", "upper", "ltrim", "rtrim", "substr", "replace", "tsql_left", "tsql_right", "concat", "getdate"
+        "lower", "upper", "ltrim", "rtrim", "substr", "replace", "concat"
     };
 
     // S7: '+' between strings -> '||'.
@@ -354,10 +338,6 @@ public sealed partial class Session
                         }
                     }
                 }
-            }
-            foreach (var n in new[] { "TABLE_SCHEMA", "TABLE_NAME", "COLUMN_NAME", "TABLE_CATALOG", "DATA_TYPE", "ROUTINE_NAME", "SPECIFIC_NAME", "PARAMETER_NAME" })
-            {
-                AddColumnType(n, "nvarchar");
             }
             columnTypesVersion = version;
         }

@@ -165,9 +165,6 @@ public sealed partial class Session
             case 0x0E:
                 TransactionRequest(msg, w);
                 break;
-            case 0x06:
-                w.Done(0xFD, 0x20, 0, 0);
-                break;
             default:
                 w.Error(4002, "The stand-in does not accept TDS packets of type " + type + ".", 20);
                 w.Done(0xFD, DoneError, 0, 0);
@@ -471,7 +468,4 @@ public sealed partial class Session
 
     public long RowCount => rowCount;
 
-    public string Database => database;
-
-    public bool InTransaction => transaction != null;
 }

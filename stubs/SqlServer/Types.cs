@@ -174,17 +174,6 @@ public sealed class TsqlType
         }
         return Name;
     }
-
-    public int? CharMaxLength => IsText || IsBinary ? (Name == "ntext" || Name == "text" || Name == "xml" || Name == "image" ? 1073741823 : Length) : null;
-
-    static readonly Dictionary<string, int> Precisions = new Dictionary<string, int>
-    {
-        { "int", 10 }, { "bigint", 19 }, { "smallint", 5 }, { "tinyint", 3 }, { "money", 19 }, { "smallmoney", 10 }, { "float", 53 }, { "real", 24 }
-    };
-
-    public int? NumericPrecision => Name == "decimal" || Name == "numeric" ? Precision : Precisions.TryGetValue(Name, out var p) ? p : null;
-
-    public int? NumericScale => IsInteger ? 0 : Name == "decimal" || Name == "numeric" ? Scale : Name.EndsWith("money") ? 4 : null;
 }
 
 // Conversions between SQL Server's value forms and the stored SQLite forms.
