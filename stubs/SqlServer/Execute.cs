@@ -9,15 +9,7 @@ public sealed partial class Session
     {
         public string Sql;
         public List<SqliteParameter> Params = new List<SqliteParameter>();
-        public string OutputInto;
     }
-
-    static readonly HashSet<string> SessionOptions = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
-    {
-        "ANSI_NULLS", "QUOTED_IDENTIFIER", "ANSI_PADDING", "ANSI_WARNINGS", "ARITHABORT", "CONCAT_NULL_YIELDS_NULL",
-        "NUMERIC_ROUNDABORT", "XACT_ABORT", "ANSI_NULL_DFLT_ON", "DATEFORMAT", "DATEFIRST", "LANGUAGE", "TRANSACTION",
-        "LOCK_TIMEOUT", "DEADLOCK_PRIORITY", "TEXTSIZE", "IMPLICIT_TRANSACTIONS", "CURSOR_CLOSE_ON_COMMIT", "ANSI_DEFAULTS"
-    };
 
     void Execute(List<Tok> st, TdsWriter w, int doneToken, int more)
     {
@@ -35,40 +27,12 @@ public sealed partial class Session
             case "CREATE":
             case "ALTER":
             case "DROP":
-            case "TRUNCATE":
                 Ddl(st);
                 break;
             case "EXEC":
             case "EXECUTE":
                 ExecText(st, w, doneToken, more);
                 return;
-            case "DECLARE":
-                Declare(st);
-                break;
-            case "SET":
-                SetStatement(st);
-                break;
-            case "BEGIN":
-            case "COMMIT":
-            case "ROLLBACK":
-                if (st.Count > 2 || (st.Count == 2 && !st[1].IsAny("TRAN", "TRANSACTION", "WORK")))
-                {
-                    throw Unsupported(st);
-                }
-                if (kw == "BEGIN")
-                {
-                    Exec("BEGIN IMMEDIATE");
-                    transaction = BitConverter.GetBytes(Interlocked.Increment(ref transactionCounter));
-                }
-                else if (transaction != null)
-                {
-                    transaction = null;
-                    Exec(kw);
-                }
-                break;
-            case "USE":
-            case "PRINT":
-                break;
             default:
                 throw Unsupported(st);
         }
@@ -76,50 +40,6 @@ public sealed partial class Session
     }
 
     static SqlError Unsupported(List<Tok> st) => new SqlError(102, "The stand-in cannot translate this statement: " + Lexer.Join(st));
-
-    void SetStatement(List<Tok> st)
-    {
-        if (st.Count >= 3 && st[1].Is("NOCOUNT"))
-        {
-            noCount = st[2].Is("ON");
-            return;
-        }
-        if (st.Count >= 2 && st[1].Kind == TokKind.Word && SessionOptions.Contains(st[1].Text))
-        {
-            return;
-        }
-        throw Unsupported(st);
-    }
-
-    // DECLARE @v type [= value], ... ; DECLARE @t TABLE (...) becomes a temporary table.
-    void Declare(List<Tok> st)
-    {
-        foreach (var item in Lexer.SplitCommas(st, 1, st.Count))
-        {
-            if (item.Count < 2 || item[0].Kind != TokKind.Var)
-            {
-                throw Unsupported(st);
-            }
-            var p = new Param { Name = item[0].Text };
-            int k = item[1].Is("AS") ? 2 : 1;
-            if (item[k].Is("TABLE"))
-            {
-                p.IsTable = true;
-                string name = TableVar(p.Name);
-                TryExec("DROP TABLE IF EXISTS temp.\"" + name + "\"");
-                var cols = Lexer.SplitCommas(item, k + 2, item.Count - 1)
-                    .Select(c => new Tok(TokKind.Id, c[0].Text).Sql() + " " + TsqlType.Parse(c, 1, c.Count).Declaration());
-                Exec("CREATE TEMP TABLE \"" + name + "\" (" + string.Join(", ", cols) + ")");
-            }
-            else
-            {
-                p.Type = TsqlType.Parse(item, k, item.Count);
-            }
-            vars[p.Name] = p;
-        }
-    }
-
-    static string TableVar(string name) => "__tv_" + name.TrimStart('@');
 
     SqliteCommand Command(Translated tr)
     {
@@ -160,18 +80,11 @@ public sealed partial class Session
                     data.Add(row);
                 }
                 rows = data.Count;
-                if (tr.OutputInto != null)
+                var cols = ResultColumns(st, reader, data);
+                w.ColMetadata(cols);
+                foreach (var row in data)
                 {
-                    CopyInto(tr.OutputInto, data);
-                }
-                else
-                {
-                    var cols = ResultColumns(st, reader, data);
-                    w.ColMetadata(cols);
-                    foreach (var row in data)
-                    {
-                        w.Row(cols, row);
-                    }
+                    w.Row(cols, row);
                 }
             }
             reader.Close();
@@ -186,29 +99,13 @@ public sealed partial class Session
             }
         }
         rowCount = kind == "SELECT" ? rows : Math.Max(0, changes);
-        if (kind == "SELECT" && tr.OutputInto == null)
+        if (kind == "SELECT")
         {
-            w.Done(doneToken, more | (noCount ? 0 : DoneCount), cmd, rows);
+            w.Done(doneToken, more | DoneCount, cmd, rows);
         }
         else
         {
-            w.Done(doneToken, more | (noCount ? 0 : DoneCount), cmd, rowCount);
-        }
-    }
-
-    void CopyInto(string table, List<object[]> data)
-    {
-        foreach (var row in data)
-        {
-            using (var c = db.CreateCommand())
-            {
-                c.CommandText = "INSERT INTO temp.\"" + table + "\" VALUES (" + string.Join(", ", row.Select((_, i) => "@c" + i)) + ")";
-                for (int i = 0; i < row.Length; i++)
-                {
-                    c.Parameters.AddWithValue("@c" + i, row[i] ?? DBNull.Value);
-                }
-                c.ExecuteNonQuery();
-            }
+            w.Done(doneToken, more | DoneCount, cmd, rowCount);
         }
     }
 
@@ -255,7 +152,7 @@ public sealed partial class Session
             }
             if (col.Type == null && infoSchema)
             {
-                col.Type = TsqlType.FromText(InfoSchemaTypes.TryGetValue(col.Name, out var it) ? it : "nvarchar(128)");
+                col.Type = TsqlType.FromText("nvarchar(128)");
             }
             if (col.Type == null)
             {
@@ -326,14 +223,6 @@ public sealed partial class Session
         }
         return new TsqlType(big ? "bigint" : "int");
     }
-
-    static readonly Dictionary<string, string> InfoSchemaTypes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
-    {
-        { "ORDINAL_POSITION", "int" }, { "CHARACTER_MAXIMUM_LENGTH", "int" }, { "CHARACTER_OCTET_LENGTH", "int" },
-        { "NUMERIC_PRECISION", "tinyint" }, { "NUMERIC_PRECISION_RADIX", "smallint" }, { "NUMERIC_SCALE", "int" },
-        { "DATETIME_PRECISION", "smallint" }, { "CREATED", "datetime" }, { "LAST_ALTERED", "datetime" },
-        { "IS_NULLABLE", "varchar(3)" }, { "ROUTINE_DEFINITION", "nvarchar(4000)" }, { "COLUMN_DEFAULT", "nvarchar(4000)" }
-    };
 
     // The outer select list of a statement: (name or null to keep SQLite's, type or null) per item; null when it has '*'.
     List<(string, TsqlType)> SelectItems(List<Tok> st)
@@ -413,13 +302,9 @@ public sealed partial class Session
         {
             if (f.Kind == TokKind.Var)
             {
-                if (f.Text.Equals("@@ROWCOUNT", StringComparison.OrdinalIgnoreCase) || f.Text.Equals("@@TRANCOUNT", StringComparison.OrdinalIgnoreCase))
+                if (f.Text.Equals("@@ROWCOUNT", StringComparison.OrdinalIgnoreCase))
                 {
                     return new TsqlType("int");
-                }
-                if (f.Text.Equals("@@IDENTITY", StringComparison.OrdinalIgnoreCase))
-                {
-                    return new TsqlType("numeric", 0, 38, 0);
                 }
                 return vars.TryGetValue(f.Text, out var p) ? p.Type : null;
             }
@@ -498,21 +383,12 @@ public sealed partial class Session
             case "COUNT":
             case "LEN":
             case "CHARINDEX":
-            case "DATALENGTH":
                 return new TsqlType("int");
             case "COUNT_BIG":
             case "ROW_NUMBER":
             case "RANK":
             case "DENSE_RANK":
                 return new TsqlType("bigint");
-            case "GETDATE":
-            case "GETUTCDATE":
-                return new TsqlType("datetime");
-            case "SYSDATETIME":
-            case "SYSUTCDATETIME":
-                return new TsqlType("datetime2");
-            case "NEWID":
-                return new TsqlType("uniqueidentifier");
             case "SCOPE_IDENTITY":
                 return new TsqlType("numeric", 0, 38, 0);
             case "LOWER":
@@ -521,10 +397,7 @@ public sealed partial class Session
             case "RTRIM":
             case "SUBSTRING":
             case "REPLACE":
-            case "LEFT":
-            case "RIGHT":
                 return new TsqlType("nvarchar", -1);
-            case "ISNULL":
             case "COALESCE":
             case "MIN":
             case "MAX":

@@ -24,7 +24,6 @@ public sealed partial class Session
             {
                 t.Insert(1, new Tok(TokKind.Word, "INTO"));
             }
-            tr.OutputInto = RewriteOutput(t);
         }
         else if (t[0].Is("DELETE") && !t[1].Is("FROM"))
         {
@@ -65,7 +64,7 @@ public sealed partial class Session
         }
     }
 
-    // L5: table hints WITH (NOLOCK, ...); also index options WITH (...) in DDL.
+    // L5: table hints WITH (NOLOCK, ...).
     static void RemoveHints(List<Tok> t)
     {
         for (int i = 1; i + 1 < t.Count; i++)
@@ -89,18 +88,9 @@ public sealed partial class Session
                 switch (k.Text.ToUpperInvariant())
                 {
                     case "@@ROWCOUNT": fn = "tsql_rowcount"; break;
-                    case "@@IDENTITY": fn = "scope_identity"; break;
-                    case "@@TRANCOUNT": fn = "tsql_trancount"; break;
                     default: throw new SqlError(137, "The stand-in does not know " + k.Text + ".");
                 }
                 t[i] = new Tok(TokKind.Word, fn);
-                t.Insert(i + 1, new Tok(TokKind.Op, "("));
-                t.Insert(i + 2, new Tok(TokKind.Op, ")"));
-                continue;
-            }
-            if (k.Is("CURRENT_TIMESTAMP"))
-            {
-                t[i] = new Tok(TokKind.Word, "getdate");
                 t.Insert(i + 1, new Tok(TokKind.Op, "("));
                 t.Insert(i + 2, new Tok(TokKind.Op, ")"));
                 continue;
@@ -153,13 +143,6 @@ public sealed partial class Session
                     t.InsertRange(i, repl);
                     break;
                 }
-                case "LEFT":
-                case "RIGHT":
-                    t[i] = new Tok(TokKind.Word, "tsql_" + k.Text.ToLowerInvariant());
-                    break;
-                case "ISNULL":
-                    t[i] = new Tok(TokKind.Word, "ifnull");
-                    break;
                 case "SUBSTRING":
                     t[i] = new Tok(TokKind.Word, "substr");
                     break;
@@ -264,7 +247,7 @@ public sealed partial class Session
 
     static readonly HashSet<string> StringFunctions = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
     {
-        "lower", "upper", "ltrim", "rtrim", "substr", "replace", "tsql_left", "tsql_right", "concat", "getdate"
+        "lower", "upper", "ltrim", "rtrim", "substr", "replace", "concat"
     };
 
     // S7: '+' between strings -> '||'.
@@ -355,10 +338,6 @@ public sealed partial class Session
                         }
                     }
                 }
-            }
-            foreach (var n in new[] { "TABLE_SCHEMA", "TABLE_NAME", "COLUMN_NAME", "TABLE_CATALOG", "DATA_TYPE", "ROUTINE_NAME", "SPECIFIC_NAME", "PARAMETER_NAME" })
-            {
-                AddColumnType(n, "nvarchar");
             }
             columnTypesVersion = version;
         }
@@ -487,34 +466,6 @@ public sealed partial class Session
         return d;
     }
 
-    // S5: INSERT ... OUTPUT inserted.[c], ... INTO @t VALUES ... -> INSERT ... VALUES ... RETURNING "c", ...
-    static string RewriteOutput(List<Tok> t)
-    {
-        int o = Lexer.Find(t, 1, t.Count, "OUTPUT");
-        if (o < 0)
-        {
-            return null;
-        }
-        int into = Lexer.Find(t, o + 1, t.Count, "INTO");
-        if (into < 0 || t[into + 1].Kind != TokKind.Var)
-        {
-            throw new SqlError(102, "The stand-in supports OUTPUT only as OUTPUT inserted.col INTO @table.");
-        }
-        var cols = Lexer.SplitCommas(t, o + 1, into).Select(c => c[c.Count - 1]).ToList();
-        string target = TableVar(t[into + 1].Text);
-        t.RemoveRange(o, into + 2 - o);
-        t.Add(new Tok(TokKind.Word, "RETURNING"));
-        for (int i = 0; i < cols.Count; i++)
-        {
-            if (i > 0)
-            {
-                t.Add(new Tok(TokKind.Op, ","));
-            }
-            t.Add(new Tok(TokKind.Id, cols[i].Text));
-        }
-        return target;
-    }
-
     // S6: UPDATE T SET T.c = S.c FROM T INNER JOIN T AS S ON cond [WHERE w] -> UPDATE T SET c = S.c FROM T AS S WHERE cond AND w.
     static void RewriteUpdate(List<Tok> t)
     {
@@ -592,11 +543,6 @@ public sealed partial class Session
             if (!vars.TryGetValue(t[i].Text, out var p))
             {
                 throw new SqlError(137, "Must declare the scalar variable \"" + t[i].Text + "\".");
-            }
-            if (p.IsTable)
-            {
-                t[i] = new Tok(TokKind.Id, TableVar(p.Name));
-                continue;
             }
             if (!map.TryGetValue(p.Name, out var name))
             {

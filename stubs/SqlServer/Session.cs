@@ -19,7 +19,6 @@ public sealed partial class Session
     string database = "master";
     long? identity;
     long rowCount;
-    bool noCount;
     byte[] transaction;
     readonly Dictionary<string, Param> vars = new Dictionary<string, Param>(StringComparer.OrdinalIgnoreCase);
 
@@ -166,9 +165,6 @@ public sealed partial class Session
             case 0x0E:
                 TransactionRequest(msg, w);
                 break;
-            case 0x06:
-                w.Done(0xFD, 0x20, 0, 0);
-                break;
             default:
                 w.Error(4002, "The stand-in does not accept TDS packets of type " + type + ".", 20);
                 w.Done(0xFD, DoneError, 0, 0);
@@ -181,7 +177,6 @@ public sealed partial class Session
     {
         identity = null;
         rowCount = 0;
-        noCount = false;
         if (dropTransaction && transaction != null)
         {
             TryExec("ROLLBACK");
@@ -473,7 +468,4 @@ public sealed partial class Session
 
     public long RowCount => rowCount;
 
-    public string Database => database;
-
-    public bool InTransaction => transaction != null;
 }
