@@ -345,23 +345,7 @@ public static class Lexer
 
     static bool SeenAtDepth0(List<Tok> cur, params string[] words)
     {
-        int depth = 0;
-        for (int k = 1; k < cur.Count; k++)
-        {
-            if (cur[k].IsOp("("))
-            {
-                depth++;
-            }
-            else if (cur[k].IsOp(")"))
-            {
-                depth--;
-            }
-            else if (depth == 0 && cur[k].IsAny(words))
-            {
-                return true;
-            }
-        }
-        return false;
+        return Find(cur, 1, cur.Count, words) >= 0;
     }
 
     public static int Match(List<Tok> t, int open)
