@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data.Entity;
-using System.Data.Entity.Core.Objects;
-using System.Data.Entity.Infrastructure;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Transactions;
@@ -66,33 +64,16 @@ namespace MCMS.BOL
             return Context.SaveChanges();
         }
 
-        // Overwrites every column of the row with the entity's values, whether the entity is tracked or not.
+        // Overwrites every column of the row with the entity's values.
         public int Update(TEntity entity)
         {
-            if (Context.Entry(entity).State == EntityState.Detached)
-            {
-                var tracked = Tracked(entity);
-                if (tracked != null)
-                {
-                    Context.Entry(tracked).CurrentValues.SetValues(entity);
-                    Context.Entry(tracked).State = EntityState.Modified;
-                }
-                else
-                {
-                    Context.Entry(entity).State = EntityState.Modified;
-                }
-            }
+            Context.Entry(entity).State = EntityState.Modified;
             return Context.SaveChanges();
         }
 
         public bool Delete(TEntity entity)
         {
-            var target = Tracked(entity) ?? entity;
-            if (Context.Entry(target).State == EntityState.Detached)
-            {
-                Set.Attach(target);
-            }
-            Set.Remove(target);
+            Context.Entry(entity).State = EntityState.Deleted;
             return Context.SaveChanges() > 0;
         }
 
@@ -127,18 +108,6 @@ namespace MCMS.BOL
         public void Dispose()
         {
             Context.Dispose();
-        }
-
-        // The instance this context already tracks under the entity's key, if any.
-        private TEntity Tracked(TEntity entity)
-        {
-            var objectContext = ((IObjectContextAdapter)Context).ObjectContext;
-            var entitySet = objectContext.CreateObjectSet<TEntity>().EntitySet;
-            var key = objectContext.CreateEntityKey(entitySet.EntityContainer.Name + "." + entitySet.Name, entity);
-            ObjectStateEntry entry;
-            return objectContext.ObjectStateManager.TryGetObjectStateEntry(key, out entry) && entry.Entity != entity
-                ? (TEntity)entry.Entity
-                : null;
         }
     }
 }
