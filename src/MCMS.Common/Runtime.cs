@@ -9,31 +9,22 @@ namespace MCMS.Common.Runtime
     // The process-wide engine: the services the program resolves by type.
     public static class EngineContext
     {
-        private static readonly Lazy<Engine> Instance = new Lazy<Engine>(() => new Engine());
+        private static readonly Engine Instance = new Engine();
 
         public static Engine Current
         {
-            get { return Instance.Value; }
+            get { return Instance; }
         }
     }
 
+    // DataChangeExecuter is the one service the program resolves.
     public class Engine
     {
-        private readonly Dictionary<Type, object> _services = new Dictionary<Type, object>();
-
-        internal Engine()
-        {
-            _services[typeof(DataChangeExecuter)] = new DataChangeExecuter();
-        }
+        private readonly DataChangeExecuter _dataChangeExecuter = new DataChangeExecuter();
 
         public T Resolve<T>() where T : class
         {
-            object service;
-            if (!_services.TryGetValue(typeof(T), out service))
-            {
-                throw new InvalidOperationException("No service is registered for " + typeof(T).FullName);
-            }
-            return (T)service;
+            return (T)(object)_dataChangeExecuter;
         }
     }
 }
