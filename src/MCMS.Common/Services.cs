@@ -19,8 +19,8 @@ namespace MCMS.Common
             var settings = ConfigurationManager.AppSettings;
             bool isLiveSite;
             IsLiveSite = bool.TryParse(settings["IsLiveSite"], out isLiveSite) && isLiveSite;
-            GuestUserId = ReadGuid(settings["GuestUserId"], "GuestUserId");
-            DefaultSiteLanguageId = ReadGuid(settings["DefaultSiteLanguageId"], "DefaultSiteLanguageId");
+            GuestUserId = ReadGuid(settings["GuestUserId"]);
+            DefaultSiteLanguageId = ReadGuid(settings["DefaultSiteLanguageId"]);
         }
 
         public static SettingContext Current
@@ -32,18 +32,9 @@ namespace MCMS.Common
         public Guid GuestUserId { get; private set; }
         public Guid DefaultSiteLanguageId { get; private set; }
 
-        private static Guid ReadGuid(string value, string key)
+        private static Guid ReadGuid(string value)
         {
-            if (string.IsNullOrWhiteSpace(value))
-            {
-                return Guid.Empty;
-            }
-            Guid guid;
-            if (!Guid.TryParse(value, out guid))
-            {
-                throw new ConfigurationErrorsException("appSettings '" + key + "' is not a Guid: " + value);
-            }
-            return guid;
+            return string.IsNullOrWhiteSpace(value) ? Guid.Empty : Guid.Parse(value);
         }
     }
 }
@@ -64,7 +55,6 @@ namespace MCMS.Common.Json
             switch (reader.TokenType)
             {
                 case JsonToken.Null:
-                case JsonToken.Undefined:
                     return null;
                 case JsonToken.String:
                     return (string)reader.Value;
@@ -81,16 +71,10 @@ namespace MCMS.Common.Json
             }
         }
 
+        // Only read: the query is never written with this converter.
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
         {
-            if (value == null)
-            {
-                writer.WriteNull();
-            }
-            else
-            {
-                writer.WriteValue(value.ToString());
-            }
+            throw new NotSupportedException();
         }
     }
 }
@@ -119,8 +103,7 @@ namespace MCMS.Common.Cache
 
         public T Get<T>(string key)
         {
-            object value;
-            return _entries.TryGetValue(key, out value) && value is T ? (T)value : default(T);
+            return (T)_entries[key];
         }
 
         public void Set(string key, object value)
