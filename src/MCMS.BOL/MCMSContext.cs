@@ -1,4 +1,3 @@
-using System.ComponentModel.DataAnnotations.Schema;
 using System.Data.Entity;
 using System.Data.Entity.ModelConfiguration.Conventions;
 using System.Data.Entity.SqlServer;
@@ -38,8 +37,8 @@ namespace MCMS.BOL
             // The raw SQL names the tables in the singular.
             modelBuilder.Conventions.Remove<PluralizingTableNameConvention>();
 
-            modelBuilder.Entity<Application>().Property(a => a.Id).HasDatabaseGeneratedOption(DatabaseGeneratedOption.None);
-            modelBuilder.Entity<SiteMapLastUpdate>().Property(s => s.Id).HasDatabaseGeneratedOption(DatabaseGeneratedOption.None);
+            modelBuilder.Entity<Application>();
+            modelBuilder.Entity<SiteMapLastUpdate>();
             modelBuilder.Entity<MList>().ToTable("List");
             modelBuilder.Entity<ListColumn>().HasRequired(c => c.List).WithMany().HasForeignKey(c => c.ListId);
             modelBuilder.Entity<ListRelation>();
