@@ -17,13 +17,6 @@ namespace MCMS.BOL
         public void CreateNewTable(string tableName, int type)
         {
             ListSql.CheckName(tableName);
-            var existing = Context.Database.SqlQuery<int>(
-                "SELECT COUNT(*) FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_NAME = @p0 OR TABLE_NAME = @p1",
-                tableName, tableName + "History").Single();
-            if (existing > 0)
-            {
-                throw new InvalidOperationException("Tablo zaten var: " + tableName);
-            }
             var columns = "[Id] int IDENTITY(1,1) PRIMARY KEY, [ContentId] uniqueidentifier NOT NULL, [SiteLanguageId] uniqueidentifier NULL, "
                 + "[Title] nvarchar(256) NULL, [Slug] nvarchar(256) NULL, [CreatedBy] uniqueidentifier NULL, [CreateDate] datetime NULL, "
                 + "[UpdatedBy] uniqueidentifier NULL, [UpdateDate] datetime NULL" + (type == 3 ? ", [Value] nvarchar(max) NULL" : "");
@@ -99,7 +92,7 @@ namespace MCMS.BOL
                             Set.Add(entity);
                             break;
                         case ColumnState.Modified:
-                            if (!stored.IsSystem && stored.FieldName != entity.FieldName)
+                            if (stored.FieldName != entity.FieldName)
                             {
                                 Rename(table, stored.FieldName, entity.FieldName);
                                 Rename(table + "History", stored.FieldName, entity.FieldName);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using MCMS.Common.Extension;
 using MCMS.Common.Models.DbModels;
 using MCMS.Common.Models.ViewModels;
@@ -30,7 +29,7 @@ namespace MCMS.BOL
         {
             var parents = new List<Page>();
             var page = Find(p => p.Id == pageId);
-            while (page != null && page.ParentPageId != null && parents.All(p => p.Id != page.ParentPageId))
+            while (page != null && page.ParentPageId != null)
             {
                 var parentId = page.ParentPageId.Value;
                 page = Find(p => p.Id == parentId);

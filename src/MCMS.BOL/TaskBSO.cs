@@ -13,7 +13,7 @@ namespace MCMS.BOL
         {
             var tasks = Query(userId, roleId, isTerminated, taskType)
                 .OrderByDescending(t => t.Id)
-                .Skip((Math.Max(page, 1) - 1) * pageSize)
+                .Skip((page - 1) * pageSize)
                 .Take(pageSize)
                 .ToList();
             return new TaskListViewModel { TaskList = tasks.ToModel<Task, TaskViewModel>() };

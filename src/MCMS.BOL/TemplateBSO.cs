@@ -28,12 +28,12 @@ namespace MCMS.BOL.Template
                 var dataSet = Context.Set<TemplateDatasView>();
                 areaSet.RemoveRange(areaSet.Where(a => a.TemplateId == template.TemplateId).ToList());
                 dataSet.RemoveRange(dataSet.Where(d => d.TemplateId == template.TemplateId).ToList());
-                foreach (var area in areas ?? new List<TemplateAreaView>())
+                foreach (var area in areas)
                 {
                     area.TemplateId = template.TemplateId;
                     areaSet.Add(area);
                 }
-                foreach (var data in datas ?? new List<TemplateDatasView>())
+                foreach (var data in datas)
                 {
                     data.TemplateId = template.TemplateId;
                     dataSet.Add(data);
