@@ -59,10 +59,6 @@ namespace MCMS.Common
 
     public class List
     {
-        public List()
-        {
-        }
-
         public List(string name)
         {
             Name = name;
@@ -76,10 +72,6 @@ namespace MCMS.Common
 
     public class Column
     {
-        public Column()
-        {
-        }
-
         public Column(string name, string @as)
         {
             Name = name;
