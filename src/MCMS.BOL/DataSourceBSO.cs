@@ -63,10 +63,7 @@ namespace MCMS.BOL.DataSourceManager
             };
             foreach (var nameValue in sqlParam.NameValues)
             {
-                command.Parameters.Add(new SqlParameter(nameValue.Name, (object)nameValue.Value ?? DBNull.Value)
-                {
-                    Direction = nameValue.ParameterDirection
-                });
+                command.Parameters.Add(new SqlParameter(nameValue.Name, (object)nameValue.Value ?? DBNull.Value));
             }
             return command;
         }

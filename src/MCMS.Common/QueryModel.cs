@@ -123,7 +123,6 @@ namespace MCMS.Common
         {
             Name = name;
             Value = value;
-            ParameterDirection = ParameterDirection.Input;
         }
 
         public string Name { get; set; }
