@@ -63,7 +63,10 @@ namespace MCMS.BOL.DataSourceManager
             };
             foreach (var nameValue in sqlParam.NameValues)
             {
-                command.Parameters.Add(new SqlParameter(nameValue.Name, (object)nameValue.Value ?? DBNull.Value));
+                command.Parameters.Add(new SqlParameter(nameValue.Name, (object)nameValue.Value ?? DBNull.Value)
+                {
+                    Direction = nameValue.ParameterDirection
+                });
             }
             return command;
         }

@@ -123,6 +123,7 @@ namespace MCMS.Common
         {
             Name = name;
             Value = value;
+            ParameterDirection = ParameterDirection.Input;
         }
 
         public string Name { get; set; }
