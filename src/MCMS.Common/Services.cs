@@ -71,10 +71,16 @@ namespace MCMS.Common.Json
             }
         }
 
-        // Only read: the query is never written with this converter.
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
         {
-            throw new NotSupportedException();
+            if (value == null)
+            {
+                writer.WriteNull();
+            }
+            else
+            {
+                writer.WriteValue(value.ToString());
+            }
         }
     }
 }
