@@ -513,17 +513,20 @@ namespace BLL.Tests
             UserViewModel user;
             var list = NewWorkflowList(out user);
             var stock = AddColumn(list, "Stock", 21);
+            var price = AddColumn(list, "Price", 19);
             var title = ListManager.GetListColumnByListNameFieldName(list.TableName, "Title");
             var updateDate = ListManager.GetListColumnByListNameFieldName(list.TableName, "UpdateDate");
-            foreach (var item in new[] { "Elma:5", "Armut:10", "Elma Suyu:20" })
+            foreach (var item in new[] { "Elma:5:500", "Armut:10:1500", "Elma Suyu:20:2500" })
             {
                 var values = Values(item.Split(':')[0]);
                 values["Stock"] = item.Split(':')[1];
+                values["Price"] = item.Split(':')[2];
                 ListManager.InsertListItem(list.Id, null, Tr, values, user, null);
             }
             var apples = new Dictionary<string, object> { { "Filter" + title.Id, "elma" } };
             var bigApples = new Dictionary<string, object> { { "Filter" + title.Id, "Elma" }, { "FilterMin" + stock.Id, 10 } };
             var future = new Dictionary<string, object> { { "FilterMin" + updateDate.Id, DateTime.Now.AddDays(1) } };
+            var midPriced = new Dictionary<string, object> { { "FilterMin" + price.Id, 1000.0 }, { "FilterMax" + price.Id, 2000.0 } };
 
             var sorted = ListManager.GetListItemsByListIdFieldNames(list.Id, apples, "t1.Title DESC", 0, 10, 0, Tr);
             var window = ListManager.GetListItemsByListIdFieldNames(list.Id, new Dictionary<string, object>(), null, 1, 2, -1, Tr);
@@ -532,6 +535,7 @@ namespace BLL.Tests
             Assert.Equal("Armut", window.Rows.Cast<System.Data.DataRow>().Single()["Field_" + title.Id]);
             Assert.Equal(1, ListManager.GetListItemCountByListId(list.Id, bigApples, -1, "tr"));
             Assert.Equal(0, ListManager.GetListItemCountByListId(list.Id, future, -1, "tr"));
+            Assert.Equal(1, ListManager.GetListItemCountByListId(list.Id, midPriced, -1, "tr"));
             Assert.Equal(0, ListManager.GetListItemCountByListId(list.Id, apples, 1, "tr"));
             Assert.Equal(3, ListManager.GetListItemCountByListId(list.Id, new Dictionary<string, object>(), 0, "tr"));
         }

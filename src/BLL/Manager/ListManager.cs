@@ -640,7 +640,7 @@ namespace BLL
                         {
                             where.Append(
                                 (where.Length == 0 ? "" : " AND ") +
-                                $"{list.TableName}History.{listColumn.FieldName}>={AddFilterParameter(parameters, ((double)filter.Value).ToString("N" + listColumn.DecimalDigitCount, CultureInfo.InvariantCulture))}");
+                                $"{list.TableName}History.{listColumn.FieldName}>={AddFilterParameter(parameters, ((double)filter.Value).ToString("F" + listColumn.DecimalDigitCount, CultureInfo.InvariantCulture))}");
 
                         }
                         else if(listColumn.Type==22)
@@ -688,7 +688,7 @@ namespace BLL
                         {
                             where.Append(
                                 (where.Length == 0 ? "" : " AND ") +
-                                $"{list.TableName}History.{listColumn.FieldName}<={AddFilterParameter(parameters, ((double)filter.Value).ToString("N" + listColumn.DecimalDigitCount, CultureInfo.InvariantCulture))}");
+                                $"{list.TableName}History.{listColumn.FieldName}<={AddFilterParameter(parameters, ((double)filter.Value).ToString("F" + listColumn.DecimalDigitCount, CultureInfo.InvariantCulture))}");
 
                         }
                         else if (listColumn.Type == 22)
