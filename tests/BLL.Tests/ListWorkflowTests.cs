@@ -354,12 +354,16 @@ namespace BLL.Tests
             UserViewModel user;
             var list = NewWorkflowList(out user);
             var colleague = NewUserInRole(RoleOf(user));
+            var file = AddColumn(list, "Document", 26, storedInDb: true);
             var contentId = AddAndApprove(list, user, "İlk");
+            var data = new byte[] { 7, 8, 9 };
 
-            var result = ListManager.UpdateAndApproveListItem(list.TableName, contentId, Tr, Values("İkinci"), user.Id, null);
+            var result = ListManager.UpdateAndApproveListItem(list.TableName, contentId, Tr, Values("İkinci"), user.Id, new PostedFiles("Document", new PostedFile("b.pdf", data)));
 
             AssertSuccess(result.ResultType, result.Alerts);
             Assert.Equal("İkinci", ListManager.GetListItem(list.Id, 2)["Title"]);
+            var version = (int)ListManager.GetLastListItemVersionByListIdContentId(list.Id, contentId).Rows[0]["Id"];
+            Assert.Equal(data, ListManager.GetListItemFile(list.Id, version, file.Id));
             Assert.Null(ListManager.GetContentById(contentId).TaskId);
 
             TaskManager.TakeOver(list.Id, contentId, user.Id, TaskType.Edit);

@@ -1679,7 +1679,7 @@ namespace BLL
 
             if (result.ResultType == ResultType.Success)
             {
-                result = ApproveListItem(list, contentId, siteLanguageId, values, user, files);
+                result = ApproveListItem(list, contentId, siteLanguageId, values, user, null);
             }
 
 
