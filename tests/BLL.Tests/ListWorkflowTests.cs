@@ -463,6 +463,7 @@ namespace BLL.Tests
             Assert.Equal("Başka bir amaçla başlatılan workflow içinde yayından kaldırma işlemi yapamazsınız", refused.Alerts.Single().Message);
             AssertSuccess(requested.ResultType, requested.Alerts);
             Assert.Equal("Yayında", ListManager.GetListItem(list.Id, 1)["Title"]);
+            Assert.Equal(user.Id, new Guid(ListManager.GetListItem(list.Id, 1)["CreatedBy"]));
             AssertSuccess(ListManager.UpdateAndApproveListItem(list.TableName, live, Tr, Values("Yayında"), approver.Id, null).ResultType, new List<Alert>());
             Assert.False(ListManager.GetContentById(live).IsLive);
             Assert.Empty(ListManager.GetListItem(list.Id, 1));

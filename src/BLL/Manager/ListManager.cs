@@ -274,7 +274,6 @@ namespace BLL
                             DecimalDigitCount = 0,
                             Type = 1,
                             DefaultInsertValue= "User.Id",
-                            DefaultUpdateValue = "User.Id"
                             
 
                         });
