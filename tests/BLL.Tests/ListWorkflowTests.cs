@@ -419,6 +419,10 @@ namespace BLL.Tests
             Assert.Null(task.AssignedTo);
             Assert.Equal("Taslak", ListManager.GetLastListItemVersionByListIdContentId(list.Id, contentId).Rows[0]["Title"]);
             Assert.Equal(ListItemTaskStatus.Editable, TaskManager.GetListItemTaskStatusByListIdContentIdUserId(list.Id, contentId, user.Id));
+            AssertSuccess(ListManager.UpdateAndApproveListItem(list.TableName, contentId, Tr, Values("Taslak 2"), user.Id, null).ResultType, new List<Alert>());
+            TaskManager.TakeOver(list.Id, contentId, approver.Id, TaskType.Edit);
+            AssertSuccess(ListManager.RejectListItem(list.Id, contentId, approver.Id).ResultType, new List<Alert>());
+            Assert.Equal("Taslak 2", ListManager.GetLastListItemVersionByListIdContentId(list.Id, contentId).Rows[0]["Title"]);
         }
 
         [Fact]

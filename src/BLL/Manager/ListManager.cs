@@ -3064,10 +3064,10 @@ Where Id=@p0
                         {
                             Connection = connection,
                             CommandText = @"
-                        SELECT 
+                        SELECT TOP 1
                               [BundleGuid]
                           FROM [dbo].[TaskHistory]
-                          Where TaskId=@TaskId AND WfId=@WfId And ActionType=2 
+                          Where TaskId=@TaskId AND WfId=@WfId And ActionType=2 ORDER BY Id DESC
                         "
                         };
                         selectCommand.Parameters.AddWithValue("TaskId", isLiveTask.Id);
