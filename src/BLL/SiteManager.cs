@@ -63,7 +63,7 @@ namespace BLL
         {
             using (var DPP = new PageBSO())
             {
-                return DPP.GetAll().ToList().ToModel<Page, PageViewModel>();
+                return DPP.GetList(x => x.IsActive == true).ToModel<Page, PageViewModel>();
             }
         }
 

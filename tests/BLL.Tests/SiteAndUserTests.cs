@@ -107,6 +107,7 @@ namespace BLL.Tests
             Assert.DoesNotContain(byLanguage, p => p.Id == inactive.Id);
             Assert.Contains(SiteManager.GetPageBySiteLanguageId(TrId()), p => p.Id == inactive.Id);
             Assert.Contains(SiteManager.GetActivePages(), p => p.Id == grandChild.Id);
+            Assert.DoesNotContain(SiteManager.GetActivePages(), p => p.Id == inactive.Id);
 
             Assert.Equal(new[] { root.Id, second.Id }, SiteManager.GetParentPage(grandChild.Id).Select(p => p.Id));
             Assert.Empty(SiteManager.GetParentPage(root.Id));
