@@ -3,8 +3,10 @@
 // and the item read back through a data source as JSON. Start the SQL Server stand-in first (README).
 using System;
 using System.Collections.Specialized;
+using System.Globalization;
 using System.IO;
 using System.Security.Principal;
+using System.Threading;
 using System.Web;
 using BLL;
 using BLL.DataSourceManager;
@@ -18,11 +20,12 @@ namespace Example
         public static int Main()
         {
             // The host's part: the site's hosting environment (its application path, whose Web.config Mono's
-            // System.Web reads) and a request, as ASP.NET sets it, by an anonymous visitor.
+            // System.Web reads) and a request, as ASP.NET sets it, by an anonymous visitor, in the site's culture.
             AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
             AppDomain.CurrentDomain.SetData(".appVPath", "/");
             AppDomain.CurrentDomain.SetData(".:!MonoAspNetHostedApp!:.", "yes");
             HttpContext.Current = new HttpContext(new HttpRequest("", "http://localhost/", ""), new HttpResponse(TextWriter.Null));
+            Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = new CultureInfo("tr-TR");
             var suffix = Guid.NewGuid().ToString("N").Substring(0, 6);
 
             var role = RoleManager.InsertRole(new RoleViewModel { Slug = "editor-" + suffix, IsActive = true });

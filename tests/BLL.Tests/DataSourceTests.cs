@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Specialized;
 using System.Data;
+using System.Data.SqlClient;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Security.Principal;
+using System.Threading;
 using System.Web;
 using BLL.DataSourceManager;
 using MCMS.Common;
@@ -34,11 +37,12 @@ namespace BLL.Tests
             AppDomain.CurrentDomain.SetData(".appPath", appPath);
             AppDomain.CurrentDomain.SetData(".appVPath", "/");
             AppDomain.CurrentDomain.SetData(".:!MonoAspNetHostedApp!:.", "yes");
-            // A signed-in request: SqlGenerator reads its User once the list cache is warm, and reloads the lists for it.
+            // A signed-in request in the site's culture: SqlGenerator reads its User once the list cache is warm, and reloads the lists for it.
             HttpContext.Current = new HttpContext(new HttpRequest("", "http://localhost/", ""), new HttpResponse(TextWriter.Null))
             {
                 User = new GenericPrincipal(new GenericIdentity("admin"), new string[0])
             };
+            Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = new CultureInfo("tr-TR");
         }
 
         private static string Unique(string prefix)
@@ -370,6 +374,7 @@ namespace BLL.Tests
             var added = Run(insert, new NameValueCollection { { "title", "first" }, { "user", Guest.ToString() } }).OutParameters;
             var id = Guid.Parse(added["ContentId"]);
             Assert.True(int.Parse(added["InsertId"]) > 0);
+            Assert.Equal(DateTime.Today, DateTime.Parse(ListManager.GetListItemByListIdContentIdSitelanguageId(list.Id, id, Tr)["CreateDate"]).Date);
             var byId = new NameValueCollection { { "id", id.ToString() }, { "title", "second" } };
             var filter = new Filter { Column = "ContentId", Criteria = "=", Value = "$id" };
             var select = new JSonObject { Lists = { new List(t) }, Filters = { filter } };

@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Web;
 using BLL;
 using MCMS.Common.Models.Enumeration;
@@ -16,6 +18,12 @@ namespace BLL.Tests
     public class ListWorkflowTests
     {
         private static readonly Guid Tr = new Guid("11111111-1111-1111-1111-111111111111");
+
+        // The site's culture, in which its requests run.
+        public ListWorkflowTests()
+        {
+            Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = new CultureInfo("tr-TR");
+        }
 
         private static string NewName(string prefix)
         {
@@ -525,7 +533,7 @@ namespace BLL.Tests
             var price = AddColumn(list, "Price", 19);
             var title = ListManager.GetListColumnByListNameFieldName(list.TableName, "Title");
             var updateDate = ListManager.GetListColumnByListNameFieldName(list.TableName, "UpdateDate");
-            foreach (var item in new[] { "Elma:5:500", "Armut:10:1500", "Elma Suyu:20:2500" })
+            foreach (var item in new[] { "Elma:5:500", "Armut:10:1500,50", "Elma Suyu:20:2500" })
             {
                 var values = Values(item.Split(':')[0]);
                 values["Stock"] = item.Split(':')[1];

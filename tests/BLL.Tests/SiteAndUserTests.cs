@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Globalization;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using BLL.DataSourceManager;
 using BLL.Helpers;
 using MCMS.Common.Models.DbModels;
@@ -15,6 +17,12 @@ namespace BLL.Tests
     // through the managers as the ASP.NET site calls them.
     public class SiteAndUserTests
     {
+        // The site's culture, in which its requests run.
+        public SiteAndUserTests()
+        {
+            Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = new CultureInfo("tr-TR");
+        }
+
         private static string Unique(string prefix)
         {
             return prefix + "-" + Guid.NewGuid().ToString("N").Substring(0, 8);
