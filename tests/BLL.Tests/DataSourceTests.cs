@@ -178,6 +178,8 @@ namespace BLL.Tests
             Assert.Contains("[" + t + "History].[Title]  IS  NULL", Dsm.GenerateSql(model.Id));
 
             Assert.Contains("COUNT(1)", Dsm.GenerateSql(new JSonObject { Lists = { new List(t) }, Count = true }));
+            var twoSorts = new JSonObject { Lists = { new List("DataSource") }, Sorting = { new Sorting { Column = "[Key]", Direction = SortDirection.Desc }, new Sorting { Column = "[Id]", Direction = SortDirection.Desc } } };
+            Assert.Contains("ORDER BY  [DataSource].[Key] DESC, [DataSource].[Id] DESC", Dsm.GenerateSql(twoSorts));
             var paged = Dsm.GenerateSql(new JSonObject { Lists = { new List(t) }, Paging = new Paging { PageIndex = "$page", PageItems = 5 } },
                 new NameValueCollection { { "page", "3" } });
             Assert.Contains("PageRow >10", paged);
@@ -246,6 +248,12 @@ namespace BLL.Tests
             Assert.Equal("2", second.OutParameters["CurrentPage"]);
             Assert.Equal(new[] { "a" + t, "b2" + t }, Titles(Dsm.GetDataSourceResult(model.Id)));
             Assert.Equal(new[] { "c" + t, "d" + t }, Titles(Dsm.GetDataSourceResult(model.Key, new NameValueCollection { { "page", "2" } })));
+            var newestFirst = new JSonObject
+            {
+                Lists = { new List(t) }, Columns = { new Column(t + ".Title", null) }, Paging = new Paging { PageIndex = "1", PageItems = 2 },
+                Sorting = { new Sorting { Column = "Title", Direction = SortDirection.Desc }, new Sorting { Column = "Id", Direction = SortDirection.Desc } }
+            };
+            Assert.Equal(new[] { "e" + t, "d" + t }, Titles(Run(newestFirst)));
 
             var one = Run(new JSonObject { Lists = { new List(t) }, Filters = { new Filter { Column = "ContentId", Value = "$id" } } },
                 new NameValueCollection { { "id", b.ToString() } });

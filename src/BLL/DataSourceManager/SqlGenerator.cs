@@ -831,10 +831,9 @@ namespace BLL.DataSourceManager
                 {
                     stringBuilder.Append(" ");
                     stringBuilder.Append(sorting.Column);
-                    stringBuilder.Append(",");
+                    stringBuilder.Append(" DESC,");
                 }
                 stringBuilder = stringBuilder.Remove(stringBuilder.Length - 1, 1);
-                stringBuilder.Append(" DESC");
             }
             List<Sorting> list2 = JSonObject.Sorting.Where(i => i.Direction == SortDirection.Asc || i.Direction == SortDirection.None).ToList();
             if (list2.Any())
@@ -847,10 +846,9 @@ namespace BLL.DataSourceManager
                 {
                     stringBuilder.Append(" ");
                     stringBuilder.Append(sorting2.Column);
-                    stringBuilder.Append(",");
+                    stringBuilder.Append(" ASC,");
                 }
                 stringBuilder = stringBuilder.Remove(stringBuilder.Length - 1, 1);
-                stringBuilder.Append(" ASC");
             }
             return stringBuilder.ToString();
         }
@@ -865,10 +863,9 @@ namespace BLL.DataSourceManager
                     stringBuilder.Append(" ");
                     stringBuilder.Append("[TEMP].");
                     stringBuilder.Append(GetColumnName(sorting.Column));
-                    stringBuilder.Append(",");
+                    stringBuilder.Append(" DESC,");
                 }
                 stringBuilder = stringBuilder.Remove(stringBuilder.Length - 1, 1);
-                stringBuilder.Append(" DESC");
             }
             List<Sorting> list2 = JSonObject.Sorting.Where(i => i.Direction == SortDirection.Asc || i.Direction == SortDirection.None).ToList();
             if (list2.Any())
@@ -882,10 +879,9 @@ namespace BLL.DataSourceManager
                     stringBuilder.Append(" ");
                     stringBuilder.Append("[TEMP].");
                     stringBuilder.Append(GetColumnName(sorting2.Column));
-                    stringBuilder.Append(",");
+                    stringBuilder.Append(" ASC,");
                 }
                 stringBuilder = stringBuilder.Remove(stringBuilder.Length - 1, 1);
-                stringBuilder.Append(" ASC");
             }
             return stringBuilder.ToString();
         }
