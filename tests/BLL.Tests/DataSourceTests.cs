@@ -344,7 +344,7 @@ namespace BLL.Tests
         {
             var owner = NewDataSource("{}");
             var name = Unique("n");
-            var values = new NameValueCollection { { "ds", owner.Id.ToString() }, { "name", name }, { "DefaultValue", "z" } };
+            var values = new NameValueCollection { { "ds", owner.Id.ToString() }, { "name", name }, { "value", "z" } };
             var filter = new Filter { Column = "Name", Criteria = "=", Value = "$name" };
             var insert = new JSonObject
             {
@@ -355,7 +355,7 @@ namespace BLL.Tests
             Assert.Equal("1", Run(insert, values).OutParameters["AffectedRow"]);
             Assert.Equal(name, Dsm.GetDataSourceParametersByDataSourceId(owner.Id).Single().Name);
 
-            var update = new JSonObject { Action = ActionType.Update, Lists = { new List("DataSourceParameter") }, Columns = { new Column("DefaultValue", null) { Value = "$DefaultValue" } }, Filters = { filter } };
+            var update = new JSonObject { Action = ActionType.Update, Lists = { new List("DataSourceParameter") }, Columns = { new Column("DefaultValue", null) { Value = "$value" } }, Filters = { filter } };
             Assert.Equal("1", Run(update, values).OutParameters["AffectedRow"]);
             var read = new SqlParam { SqlString = "SELECT [DefaultValue] FROM [DataSourceParameter] WHERE [DataSourceId] = @ds" };
             read.NameValues.Add(new NameValue("@ds", owner.Id.ToString()));

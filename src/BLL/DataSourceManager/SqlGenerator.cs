@@ -903,7 +903,7 @@ namespace BLL.DataSourceManager
 
             foreach (var column in JSonObject.Columns)
             {
-                var colVal = InParameters[column.Name];
+                var colVal = column.Value.ToValue(InParameters);
                 var param = GetParamName(column.Name, column.Value);
 
                 stringBuilder.Append("[");
