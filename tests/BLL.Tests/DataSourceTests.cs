@@ -225,7 +225,7 @@ namespace BLL.Tests
         {
             var list = NewList();
             var t = list.TableName;
-            foreach (var title in new[] { "d", "a", "c" })
+            foreach (var title in new[] { "d", "a", "e", "c" })
             {
                 AddItem(list, title + t);
             }
@@ -237,14 +237,14 @@ namespace BLL.Tests
             {
                 Lists = new[] { new { Name = t } }, Columns = new[] { new { Name = t + ".Title" } },
                 Sorting = new[] { new { Column = "Title", Direction = SortDirection.Asc } },
-                Paging = new { PageIndex = "$page", PageItems = 2 }, Limit = 2
+                Paging = new { PageIndex = "$page", PageItems = 2 }
             });
             Dsm.InsertDataSourceParameter(new DataSourceParameterViewModel { DataSourceId = model.Id, Name = "page", DataType = 21, DefaultValue = "1" });
 
             var second = Run(Dsm.GetDataSourceViewModelByKey(model.Key), new NameValueCollection { { "page", "2" } });
             Assert.Equal(new[] { "c" + t, "d" + t }, Titles(second));
-            Assert.Equal("4", second.OutParameters["TotalRow"]);
-            Assert.Equal("2", second.OutParameters["TotalPage"]);
+            Assert.Equal("5", second.OutParameters["TotalRow"]);
+            Assert.Equal("3", second.OutParameters["TotalPage"]);
             Assert.Equal("2", second.OutParameters["CurrentPage"]);
             Assert.Equal(new[] { "a" + t, "b2" + t }, Titles(Dsm.GetDataSourceResult(model.Id)));
             Assert.Equal(new[] { "c" + t, "d" + t }, Titles(Dsm.GetDataSourceResult(model.Key, new NameValueCollection { { "page", "2" } })));

@@ -560,7 +560,7 @@ namespace BLL.DataSourceManager
                         {
                             jSonObject.Limit = 1000;
                         }
-                        totalPageCount = totalRow / jSonObject.Limit;
+                        totalPageCount = (totalRow + jSonObject.Paging.PageItems - 1) / jSonObject.Paging.PageItems;
                         currentPage = jSonObject.Paging.PageIndex.ToValue(conditionParamsAndValues);
                     }
                     outNvc.Add("TotalRow", totalRow.ToString(CultureInfo.InvariantCulture));
