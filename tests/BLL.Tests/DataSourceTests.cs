@@ -25,6 +25,7 @@ namespace BLL.Tests
     {
         private static readonly Guid Guest = new Guid("22222222-2222-2222-2222-222222222222");
         private static readonly Guid Tr = new Guid("11111111-1111-1111-1111-111111111111");
+        private static readonly Guid En = new Guid("33333333-3333-3333-3333-333333333333");
 
         public DataSourceTests()
         {
@@ -391,6 +392,18 @@ namespace BLL.Tests
             var update = new JSonObject { Action = ActionType.Update, Lists = { new List(t) }, Columns = { new Column("Title", null) { Value = "$title" } }, Filters = { filter } };
             Assert.Equal("1", Run(update, byId).OutParameters["AffectedRow"]);
             Assert.Equal(new[] { "second" }, Titles(Run(new JSonObject { Lists = { new List(t) }, Filters = { filter } }, byId)));
+            var slug = ListManager.GetListItemByListIdContentIdSitelanguageId(list.Id, id, Tr)["Slug"];
+            var english = ListManager.AddAndApproveListItem(t, null, En, new NameValueCollection { { "Title", "third" }, { "Slug", slug } }, Guest, null).ContentId;
+            var bySlug = new JSonObject
+            {
+                Action = ActionType.Update, Lists = { new List(t) }, Columns = { new Column("Slug", null) { Value = "$slug" } },
+                Filters = { new Filter { Column = "Slug", Criteria = "=", Value = "$old" } }
+            };
+            var newSlug = Unique("s");
+            Assert.Equal("2", Run(bySlug, new NameValueCollection { { "old", slug }, { "slug", newSlug } }).OutParameters["AffectedRow"]);
+            var turkishItem = ListManager.GetListItemByListIdContentIdSitelanguageId(list.Id, id, Tr);
+            var englishItem = ListManager.GetListItemByListIdContentIdSitelanguageId(list.Id, english, En);
+            Assert.Equal(new[] { "second", newSlug, "third", newSlug }, new[] { turkishItem["Title"], turkishItem["Slug"], englishItem["Title"], englishItem["Slug"] });
 
             Run(new JSonObject { Action = ActionType.Delete, Lists = { new List(t) }, Filters = { filter } }, byId);
             Assert.True(ListManager.GetContentById(id).IsDeleted);

@@ -164,19 +164,21 @@ namespace BLL.DataSourceManager
                 int sayisi = 0;
                 foreach (var dataRow in dtViewModelList)
                 {
-                    if (contentlanguage == Guid.Empty)
+                    var rowLanguage = contentlanguage;
+                    var rowValues = new NameValueCollection(columnValues);
+                    if (rowLanguage == Guid.Empty)
                     {
-                        contentlanguage = dataRow.SiteLanguageId;
+                        rowLanguage = dataRow.SiteLanguageId;
                     }
 
-                    if (columnValues["Title"] == null)
+                    if (rowValues["Title"] == null)
                     {
-                        columnValues["Title"] = dataRow.Title;
+                        rowValues["Title"] = dataRow.Title;
                     }
 
                     UpdateResult updateResult = ListManager.UpdateAndApproveListItem(
                         tableNameForWhere, dataRow.ContentId,
-                        contentlanguage, columnValues, Guid.Parse(userId),
+                        rowLanguage, rowValues, Guid.Parse(userId),
                         jSonObject.Files);
 
                     if (updateResult.ResultType != ResultType.Successful)
