@@ -78,7 +78,7 @@ namespace MCMS.BOL.DataSourceManager
         public List<ProcedureParameter> GetProcedureParameters(string procedureName)
         {
             return Context.Database.SqlQuery<ProcedureParameter>(
-                "SELECT PARAMETER_NAME AS Name, DATA_TYPE AS DataType, PARAMETER_MODE AS ParameterMode "
+                "SELECT PARAMETER_NAME AS Name, DATA_TYPE AS DataType, CASE PARAMETER_MODE WHEN 'INOUT' THEN 'OUT' ELSE PARAMETER_MODE END AS ParameterMode "
                 + "FROM INFORMATION_SCHEMA.PARAMETERS WHERE SPECIFIC_NAME = @p0 ORDER BY ORDINAL_POSITION",
                 procedureName).ToList();
         }

@@ -142,11 +142,12 @@ namespace BLL.Tests
         {
             Assert.Equal(new[] { "Id", "Key", "Query", "DataSourceType", "StoredProcedureName" }, Dsm.GetColumnNameByTableName("DataSource"));
 
-            var name = NewProcedure("@Title nvarchar(50), @Count int, @Price decimal(9,2), @Day date", "SELECT @Title AS Title");
+            var name = NewProcedure("@Title nvarchar(50), @Count int, @Price decimal(9,2), @Day date, @Total int OUTPUT", "SELECT @Title AS Title");
             Assert.Contains(name, Dsm.GetProcedures());
             var parameters = Dsm.GetProcedureParameters(name);
-            Assert.Equal(new[] { "Title", "Count", "Price", "Day" }, parameters.Select(p => p.Name));
-            Assert.Equal(new[] { 3, 21, 19, 9 }, parameters.Select(p => p.DataType));
+            Assert.Equal(new[] { "Title", "Count", "Price", "Day", "Total" }, parameters.Select(p => p.Name));
+            Assert.Equal(new[] { 3, 21, 19, 9, 21 }, parameters.Select(p => p.DataType));
+            Assert.Equal(new[] { false, false, false, false, true }, parameters.Select(p => p.IsOut));
         }
 
         // Job 3: one query, through the generator by data source, JSON object, id and key, and through GenerateSql.
