@@ -50,7 +50,7 @@ public sealed class Tok
         switch (Kind)
         {
             case TokKind.Id:
-                return "\"" + Text.Replace("\"", "\"\"") + "\"";
+                return "[" + Text + "]";
             case TokKind.Str:
                 return "'" + Text.Replace("'", "''") + "'";
             case TokKind.Hex:

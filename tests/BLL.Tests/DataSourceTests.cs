@@ -362,6 +362,7 @@ namespace BLL.Tests
             var read = new SqlParam { SqlString = "SELECT [DefaultValue] FROM [DataSourceParameter] WHERE [DataSourceId] = @ds" };
             read.NameValues.Add(new NameValue("@ds", owner.Id.ToString()));
             Assert.Equal("z", Dsm.ToDataTable(read).Rows[0]["DefaultValue"]);
+            Assert.Contains("NoSuchColumn", Assert.Throws<SqlException>(() => Dsm.ToDataTable(new SqlParam { SqlString = "SELECT [NoSuchColumn] FROM [DataSourceParameter]" })).Message);
 
             var delete = new JSonObject { Action = ActionType.Delete, Lists = { new List("DataSourceParameter") }, Filters = { filter } };
             Assert.Equal("1", Run(delete, values).OutParameters["AffectedRow"]);
