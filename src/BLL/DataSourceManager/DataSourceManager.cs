@@ -556,10 +556,6 @@ namespace BLL.DataSourceManager
                     if (jSonObject.Paging != null && dataSourceDataTable.Rows.Count > 0)
                     {
                         totalRow = Convert.ToInt32(dataSourceDataTable.Rows[0]["TotalRow"]);
-                        if (jSonObject.Limit == 0)//top 1 olan sorgular icin
-                        {
-                            jSonObject.Limit = 1000;
-                        }
                         totalPageCount = (totalRow + jSonObject.Paging.PageItems - 1) / jSonObject.Paging.PageItems;
                         currentPage = jSonObject.Paging.PageIndex.ToValue(conditionParamsAndValues);
                     }
