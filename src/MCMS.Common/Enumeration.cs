@@ -44,7 +44,7 @@ namespace MCMS.Common.Models.Enumeration
 
     public enum TaskOperationType
     {
-        TakeOver = TaskActionType.TakeOver
+        TakeOver = (int)TaskActionType.TakeOver
     }
 
     // ListColumnViewModel.RowState holds a name of this enum.
