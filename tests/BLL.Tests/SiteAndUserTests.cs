@@ -197,6 +197,7 @@ namespace BLL.Tests
             Assert.Equal(stamp, PageManager.GetPagePluginPropertyById(property.Id).UpdateDate);
 
             Assert.True(PageManager.DeletePagePlugşn(first));
+            Assert.Null(PageManager.GetPagePluginById(first.Id));
             Assert.Equal(new[] { second.Id }, PageManager.GetPagePluginByPageId(other.Id).Select(p => p.Id));
             Assert.Empty(PageManager.GetPagePluginByPageId(page.Id));
         }
@@ -281,6 +282,7 @@ namespace BLL.Tests
             role.Slug = Unique("renamed");
             Assert.Same(role, RoleManager.UpdateRole(role));
             Assert.Equal(role.Slug, RoleManager.GetRoleById(role.Id).Slug);
+            Assert.Null(RoleManager.GetRoleById(Guid.NewGuid()));
 
             Assert.True(RoleManager.ControlSlug(role.Slug, other.Id));
             Assert.False(RoleManager.ControlSlug(role.Slug, role.Id));
@@ -314,7 +316,7 @@ namespace BLL.Tests
             Assert.Equal(new[] { child.Id }, ModuleManager.GetModuleByAlias(child.Alias).Select(m => m.Id));
 
             Assert.Equal(1, ModuleManager.DeleteModule(child.Id));
-            Assert.Equal(Guid.Empty, ModuleManager.GetModuleById(child.Id).Id);
+            Assert.Null(ModuleManager.GetModuleById(child.Id));
             Assert.Equal(1, ModuleManager.DeleteModuleByName(parent.Name));
             Assert.Empty(ModuleManager.GetModuleByName(parent.Name));
             Assert.Equal(1, ModuleManager.DeleteModuleByAlias(loose.Alias));

@@ -72,6 +72,8 @@ namespace BLL
             using (var bso = new ModuleBSO())
             {
                 Module modulebasemodel = bso.Find<Module>(c => c.Id == id);
+                if (modulebasemodel == null)
+                    return null;
                 ModuleViewModel model = new ModuleViewModel();
                 model.InjectFrom(modulebasemodel);
                 return model;

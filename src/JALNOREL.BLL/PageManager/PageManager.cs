@@ -121,6 +121,8 @@ namespace BLL
             {
                 var model = new PagePluginViewModel();
                 var obj = pagePluginBso.Find<PagePlugin>(i => i.Id == id);
+                if (obj == null)
+                    return null;
                 model.InjectFrom(obj);
                 return model;
             }

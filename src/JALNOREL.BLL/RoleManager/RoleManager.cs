@@ -31,6 +31,8 @@ namespace BLL
             using (var cm = new RoleBSO())
             {
                 var ut = cm.Find<Role>(x => x.Id == id);
+                if (ut == null)
+                    return null;
                 RoleViewModel model = new RoleViewModel();
                 model.InjectFrom(ut);
                 return model;
