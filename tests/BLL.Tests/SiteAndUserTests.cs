@@ -379,6 +379,8 @@ namespace BLL.Tests
             Assert.True("Ana Sayfa".Like("ana*"));
             Assert.True("Ana Sayfa".Like("*SAYFA"));
             Assert.False("Ana Sayfa".Like("sayfa*"));
+            Assert.False("Ana Sayfa".Like("Ana.Sayfa"));
+            Assert.True("C++ (yeni)".Like("c++ (*"));
             Assert.True(((string)null).Like("*"));
 
             var parameters = new NameValueCollection { { "id", "42" }, { "none", "null" } };

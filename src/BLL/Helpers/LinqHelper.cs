@@ -8,7 +8,7 @@ namespace BLL.Helpers
     {
         public static bool Like(this string value, string term)
         {
-            var regex = new Regex(String.Format("^{0}$", term.Replace("*", ".*")), RegexOptions.IgnoreCase);
+            var regex = new Regex(String.Format("^{0}$", Regex.Escape(term).Replace(@"\*", ".*")), RegexOptions.IgnoreCase);
             return regex.IsMatch(value ?? String.Empty);
         }
     }
