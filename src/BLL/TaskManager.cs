@@ -189,7 +189,7 @@ namespace BLL
                     else
                     {
                         var workFlow = ListManager.GetFirstWorkflow(listId);
-                        if (roles.Any(r => r.RoleId == workFlow.RoleId))
+                        if (workFlow != null && roles.Any(r => r.RoleId == workFlow.RoleId))
                             return ListItemTaskStatus.Editable;
 
                         return ListItemTaskStatus.Readonly;

@@ -354,6 +354,8 @@ namespace BLL.Tests
             Assert.Empty(ListManager.GetListItem(twoSteps.Id, 1));
             Assert.Equal(ListItemTaskStatus.Editable, TaskManager.GetListItemTaskStatusByListIdContentIdUserId(twoSteps.Id, waiting, approver.Id));
             Assert.Equal(ListItemTaskStatus.Readonly, TaskManager.GetListItemTaskStatusByListIdContentIdUserId(twoSteps.Id, waiting, user.Id));
+            ListManager.DeleteListWorkflow(ListManager.GetFirstWorkflow(single.Id).Id);
+            Assert.Equal(ListItemTaskStatus.Readonly, TaskManager.GetListItemTaskStatusByListIdContentIdUserId(single.Id, published, user.Id));
         }
 
         [Fact]
