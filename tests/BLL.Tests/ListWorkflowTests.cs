@@ -365,6 +365,7 @@ namespace BLL.Tests
             var list = NewWorkflowList(out user);
             var colleague = NewUserInRole(RoleOf(user));
             var file = AddColumn(list, "Document", 26, storedInDb: true);
+            AddColumn(list, "Page", 26);
             var contentId = AddAndApprove(list, user, "İlk");
             var data = new byte[] { 7, 8, 9 };
 

@@ -1847,7 +1847,7 @@ namespace BLL
 
 
                                 }
-                                else if (value != null || (files != null && files.Count != 0))
+                                else if (value != null || (files != null && files[listColumn.FieldName] != null))
                                 {
                                     if (value != null) // Önceki değeri korrr
                                     {
