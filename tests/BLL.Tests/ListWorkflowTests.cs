@@ -325,6 +325,9 @@ namespace BLL.Tests
             Assert.Equal("Author Alanı boş geçilemez.", missing.Alerts.Single().Message);
             Assert.Equal(ResultType.Fail, noRole.ResultType);
             Assert.Equal("WorkFlow tanımında bu task için yetkiniz bulunmamaktadır.", noRole.Alerts.Single().Message);
+            AddColumn(list, "Page", 26);
+            var script = ListManager.InsertListItem(list.Id, null, Tr, new NameValueCollection { { "Title", "Betik" }, { "Author", "Ben" } }, user, new PostedFiles("Page", new PostedFile("a.aspx", new byte[] { 1 })));
+            Assert.Equal("Page için bu dosya türü yüklenemez.", script.Alerts.Single().Message);
             Assert.Equal(0, ListManager.GetListItemCountByListId(list.Id, new Dictionary<string, object>(), -1, "tr"));
         }
 
@@ -381,6 +384,8 @@ namespace BLL.Tests
             var refused = ListManager.UpdateListItem(list.Id, contentId, Tr, Values("Başkası"), colleague, null);
             Assert.Equal(ResultType.Fail, refused.ResultType);
             Assert.Equal("Üzerinize almadığınız bir kaydı değiştirip kaydedemezsiniz. ContentId=" + contentId, refused.Alerts.Single().Message);
+            var script = ListManager.UpdateListItem(list.Id, contentId, Tr, Values("Betik"), user, new PostedFiles("Page", new PostedFile("b.ASPX", data)));
+            Assert.Equal("Page için bu dosya türü yüklenemez.", script.Alerts.Single().Message);
             var updated = ListManager.UpdateListItem(list.Id, contentId, Tr, Values("Üçüncü"), user, null);
             AssertSuccess(updated.ResultType, updated.Alerts);
             Assert.Equal(1, updated.AffectedRows);

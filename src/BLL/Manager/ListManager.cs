@@ -29,6 +29,8 @@ namespace BLL
     public class ListManager
     {
         private static readonly Random Random = new Random();
+        // Dosya sütunlarına yüklenen dosyalar web'e açık klasöre yazılır; sunucuda çalıştırılan türler yüklenmez.
+        private static readonly string[] ServerScriptExtensions = { ".asp", ".aspx", ".asa", ".asax", ".ascx", ".ashx", ".asmx", ".axd", ".cer", ".config", ".cshtml", ".master", ".shtml", ".svc", ".vbhtml" };
 
         #region ListManager
         public static List<ListViewModel> GetListByFilter(string tableName, string listName)
@@ -1368,6 +1370,10 @@ namespace BLL
                                                 inputStream.Close();
                                                 inputStream.Dispose();
                                             }
+                                            else if (ServerScriptExtensions.Contains(Path.GetExtension(files[listColumn.FieldName].FileName).Trim().ToLowerInvariant()))
+                                            {
+                                                result.Alerts.Add(new Alert(listColumn.Title + " için bu dosya türü yüklenemez.", NotificationType.Error));
+                                            }
                                             else
                                             {
                                                 if (!Directory.Exists(HostingEnvironment.MapPath( "~/documents"))) 
@@ -1876,6 +1882,10 @@ namespace BLL
 
                                             inputStream.Close();
                                             inputStream.Dispose();
+                                        }
+                                        else if (ServerScriptExtensions.Contains(Path.GetExtension(files[listColumn.FieldName].FileName).Trim().ToLowerInvariant()))
+                                        {
+                                            result.Alerts.Add(new Alert(listColumn.Title + " için bu dosya türü yüklenemez.", NotificationType.Error));
                                         }
                                         else
                                         {
