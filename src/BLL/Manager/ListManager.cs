@@ -1149,11 +1149,16 @@ namespace BLL
                                 e.Compile();
                                 defaultValue = e.Eval();
                             }
-                            catch (Exception)
+                            catch (Exception exception)
                             {
                                 if (listColumn.FieldName == "Title")
                                 {
                                     defaultValue = DateTime.Now;
+                                }
+                                else
+                                {
+                                    result.Alerts.Add(new Alert(listColumn.Title + " varsayılan değeri hesaplanamadı: " + exception.Message, NotificationType.Error));
+                                    continue;
                                 }
                             }
 
@@ -1792,11 +1797,16 @@ namespace BLL
                                     e.Compile();
                                     defaultValue = e.Eval();
                                 }
-                                catch (Exception)
+                                catch (Exception exception)
                                 {
                                     if (listColumn.FieldName == "Title")
                                     {
                                         defaultValue = DateTime.Now;
+                                    }
+                                    else
+                                    {
+                                        result.Alerts.Add(new Alert(listColumn.Title + " varsayılan değeri hesaplanamadı: " + exception.Message, NotificationType.Error));
+                                        continue;
                                     }
                                 }
                                 if (listColumn.IsUnique) // Klonlama için değer üretmek gerekiyor
