@@ -1019,7 +1019,10 @@ namespace BLL
         {
             if (length > 5)
                 length = 5; 
-            return new string(Enumerable.Range(0, length).Select(c => (char)Random.Next('0', '9')).ToArray());
+            lock (Random)
+            {
+                return new string(Enumerable.Range(0, length).Select(c => (char)Random.Next('0', '9')).ToArray());
+            }
         }
 
         private static string GenerateUniqueValue(int listId,Guid? contentId, Guid siteLanguageId, ListColumnViewModel listColumn,string fieldValue)
