@@ -35,10 +35,10 @@ namespace BLL
                     return retModel;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
 
-                throw ex;
+                throw;
             }
 
         }
