@@ -186,6 +186,8 @@ namespace BLL
             {
                 var returnModel = new UserRoleViewModel();
                 var obj = DURS.Find(x => x.Id == id);
+                if (obj == null)
+                    return null;
                 returnModel.InjectFrom(obj);
                 return returnModel;
             }

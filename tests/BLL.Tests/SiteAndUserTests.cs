@@ -265,7 +265,7 @@ namespace BLL.Tests
             Assert.Equal(user.Id, UserManager.GetUserRoleById(editorRole.Id).UserId);
 
             Assert.Equal(1, UserManager.UserRoleDelete(editorRole.Id));
-            Assert.Equal(Guid.Empty, UserManager.GetUserRoleById(editorRole.Id).Id);
+            Assert.Null(UserManager.GetUserRoleById(editorRole.Id));
 
             Assert.Equal(1, UserManager.DeleteUserRoleByRoleId(author.Id));
             Assert.Empty(UserManager.GetUserRolesByUserId(user.Id));
