@@ -186,8 +186,10 @@ namespace BLL.DataSourceManager
                         operationResult.Alerts.AddRange(updateResult.Alerts);
                         operationResult.ResultCode = ResultCode.UnsuccessfulOperation;
                     }
-
-                    sayisi++;
+                    else
+                    {
+                        sayisi++;
+                    }
                 }
 
 
