@@ -315,6 +315,9 @@ namespace BLL.Tests
             Assert.Equal("[{\"Name\":\"Ayşe\",\"Logo\":\"image/png*iVBORw0KGgo=\"}]", (string)json.Entity);
 
             Assert.Equal("Name\nAyşe\n", Dsm.OutputAsCsv(model.Key, ";", values).Replace("\r", ""));
+            var noLogo = NewDataSource("{}", DataSourceType.StoredProcedure, NewProcedure("@Name nvarchar(50)", "SELECT CAST(NULL AS varbinary(8)) AS Logo, @Name AS Name"));
+            Dsm.InsertDataSourceParameter(new DataSourceParameterViewModel { DataSourceId = noLogo.Id, Name = "Name", DataType = 1 });
+            Assert.Equal("Name\n\"Ayşe; \"\"A\"\"\"\n", Dsm.OutputAsCsv(noLogo.Key, ";", new NameValueCollection { { "Name", "Ayşe; \"A\"" } }).Replace("\r", ""));
 
             var table = new DataTable();
             using (var gzip = new GZipStream(new MemoryStream(Dsm.OutputAsExcel(model.Key, values)), CompressionMode.Decompress))

@@ -92,13 +92,23 @@ namespace BLL.DataSourceManager
 
                 foreach (DataRow row in dataTable.Rows)
                 {
-                    var fields = row.ItemArray.Where(i => i.GetType() != typeof(byte[])).Select(field => field.ToString());
+                    var fields = coll.Select(column => ToCsvField(row[column].ToString(), seperator));
                     builder.AppendLine(string.Join(seperator, fields));
                 }
 
                 return builder.ToString();
             }
             return "Error";
+        }
+
+        // A field holding the separator, a quote or a line break goes in quotes, its quotes doubled.
+        private static string ToCsvField(string value, string seperator)
+        {
+            if (value.Contains(seperator) || value.IndexOfAny(new[] { '"', '\r', '\n' }) >= 0)
+            {
+                return "\"" + value.Replace("\"", "\"\"") + "\"";
+            }
+            return value;
         }
 
         /// <summary>
