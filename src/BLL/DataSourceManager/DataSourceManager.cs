@@ -446,7 +446,7 @@ namespace BLL.DataSourceManager
             try
             {
                 var dataSource = GetDataSourceViewModelByKey(key);
-                if (dataSource.IsNull())
+                if (dataSource.IsNull() || dataSource.Id == 0)
                 {
                     result.ResultCode = ResultCode.Exception;
                     result.ResultMessage = "Datasource bulunamadı";
