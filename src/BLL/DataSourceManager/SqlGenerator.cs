@@ -395,7 +395,7 @@ namespace BLL.DataSourceManager
                 List containVariabJsonsR = null;
                 foreach (var json in JSonObject.Lists)
                 {
-                    json.Name = json.Name.Replace("[", "").Replace("]", "[");
+                    json.Name = json.Name.Replace("[", "").Replace("]", "");
                     if (json.Name.Trim(']', '[', ' ') == containVariabList.TableName)
                     {
                         containVariabJsonsR = json;
