@@ -303,7 +303,7 @@ namespace BLL.DataSourceManager
                 JSonObject.Limit = 1000;
             }
             var limit = JSonObject.Limit != -1 ? string.Format(" TOP {0} ", JSonObject.Limit) : null;
-            var count = "COUNT(1)";
+            var count = "COUNT(1) OVER () AS [TotalRow],";
             if (JSonObject.Count)
             {
                 JSonObject.Paging = null;
