@@ -374,7 +374,7 @@ namespace BLL.DataSourceManager
             }
             else
             {
-                 var selecOrderTemp = GetSelectFieldsForCte();
+                 var selecOrderTemp = GetSelectFields();
                 SqlParams.SqlString = SQL.SELECT(distinct).Append(limit).Append(selecOrderTemp).Append(selectJoin).WHERE()
                     ._If(!string.IsNullOrWhiteSpace(where), where)
                     .ORDER_BY()
@@ -799,10 +799,13 @@ namespace BLL.DataSourceManager
                     stringBuilder.Append(" DESC ");
                     stringBuilder.Append(") PartRow, ");
                 }
-                else if (!string.IsNullOrWhiteSpace(order))
+                else
                 {
-                    stringBuilder.Append("ORDER BY ");
-                    stringBuilder.Append(order);
+                    stringBuilder.Append(" ROW_NUMBER() OVER(ORDER BY ");
+                    stringBuilder.Append(string.IsNullOrWhiteSpace(order) ? first.Name + ".[Id] DESC " : order);
+                    stringBuilder.Append(") PageRow, COUNT(");
+                    stringBuilder.Append(first.Name);
+                    stringBuilder.Append(".[Id]) OVER () TotalRow, ");
                 }
 
             }
