@@ -180,6 +180,11 @@ namespace BLL.Tests
             Assert.Contains("[" + t + "History].[Title]  IS  NULL", Dsm.GenerateSql(model.Id));
 
             Assert.Contains("COUNT(1)", Dsm.GenerateSql(new JSonObject { Lists = { new List(t) }, Count = true }));
+            Run(new JSonObject { Lists = { new List(t) }, Count = true });
+            var byColumn = Dsm.GenerateSql(new JSonObject { Lists = { new List("DataSource") }, Columns = { new Column("$column", null) }, Filters = { new Filter { Column = "$column", Value = "$key" } } },
+                new NameValueCollection { { "column", "Key" }, { "key", "x" } });
+            Assert.Contains("SELECT  TOP 1000 [Key] AS [Key],", byColumn);
+            Assert.Contains("WHERE [Key] = @column", byColumn);
             var twoSorts = new JSonObject { Lists = { new List("DataSource") }, Sorting = { new Sorting { Column = "[Key]", Direction = SortDirection.Desc }, new Sorting { Column = "[Id]", Direction = SortDirection.Desc } } };
             Assert.Contains("ORDER BY  [DataSource].[Key] DESC, [DataSource].[Id] DESC", Dsm.GenerateSql(twoSorts));
             var paged = Dsm.GenerateSql(new JSonObject { Lists = { new List(t) }, Paging = new Paging { PageIndex = "$page", PageItems = 5 } },
@@ -261,6 +266,24 @@ namespace BLL.Tests
                 new NameValueCollection { { "id", b.ToString() } });
             Assert.Equal(new[] { "b2" + t }, Titles(one));
             Assert.Equal("0", one.OutParameters["TotalPage"]);
+            Assert.Equal(5, Titles(Run(new JSonObject { Lists = { new List(t) }, Filters = { new Filter { Column = "Title", Criteria = "<>", Value = "$none" } } })).Length);
+
+            // A plain table holds no versions: its rows are read a page at a time, and whole.
+            var prefix = Unique("plain");
+            foreach (var suffix in new[] { "a", "b", "c" })
+            {
+                Dsm.InsertDataSource(new DataSourceViewModel { Key = prefix + suffix, Query = "{}" });
+            }
+            var byPrefix = new NameValueCollection { { "prefix", prefix + "%" } };
+            var plainPage = Run(new JSonObject
+            {
+                Lists = { new List("DataSource") }, Columns = { new Column("DataSource.Key", "Title") }, Filters = { new Filter { Column = "Key", Criteria = "LIKE", Value = "$prefix" } },
+                Sorting = { new Sorting { Column = "[Key]", Direction = SortDirection.Desc } }, Paging = new Paging { PageIndex = "1", PageItems = 2 }
+            }, byPrefix);
+            Assert.Equal(new[] { prefix + "c", prefix + "b" }, Titles(plainPage));
+            Assert.Equal("3", plainPage.OutParameters["TotalRow"]);
+            var plainAll = new JSonObject { Lists = { new List("DataSource") }, Columns = { new Column("DataSource.Key", "Title") }, Filters = { new Filter { Column = "Key", Criteria = "LIKE", Value = "$prefix" } } };
+            Assert.Equal(new[] { prefix + "a", prefix + "b", prefix + "c" }, Titles(Run(plainAll, byPrefix)).OrderBy(k => k));
         }
 
         // Job 4: a live site (a second host, IsLiveSite=true) reads the published version from the live table; the admin site, the newer draft.

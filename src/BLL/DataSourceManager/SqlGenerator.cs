@@ -462,7 +462,7 @@ namespace BLL.DataSourceManager
                                 item
                                     .ToValue(InParameters)
                                     .Split('=')
-                                    .Select(i => i.Trim()).ToArray();
+                                    .Select(i => item.IsParmetric(InParameters) ? i.Trim().QuoteName() : i.Trim()).ToArray();
                             var onItem0 = GetTableName(onItem[0]) + "." + GetColumnName(onItem[0]);
                             var onItem1 = GetTableName(onItem[1]) + "." + GetColumnName(onItem[1]);
                             sb.Append(onItem0);
@@ -505,7 +505,7 @@ namespace BLL.DataSourceManager
             foreach (var column in JSonObject.Columns)
             {
 
-                var replaceVariable = column.Name.ToValue(InParameters);
+                var replaceVariable = column.Name.ToName(InParameters);
                 var columnName = GetColumnName(replaceVariable);
                 if (columnName.IsNull())
                 {
@@ -910,7 +910,7 @@ namespace BLL.DataSourceManager
                 var param = GetParamName(column.Name, column.Value);
 
                 stringBuilder.Append("[");
-                stringBuilder.Append(column.Name.ToValue(InParameters));
+                stringBuilder.Append(column.Name.ToValue(InParameters)?.Replace("]", "]]"));
                 stringBuilder.Append("]");
                 stringBuilder.Append("=");
                 stringBuilder.Append(param);
@@ -1034,12 +1034,12 @@ namespace BLL.DataSourceManager
                 {
                     if (filter.Criteria == "<>")
                     {
-                        stringBuilder.Append(filter.Column.ToValue(InParameters));
-                        stringBuilder.Append(" <> NULL");
+                        stringBuilder.Append(filter.Column.ToName(InParameters));
+                        stringBuilder.Append(" IS NOT NULL");
                     }
                     else
                     {
-                        stringBuilder.Append(filter.Column.ToValue(InParameters));
+                        stringBuilder.Append(filter.Column.ToName(InParameters));
                         stringBuilder.Append(" ");
                         stringBuilder.Append(" IS ");
                         stringBuilder.Append(" ");
@@ -1049,7 +1049,7 @@ namespace BLL.DataSourceManager
                 else
                 {
                     paramName = GetParamName(filter.Column, filter.Value);
-                    stringBuilder.Append(filter.Column.ToValue(InParameters));
+                    stringBuilder.Append(filter.Column.ToName(InParameters));
                     stringBuilder.Append(" ");
                     stringBuilder.Append(filter.Criteria);
                     stringBuilder.Append(" ");

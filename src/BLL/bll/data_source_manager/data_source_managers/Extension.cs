@@ -1,4 +1,5 @@
 using System.Collections.Specialized;
+using System.Linq;
 using System.Text;
 using MCMS.Common.Extension;
 
@@ -45,6 +46,24 @@ namespace BLL.DataSourceManager
             }
 
             return value;
+        }
+
+        // A name that the caller's parameters give goes into the SQL text quoted, so that it stays a name.
+        public static string ToName(this object obj, NameValueCollection inParameters)
+        {
+            var value = obj.ToValue(inParameters);
+            if (value == null || !obj.IsParmetric(inParameters))
+            {
+                return value;
+            }
+
+            return value.QuoteName();
+        }
+
+        // Each part of a (table.column) name in brackets, a closing bracket doubled.
+        public static string QuoteName(this string name)
+        {
+            return string.Join(".", name.Split('.').Select(part => "[" + part.Trim('[', ']', ' ').Replace("]", "]]") + "]"));
         }
 
         public static StringBuilder TrimLast(this StringBuilder builder, int lenght)
