@@ -71,11 +71,11 @@ namespace BLL
         {
             using (var bso = new ModuleBSO())
             {
-                Module modulebasemodel = bso.Find<Module>(c => c.Id == id);
-                if (modulebasemodel == null)
+                Module moduleDbModel = bso.Find<Module>(c => c.Id == id);
+                if (moduleDbModel == null)
                     return null;
                 ModuleViewModel model = new ModuleViewModel();
-                model.InjectFrom(modulebasemodel);
+                model.InjectFrom(moduleDbModel);
                 return model;
             }
         }

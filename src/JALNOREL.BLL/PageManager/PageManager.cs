@@ -13,9 +13,9 @@ namespace BLL
     {
         public static PageViewModel GetPageById(int id)
         {
-            using (var navigationBso = new PageBSO())
+            using (var pageBso = new PageBSO())
             {
-                Page page = navigationBso.Find<Page>(x => x.Id == id);
+                Page page = pageBso.Find<Page>(x => x.Id == id);
 
                 if (page == null) return null;
 
@@ -27,9 +27,9 @@ namespace BLL
 
         public static Page Update(Page page)
         {
-            using (PageBSO navigationBso = new PageBSO())
+            using (PageBSO pageBso = new PageBSO())
             {
-                if (navigationBso.Update(page) > 0)
+                if (pageBso.Update(page) > 0)
                 {
                     return page;
                 }
@@ -39,9 +39,9 @@ namespace BLL
 
         public static Page Insert(Page page)
         {
-            using (PageBSO navigationBso = new PageBSO())
+            using (PageBSO pageBso = new PageBSO())
             {
-                if (navigationBso.Insert(page) > 0)
+                if (pageBso.Insert(page) > 0)
                 {
                     return page;
                 }
@@ -52,13 +52,13 @@ namespace BLL
         public static bool Delete(Page page)
         {
             bool returnObj = false;
-            using (PageBSO navigationBso = new PageBSO())
+            using (PageBSO pageBso = new PageBSO())
             {
-                returnObj = navigationBso.Delete(page);
+                returnObj = pageBso.Delete(page);
 
                 if (returnObj)
                 {
-                    returnObj = navigationBso.Delete(x => x.ParentPageId == page.Id);
+                    returnObj = pageBso.Delete(x => x.ParentPageId == page.Id);
                 }
             }
             return returnObj;
@@ -152,8 +152,8 @@ namespace BLL
             using (var pagePluginPropertyBso = new PagePluginPropertyBso())
             {
                 var model = new PagePluginPropertyViewModel();
-                var ppv = pagePluginPropertyBso.Find<PagePluginProperty>(i => i.Id == pagePluginPropertyId);
-                model.InjectFrom(ppv);
+                var pagePluginProperty = pagePluginPropertyBso.Find<PagePluginProperty>(i => i.Id == pagePluginPropertyId);
+                model.InjectFrom(pagePluginProperty);
                 return model;
             }
         }
@@ -170,27 +170,25 @@ namespace BLL
 
         public static bool DeletePagePlugşn(PagePluginViewModel pagePlugin)
         {
-            bool b = false;
             using (var pagePluginBso = new PagePluginBSO())
             {
                 var entity = new PagePlugin();
                 entity.InjectFrom(pagePlugin);
-                b = pagePluginBso.Delete(entity);
+                return pagePluginBso.Delete(entity);
             }
-            return b;
         }
 
-        public static PagePluginPropertyViewModel InsertPagePluginProperty(PagePluginPropertyViewModel pop)
+        public static PagePluginPropertyViewModel InsertPagePluginProperty(PagePluginPropertyViewModel pagePluginPropertyViewModel)
         {
             using (var pagePluginPropertyBso = new PagePluginPropertyBso())
             {
-                var pu = new PagePluginProperty();
-                pu.InjectFrom(pop);
-                pu.UpdateDate = DateTime.Now;
-                if (pagePluginPropertyBso.Insert(pu) > 0)
+                var pagePluginProperty = new PagePluginProperty();
+                pagePluginProperty.InjectFrom(pagePluginPropertyViewModel);
+                pagePluginProperty.UpdateDate = DateTime.Now;
+                if (pagePluginPropertyBso.Insert(pagePluginProperty) > 0)
                 {
-                    pop.Id = pu.Id;
-                    return pop;
+                    pagePluginPropertyViewModel.Id = pagePluginProperty.Id;
+                    return pagePluginPropertyViewModel;
                 }
                 return null;
             }

@@ -28,28 +28,28 @@ namespace BLL
 
         public static RoleViewModel GetRoleById(Guid id)
         {
-            using (var cm = new RoleBSO())
+            using (var roleBso = new RoleBSO())
             {
-                var ut = cm.Find<Role>(x => x.Id == id);
-                if (ut == null)
+                var role = roleBso.Find<Role>(x => x.Id == id);
+                if (role == null)
                     return null;
                 RoleViewModel model = new RoleViewModel();
-                model.InjectFrom(ut);
+                model.InjectFrom(role);
                 return model;
             }
         }
 
         public static RoleViewModel InsertRole(RoleViewModel role)
         {
-            using (RoleBSO contentType = new RoleBSO())
+            using (RoleBSO roleBso = new RoleBSO())
             {
 
-                Role roleModelModel = new Role();
-                roleModelModel.InjectFrom(role);
+                Role roleDbModel = new Role();
+                roleDbModel.InjectFrom(role);
 
-                if (contentType.Insert(roleModelModel) > 0)
+                if (roleBso.Insert(roleDbModel) > 0)
                 {
-                    role.Id = roleModelModel.Id;
+                    role.Id = roleDbModel.Id;
                     return role;
 
                 }
@@ -62,10 +62,10 @@ namespace BLL
             using (RoleBSO roleBso = new RoleBSO())
             {
 
-                Role roleModelModel = new Role();
-                roleModelModel.InjectFrom(role);
+                Role roleDbModel = new Role();
+                roleDbModel.InjectFrom(role);
 
-                if (roleBso.Update(roleModelModel) > 0)
+                if (roleBso.Update(roleDbModel) > 0)
                 {
 
                     return role;
@@ -77,15 +77,15 @@ namespace BLL
 
         public static int DeleteRole(Guid id)
         {
-            using (RoleBSO contentType = new RoleBSO())
+            using (RoleBSO roleBso = new RoleBSO())
             {
-                Role roleModelModel = new Role();
-                roleModelModel.InjectFrom(GetRoleById(id));
+                Role roleDbModel = new Role();
+                roleDbModel.InjectFrom(GetRoleById(id));
 
                 try
                 {
-                    roleModelModel.IsActive = false;
-                    return contentType.Update(roleModelModel) > 0 ? 1 : 0;
+                    roleDbModel.IsActive = false;
+                    return roleBso.Update(roleDbModel) > 0 ? 1 : 0;
 
                 }
                 catch (Exception)
@@ -97,13 +97,13 @@ namespace BLL
 
         public static bool ControlSlug(string slug, Guid id)
         {
-            using (RoleBSO cb = new RoleBSO())
+            using (RoleBSO roleBso = new RoleBSO())
             {
-                var c = cb.Find<Role>(x => x.Slug == slug);
+                var role = roleBso.Find<Role>(x => x.Slug == slug);
 
-                if (c != null)
+                if (role != null)
                 {
-                    if (c.Id == id)
+                    if (role.Id == id)
                         return false;
                     else
                         return true;
