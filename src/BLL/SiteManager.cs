@@ -19,8 +19,8 @@ namespace BLL
             using (var bso = new SiteLanguageBSO())
             {
                 var model = new SiteLanguageViewModel();
-                var siteLanguages = bso.Find(x => x.Id == id);
-                model.InjectFrom(siteLanguages);
+                var siteLanguage = bso.Find(x => x.Id == id);
+                model.InjectFrom(siteLanguage);
                 return model;
             }
         }
@@ -61,9 +61,9 @@ namespace BLL
 
         public static List<PageViewModel> GetActivePages()
         {
-            using (var DPP = new PageBSO())
+            using (var pageBso = new PageBSO())
             {
-                return DPP.GetList(x => x.IsActive == true).ToModel<Page, PageViewModel>();
+                return pageBso.GetList(x => x.IsActive == true).ToModel<Page, PageViewModel>();
             }
         }
 
@@ -119,12 +119,12 @@ namespace BLL
 
         public static SiteLanguageViewModel GetSiteLanguagesBySlug(string slug)
         {
-            using (var siteLBSO = new SiteLanguageBSO())
+            using (var siteLanguageBso = new SiteLanguageBSO())
             {
-                var obj = siteLBSO.Find(i => i.Slug == (((slug == null) || (slug.Trim() == String.Empty)) ? null : slug));
-                var siteLanguages = new SiteLanguageViewModel();
-                siteLanguages.InjectFrom(obj);
-                return siteLanguages;
+                var obj = siteLanguageBso.Find(i => i.Slug == (((slug == null) || (slug.Trim() == String.Empty)) ? null : slug));
+                var siteLanguage = new SiteLanguageViewModel();
+                siteLanguage.InjectFrom(obj);
+                return siteLanguage;
             }
         }
 

@@ -18,9 +18,9 @@ namespace BLL
                 foreach (var item in taskListModel.TaskList)
                 {
                     var siteLanguage = SiteManager.GetSiteLanguagesBySlug(defaultLanguage);
-                    var newsListItem = ListManager.GetListItemByListIdContentIdSitelanguageId(item.ListId, item.ContentId, siteLanguage.ContentId);
+                    var listItem = ListManager.GetListItemByListIdContentIdSitelanguageId(item.ListId, item.ContentId, siteLanguage.ContentId);
 
-                    item.Title = newsListItem["Title"];
+                    item.Title = listItem["Title"];
                 }
  
                 return taskListModel;
@@ -50,7 +50,7 @@ namespace BLL
                 bleTask.ListId = listId;
                 bleTask.WfId = workflow.Id;
                 bleTask.BundleGuid = bundleGuid;
-                bleTask.AssignedTo = (Guid?)userId;
+                bleTask.AssignedTo = userId;
                 bleTask.AssignedDate = DateTime.Now;
                 bleTask.TaskType = (int)taskType;
                 bleTask.IsTerminated = false;
@@ -92,7 +92,7 @@ namespace BLL
                         return null;
 
                     bleTask.BundleGuid = bundleGuid;
-                    bleTask.AssignedTo = (Guid?)userId;
+                    bleTask.AssignedTo = userId;
                     bleTask.AssignedDate = DateTime.Now;
                     bleTask.UpdateBy = userId;
                     bleTask.UpdateDate = DateTime.Now;
@@ -115,7 +115,7 @@ namespace BLL
                     bleTask.ListId = listId;
                     bleTask.WfId = workflow.Id;
                     bleTask.BundleGuid = bundleGuid;
-                    bleTask.AssignedTo = (Guid?)userId;
+                    bleTask.AssignedTo = userId;
                     bleTask.AssignedDate = DateTime.Now;
                     bleTask.TaskType = (int)taskType;
                     bleTask.IsTerminated = false;
@@ -151,9 +151,9 @@ namespace BLL
 
             ListManager.UpdateContent(content);
             ListManager.TakeVersionCopy(listId, contentId, bundleGuid);
-            using (var tHbso = new TaskHistoryBSO())
+            using (var taskHistoryBso = new TaskHistoryBSO())
             {
-                tHbso.InsertTaskHistoryFromTask(taskModel, (int)TaskOperationType.TakeOver, null);
+                taskHistoryBso.InsertTaskHistoryFromTask(taskModel, (int)TaskOperationType.TakeOver, null);
             }
 
             return taskModel;

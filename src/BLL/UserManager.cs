@@ -19,9 +19,9 @@ namespace BLL
             try
             {
                 retModel = new AccountViewModel();
-                using (var DUS = new UserBSO())
+                using (var userBso = new UserBSO())
                 {
-                    var user = DUS.Find(c => c.Slug == username && c.Password == password);
+                    var user = userBso.Find(c => c.Slug == username && c.Password == password);
                     if (user == null)
                     {
                         retModel.Status = false;
@@ -30,7 +30,7 @@ namespace BLL
                     var userModel = new UserViewModel();
                     userModel.InjectFrom(user);
                     retModel.User = userModel;
-                    retModel.UserRoleSites = DUS.GetByUserId(user.Id);
+                    retModel.UserRoleSites = userBso.GetByUserId(user.Id);
                     retModel.Status = true;
                     return retModel;
                 }
@@ -46,9 +46,9 @@ namespace BLL
         public static AccountViewModel GetAccountByUserName(string userName)
         {
             var retModel = new AccountViewModel();
-            using (var DUS = new UserBSO())
+            using (var userBso = new UserBSO())
             {
-                var user = DUS.Find(c => c.Slug == userName);
+                var user = userBso.Find(c => c.Slug == userName);
                 if (user == null)
                     return retModel;
 
@@ -62,7 +62,7 @@ namespace BLL
                     return retModel;
                 }
 
-                retModel.UserRoleSites = DUS.GetByUserId(retModel.User.Id);
+                retModel.UserRoleSites = userBso.GetByUserId(retModel.User.Id);
                 retModel.Status = true;
 
                 return retModel;
@@ -165,11 +165,11 @@ namespace BLL
 
         public static int UserRoleDelete(Guid id)
         {
-            using (var DURS = new UserRoleBSO())
+            using (var userRoleBso = new UserRoleBSO())
             {
                 try
                 {
-                    DURS.Delete(x => x.Id == id);
+                    userRoleBso.Delete(x => x.Id == id);
                     return 1;
                 }
                 catch (Exception)
@@ -182,10 +182,10 @@ namespace BLL
         public static UserRoleViewModel GetUserRoleById(Guid id)
         {
 
-            using (var DURS = new UserRoleBSO())
+            using (var userRoleBso = new UserRoleBSO())
             {
                 var returnModel = new UserRoleViewModel();
-                var obj = DURS.Find(x => x.Id == id);
+                var obj = userRoleBso.Find(x => x.Id == id);
                 if (obj == null)
                     return null;
                 returnModel.InjectFrom(obj);
@@ -195,11 +195,11 @@ namespace BLL
 
         public static int DeleteUserRoleByRoleId(Guid roleId)
         {
-            using (var DURS = new UserRoleBSO())
+            using (var userRoleBso = new UserRoleBSO())
             {
                 try
                 {
-                    DURS.Delete(x => x.RoleId == roleId);
+                    userRoleBso.Delete(x => x.RoleId == roleId);
                     return 1;
                 }
                 catch (Exception)
