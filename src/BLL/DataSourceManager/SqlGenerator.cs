@@ -296,7 +296,7 @@ namespace BLL.DataSourceManager
             string distinct = null;
             if (JSonObject.Distinct)
             {
-                distinct = string.Format("DISTINCT ");
+                distinct = "DISTINCT ";
             }
             if (JSonObject.Limit == 0)
             {
@@ -363,10 +363,10 @@ namespace BLL.DataSourceManager
             else if (IsListTable)
             {
                 var selectFieldsForTemp = GetSelectFieldsForTemp();
-                var selecOrderTemp = GetSelectFieldsForCte();
+                var selectFieldsForCte = GetSelectFieldsForCte();
                 SqlParams.SqlString = SQL.SELECT(selectFieldsForTemp)
                     .FROM(
-                        SQL.SELECT(distinct).Append(count).Append(selecOrderTemp).Append(selectJoin).WHERE()
+                        SQL.SELECT(distinct).Append(count).Append(selectFieldsForCte).Append(selectJoin).WHERE()
                             ._If(!string.IsNullOrWhiteSpace(where), where),
                         "TEMP"
                         ).WHERE("PartRow = 1")
@@ -374,8 +374,7 @@ namespace BLL.DataSourceManager
             }
             else
             {
-                 var selecOrderTemp = GetSelectFields();
-                SqlParams.SqlString = SQL.SELECT(distinct).Append(limit).Append(selecOrderTemp).Append(selectJoin).WHERE()
+                SqlParams.SqlString = SQL.SELECT(distinct).Append(limit).Append(selectFields).Append(selectJoin).WHERE()
                     ._If(!string.IsNullOrWhiteSpace(where), where)
                     .ORDER_BY()
                     ._If(!string.IsNullOrWhiteSpace(selectOrder), selectOrder)
@@ -390,21 +389,21 @@ namespace BLL.DataSourceManager
         {
             var operationResult = new OperationResult(ResultCode.Success);
             bool containVariable = false;
-            foreach (var containVariabList in ListOfTable)
+            foreach (var tableList in ListOfTable)
             {
-                List containVariabJsonsR = null;
+                List queryList = null;
                 foreach (var json in JSonObject.Lists)
                 {
                     json.Name = json.Name.Replace("[", "").Replace("]", "");
-                    if (json.Name.Trim(']', '[', ' ') == containVariabList.TableName)
+                    if (json.Name.Trim(']', '[', ' ') == tableList.TableName)
                     {
-                        containVariabJsonsR = json;
+                        queryList = json;
                         break;
                     }
 
 
                 }
-                if (containVariabJsonsR != null && containVariabList.ContainsVariable)
+                if (queryList != null && tableList.ContainsVariable)
                 {
                     containVariable = true;
                     break;
@@ -444,10 +443,10 @@ namespace BLL.DataSourceManager
             }
             foreach (var from in JSonObject.Lists)
             {
-                from.Name = GetTableName(@from.Name);
+                from.Name = GetTableName(from.Name);
                 if (from.ShortName.IsNull())
                 {
-                    from.ShortName = @from.Name;
+                    from.ShortName = from.Name;
                 }
 
                 if (from.JoinType != JoinType.None)
@@ -496,7 +495,7 @@ namespace BLL.DataSourceManager
                     var columnNames = DataSourceManager.GetColumnNameByTableName(tableName);
                     foreach (var name in columnNames)
                     {
-                        var colName = @tableName + "." + name;
+                        var colName = tableName + "." + name;
                         JSonObject.Columns.Add(new Column(colName, ""));
                     }
                 }
@@ -529,11 +528,11 @@ namespace BLL.DataSourceManager
                 {
                     if (JSonObject.Columns.Where(i => i.As.ToValue(InParameters) == columnName).Any())
                     {
-                        var columna = column.Name.Replace("[", "");
-                        columna = columna.Replace("]", "");
-                        columna = columna.Replace('.', '_');
-                        columna = "[" + columna + "]";
-                        column.As = columna;
+                        var alias = column.Name.Replace("[", "");
+                        alias = alias.Replace("]", "");
+                        alias = alias.Replace('.', '_');
+                        alias = "[" + alias + "]";
+                        column.As = alias;
                     }
                     else
                     {
@@ -543,11 +542,11 @@ namespace BLL.DataSourceManager
                 else
                 {
 
-                    var columna = column.As.Replace("[", "");
-                    columna = columna.Replace("]", "");
-                    columna = columna.Replace('.', '_');
-                    columna = "[" + columna + "]";
-                    column.As = columna;
+                    var alias = column.As.Replace("[", "");
+                    alias = alias.Replace("]", "");
+                    alias = alias.Replace('.', '_');
+                    alias = "[" + alias + "]";
+                    column.As = alias;
                 }
             }
             if (!IsLiveSite)
@@ -626,8 +625,8 @@ namespace BLL.DataSourceManager
                 var result = false;
                 foreach (var item in JSonObject.Lists)
                 {
-                    var room = item.Name.ToLower().Trim(']', '[', ' ');
-                    if (lists.Contains(room) || room.Contains(TableExtensionName.ToLower()))
+                    var tableName = item.Name.ToLower().Trim(']', '[', ' ');
+                    if (lists.Contains(tableName) || tableName.Contains(TableExtensionName.ToLower()))
                     {
                         result = true;
                         break;
@@ -643,12 +642,12 @@ namespace BLL.DataSourceManager
             var indexOf = columnFullName.IndexOf('.');
             if (indexOf <= 0) return columnFullName;
 
-            var xxx = columnFullName.Substring(indexOf + 1, columnFullName.Length - 1 - indexOf);
-            if (!xxx.Contains("[") || !xxx.Contains("]"))
+            var columnName = columnFullName.Substring(indexOf + 1, columnFullName.Length - 1 - indexOf);
+            if (!columnName.Contains("[") || !columnName.Contains("]"))
             {
-                xxx = "[" + xxx + "]";
+                columnName = "[" + columnName + "]";
             }
-            return xxx;
+            return columnName;
         }
 
         private string GetTableName(string columnFullName)
@@ -736,7 +735,6 @@ namespace BLL.DataSourceManager
         private string GetSelectFieldsForTemp()
         {
             var order = GetSelectTempOrder();
-            var first = JSonObject.Lists.First(i => i.JoinType == JoinType.None);
             StringBuilder stringBuilder = new StringBuilder();
             foreach (Column column in JSonObject.Columns)
             {
@@ -827,10 +825,10 @@ namespace BLL.DataSourceManager
         private string GetSelectOrder()
         {
             StringBuilder stringBuilder = new StringBuilder();
-            List<Sorting> list = JSonObject.Sorting.Where(i => i.Direction == SortDirection.Desc).ToList();
-            if (list.Any())
+            List<Sorting> descending = JSonObject.Sorting.Where(i => i.Direction == SortDirection.Desc).ToList();
+            if (descending.Any())
             {
-                foreach (Sorting sorting in list)
+                foreach (Sorting sorting in descending)
                 {
                     stringBuilder.Append(" ");
                     stringBuilder.Append(sorting.Column);
@@ -838,17 +836,17 @@ namespace BLL.DataSourceManager
                 }
                 stringBuilder = stringBuilder.Remove(stringBuilder.Length - 1, 1);
             }
-            List<Sorting> list2 = JSonObject.Sorting.Where(i => i.Direction == SortDirection.Asc || i.Direction == SortDirection.None).ToList();
-            if (list2.Any())
+            List<Sorting> ascending = JSonObject.Sorting.Where(i => i.Direction == SortDirection.Asc || i.Direction == SortDirection.None).ToList();
+            if (ascending.Any())
             {
-                if (list.Count != 0)
+                if (descending.Count != 0)
                 {
                     stringBuilder.Append(',');
                 }
-                foreach (Sorting sorting2 in list2)
+                foreach (Sorting sorting in ascending)
                 {
                     stringBuilder.Append(" ");
-                    stringBuilder.Append(sorting2.Column);
+                    stringBuilder.Append(sorting.Column);
                     stringBuilder.Append(" ASC,");
                 }
                 stringBuilder = stringBuilder.Remove(stringBuilder.Length - 1, 1);
@@ -858,10 +856,10 @@ namespace BLL.DataSourceManager
         private string GetSelectTempOrder()
         {
             StringBuilder stringBuilder = new StringBuilder();
-            List<Sorting> list = JSonObject.Sorting.Where(i => i.Direction == SortDirection.Desc).ToList();
-            if (list.Any())
+            List<Sorting> descending = JSonObject.Sorting.Where(i => i.Direction == SortDirection.Desc).ToList();
+            if (descending.Any())
             {
-                foreach (Sorting sorting in list)
+                foreach (Sorting sorting in descending)
                 {
                     stringBuilder.Append(" ");
                     stringBuilder.Append("[TEMP].");
@@ -870,18 +868,18 @@ namespace BLL.DataSourceManager
                 }
                 stringBuilder = stringBuilder.Remove(stringBuilder.Length - 1, 1);
             }
-            List<Sorting> list2 = JSonObject.Sorting.Where(i => i.Direction == SortDirection.Asc || i.Direction == SortDirection.None).ToList();
-            if (list2.Any())
+            List<Sorting> ascending = JSonObject.Sorting.Where(i => i.Direction == SortDirection.Asc || i.Direction == SortDirection.None).ToList();
+            if (ascending.Any())
             {
-                if (list.Count != 0)
+                if (descending.Count != 0)
                 {
                     stringBuilder.Append(',');
                 }
-                foreach (Sorting sorting2 in list2)
+                foreach (Sorting sorting in ascending)
                 {
                     stringBuilder.Append(" ");
                     stringBuilder.Append("[TEMP].");
-                    stringBuilder.Append(GetColumnName(sorting2.Column));
+                    stringBuilder.Append(GetColumnName(sorting.Column));
                     stringBuilder.Append(" ASC,");
                 }
                 stringBuilder = stringBuilder.Remove(stringBuilder.Length - 1, 1);
@@ -897,7 +895,7 @@ namespace BLL.DataSourceManager
         {
             var operationResult = new OperationResult(ResultCode.Success);
             var from = JSonObject.Lists.FirstOrDefault(i => i.JoinType == JoinType.None);
-            if (@from == null || JSonObject.Columns.Count == 0)
+            if (from == null || JSonObject.Columns.Count == 0)
             {
                 operationResult.ResultCode = ResultCode.SqlGeneratorJoinNotFrom;
                 return operationResult;
@@ -920,7 +918,7 @@ namespace BLL.DataSourceManager
             var values = stringBuilder.TrimLast(1).ToString();
             var where = GetWhere();
 
-            SqlParams.SqlString = SQL.UPDATE(@from.Name).SET(values).WHERE(where).ToString();
+            SqlParams.SqlString = SQL.UPDATE(from.Name).SET(values).WHERE(where).ToString();
 
             operationResult.Entity = SqlParams;
             return operationResult;
@@ -956,15 +954,15 @@ namespace BLL.DataSourceManager
         private OperationResult GetDelete()
         {
             var operationResult = new OperationResult(ResultCode.Success);
-            var @from = JSonObject.Lists.FirstOrDefault(i => i.JoinType == JoinType.None);
-            if (@from == null)
+            var from = JSonObject.Lists.FirstOrDefault(i => i.JoinType == JoinType.None);
+            if (from == null)
             {
                 operationResult.ResultCode = ResultCode.SqlGeneratorJoinNotFrom;
                 return operationResult;
             }
             string where = GetWhere();
 
-            SqlParams.SqlString = SQL.DELETE_FROM(@from.Name).WHERE(where).ToString();
+            SqlParams.SqlString = SQL.DELETE_FROM(from.Name).WHERE(where).ToString();
 
             operationResult.Entity = SqlParams;
             return operationResult;
@@ -978,14 +976,14 @@ namespace BLL.DataSourceManager
         {
             var operationResult = new OperationResult(ResultCode.Success);
 
-            var @from = JSonObject.Lists.FirstOrDefault(i => i.JoinType == JoinType.None);
-            if (@from == null)
+            var from = JSonObject.Lists.FirstOrDefault(i => i.JoinType == JoinType.None);
+            if (from == null)
             {
                 operationResult.ResultCode = ResultCode.SqlGeneratorJoinNotFrom;
                 return operationResult;
             }
             var stringBuilder = new StringBuilder();
-            stringBuilder.Append(@from.Name);
+            stringBuilder.Append(from.Name);
             stringBuilder.Append("(");
             foreach (var column in JSonObject.Columns)
             {
@@ -1057,7 +1055,7 @@ namespace BLL.DataSourceManager
 
                     if (SqlParams.NameValues.Count(i => i.Name == paramName) <= 0)
                     {
-                        SqlParams.NameValues.Add(new NameValue(paramName, value.ToString()));
+                        SqlParams.NameValues.Add(new NameValue(paramName, value));
                     }
 
                 }
