@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Globalization;
 using System.Linq;
 using Omu.ValueInjecter;
 
@@ -36,11 +35,6 @@ namespace MCMS.Common.Extension
         public static bool IsNotNull(this object obj)
         {
             return !obj.IsNull();
-        }
-
-        public static int ToInt(this Enum value)
-        {
-            return Convert.ToInt32(value, CultureInfo.InvariantCulture);
         }
 
         public static string FullExceptionMessage(this Exception ex)

@@ -176,7 +176,7 @@ namespace BLL.DataSourceManager
         /// <returns></returns>
         public static List<DataTypeViewModel> GetDataTypes()
         {
-            var xx = new List<DataTypeViewModel>
+            return new List<DataTypeViewModel>
                          {
                              new DataTypeViewModel {DataTypeName = "Çok Satırlı Metin", DataType = 8, Type = typeof (string)},
                              new DataTypeViewModel {DataTypeName = "Tek Satırlı Metin", DataType = 1, Type = typeof (string)},
@@ -191,7 +191,6 @@ namespace BLL.DataSourceManager
                              new DataTypeViewModel {DataTypeName = "Evet/Hayır", DataType = 25, Type = typeof (bool)},
                              new DataTypeViewModel {DataTypeName = "Dosya", DataType = 26, Type = typeof (string)}
                          };
-            return xx;
         }
 
         /// <summary>
@@ -221,9 +220,9 @@ namespace BLL.DataSourceManager
                 {
                     Name = procedureParameter.Name.Replace("@", ""),
                     DataSourceId = 0,
-                    DataType = ConverToUnigateDataType(procedureParameter.DataType),
+                    DataType = ConvertToUnigateDataType(procedureParameter.DataType),
                     DefaultValue = null,
-                    DefaultValueViewModel = new DefaultValueModel { DataType = ConverToUnigateDataType(procedureParameter.DataType), Value = "" },
+                    DefaultValueViewModel = new DefaultValueModel { DataType = ConvertToUnigateDataType(procedureParameter.DataType), Value = "" },
                     Id = 0,
                     IsOut = procedureParameter.ParameterMode == "OUT",
                     LookupListId = 0,
@@ -234,7 +233,7 @@ namespace BLL.DataSourceManager
             }
         }
 
-        private static int ConverToUnigateDataType(string sqlDataTypeName)
+        private static int ConvertToUnigateDataType(string sqlDataTypeName)
         {
             switch (sqlDataTypeName)
             {
@@ -637,19 +636,19 @@ namespace BLL.DataSourceManager
 
         private static DataTable AssistedLink(DataTable dataTable)
         {
-            var contanisSluglist = ListManager.GetAllList()
+            var slugLists = ListManager.GetAllList()
                .Where(i => i.Type == 3).ToList();
-            if (!contanisSluglist.Any())
+            if (!slugLists.Any())
             {
                 return dataTable;
             }
             var slugDic = new Dictionary<string, string>();
-            foreach (var contanisSlug in contanisSluglist)
+            foreach (var slugList in slugLists)
             {
                 var result = GetDataSourceResult(new JSonObject
                 {
-                    Lists = { new List(contanisSlug.TableName) },
-                    Columns = { new Column(contanisSlug.TableName + ".Slug", "Key"), new Column(contanisSlug.TableName + ".Value", "Value") }
+                    Lists = { new List(slugList.TableName) },
+                    Columns = { new Column(slugList.TableName + ".Slug", "Key"), new Column(slugList.TableName + ".Value", "Value") }
                 });
                 if (result.ResultCode == ResultCode.Success)
                 {
@@ -705,7 +704,7 @@ namespace BLL.DataSourceManager
         {
             var sqlGenerator = new SqlGenerator();
             var result = sqlGenerator.GetSql(dataSourceId, null);
-            if (result.ResultCode.ToInt() == ResultCode.Success.ToInt())
+            if (result.ResultCode == ResultCode.Success)
             {
                 return (result.Entity as SqlParam).SqlString;
             }
@@ -722,7 +721,7 @@ namespace BLL.DataSourceManager
         {
             var sqlGenerator = new SqlGenerator();
             var result = sqlGenerator.GetSql(dataSource, conditionParamsAndValues);
-            if (result.ResultCode.ToInt() == ResultCode.Success.ToInt())
+            if (result.ResultCode == ResultCode.Success)
             {
                 return (result.Entity as SqlParam).SqlString;
             }
@@ -739,7 +738,7 @@ namespace BLL.DataSourceManager
         {
             var sqlGenerator = new SqlGenerator();
             var result = sqlGenerator.GetSql(jSonObject, conditionParamsAndValues);
-            if (result.ResultCode.ToInt() == ResultCode.Success.ToInt())
+            if (result.ResultCode == ResultCode.Success)
             {
                 return (result.Entity as SqlParam).SqlString;
             }

@@ -23,23 +23,23 @@ namespace BLL.DataSourceManager
 
             try
             {
-                var operationInnerMainList = jSonObject.Lists.FirstOrDefault(i => i.JoinType == JoinType.LeftJoin);
+                var mainList = jSonObject.Lists.FirstOrDefault(i => i.JoinType == JoinType.LeftJoin);
 
-                if (operationInnerMainList == null)
+                if (mainList == null)
                 {
                     operationResult.ResultCode = ResultCode.InvalidParameter;
                     return operationResult;
                 }
 
-                var tableNameForWhere = GetTableName(operationInnerMainList.Name, true);
+                var tableNameForWhere = GetTableName(mainList.Name, true);
 
-                var operationN = new JSonObject();
-                operationN.Columns.Add(new Column(tableNameForWhere + ".ContentId", "ContentId"));
-                operationN.Filters.AddRange(jSonObject.Filters);
-                operationN.Lists.Add(new List(tableNameForWhere));
+                var selectQuery = new JSonObject();
+                selectQuery.Columns.Add(new Column(tableNameForWhere + ".ContentId", "ContentId"));
+                selectQuery.Filters.AddRange(jSonObject.Filters);
+                selectQuery.Lists.Add(new List(tableNameForWhere));
 
                 var builder = new SqlGenerator();
-                var dtViewModelList = DataSourceManager.ToDataTable((SqlParam)builder.GetSql(operationN, conditionParamsAndValues).Entity)
+                var dtViewModelList = DataSourceManager.ToDataTable((SqlParam)builder.GetSql(selectQuery, conditionParamsAndValues).Entity)
                      .ToCollection<DataTableModel>();
 
                 var userId = jSonObject.User.ToValue(conditionParamsAndValues);
@@ -86,28 +86,28 @@ namespace BLL.DataSourceManager
 
             try
             {
-                List operationInnerMainList = jSonObject.Lists.FirstOrDefault(i => i.JoinType == JoinType.LeftJoin);
+                List mainList = jSonObject.Lists.FirstOrDefault(i => i.JoinType == JoinType.LeftJoin);
 
-                if (operationInnerMainList == null)
+                if (mainList == null)
                 {
                     operationResult.ResultCode = ResultCode.InvalidParameter;
                     return operationResult;
                 }
 
-                string tableNameForWhere = GetTableName(operationInnerMainList.Name, true);
+                string tableNameForWhere = GetTableName(mainList.Name, true);
 
                 Column siteLanguageColumn = jSonObject.Columns.FirstOrDefault(i => GetColumnName(i.Name) == "SiteLanguageId");
 
-                var operationN = new JSonObject();
-                operationN.Columns.Add(new Column(tableNameForWhere + ".ContentId", "ContentId"));
-                operationN.Columns.Add(new Column(tableNameForWhere + ".Title", "Title"));
-                operationN.Columns.Add(new Column(tableNameForWhere + ".SiteLanguageId", "SiteLanguageId"));
-                operationN.Filters.AddRange(jSonObject.Filters);
-                operationN.Lists.Add(new List(tableNameForWhere));
+                var selectQuery = new JSonObject();
+                selectQuery.Columns.Add(new Column(tableNameForWhere + ".ContentId", "ContentId"));
+                selectQuery.Columns.Add(new Column(tableNameForWhere + ".Title", "Title"));
+                selectQuery.Columns.Add(new Column(tableNameForWhere + ".SiteLanguageId", "SiteLanguageId"));
+                selectQuery.Filters.AddRange(jSonObject.Filters);
+                selectQuery.Lists.Add(new List(tableNameForWhere));
 
                 var builder = new SqlGenerator();
 
-                List<DataTableModel> dtViewModelList = DataSourceManager.ToDataTable((SqlParam)builder.GetSql(operationN, conditionParamsAndValues).Entity)
+                List<DataTableModel> dtViewModelList = DataSourceManager.ToDataTable((SqlParam)builder.GetSql(selectQuery, conditionParamsAndValues).Entity)
                        .ToCollection<DataTableModel>();
 
 
@@ -211,15 +211,15 @@ namespace BLL.DataSourceManager
 
             try
             {
-                List operationInnerMainList = jSonObject.Lists.FirstOrDefault(i => i.JoinType == JoinType.LeftJoin);
+                List mainList = jSonObject.Lists.FirstOrDefault(i => i.JoinType == JoinType.LeftJoin);
 
-                if (operationInnerMainList == null)
+                if (mainList == null)
                 {
                     operationResult.ResultCode = ResultCode.InvalidParameter;
                     return operationResult;
                 }
 
-                string tableNameForWhere = GetTableName(operationInnerMainList.Name, true);
+                string tableNameForWhere = GetTableName(mainList.Name, true);
 
                 var siteLanguageIdColumn = jSonObject.Columns.FirstOrDefault(i => GetColumnName(i.Name) == "SiteLanguageId");
 
