@@ -87,12 +87,12 @@ namespace BLL
         {
             using (var bso = new ListBSO())
             {
-                var contentLists = bso.Find(q => q.Id == listId);
+                var contentList = bso.Find(q => q.Id == listId);
                 var list = new ListViewModel();
 
-                if (contentLists != null)
+                if (contentList != null)
                 {
-                    list.InjectFrom(contentLists);
+                    list.InjectFrom(contentList);
                 }
 
                 return list;
@@ -500,13 +500,13 @@ namespace BLL
         {
             using (var context = new MCMSContext())
             {
-                var lc = context.ListColumns.Where(q => q.List.TableName == listName && q.FieldName == fieldName).FirstOrDefault();
+                var listColumn = context.ListColumns.Where(q => q.List.TableName == listName && q.FieldName == fieldName).FirstOrDefault();
                 
-                var list = new ListColumnViewModel();
+                var listColumnViewModel = new ListColumnViewModel();
 
-                list.InjectFrom(lc);
+                listColumnViewModel.InjectFrom(listColumn);
 
-                return list;
+                return listColumnViewModel;
             }
         }
 
@@ -949,9 +949,9 @@ namespace BLL
                         }
                         else if (listColumn.Type == 19) // Decimal
                         {
-                            decimal cimalfieldValue;
-                            if (decimal.TryParse(fieldValue, out cimalfieldValue))
-                                command.Parameters.AddWithValue("p1", cimalfieldValue);
+                            decimal decimalFieldValue;
+                            if (decimal.TryParse(fieldValue, out decimalFieldValue))
+                                command.Parameters.AddWithValue("p1", decimalFieldValue);
                             else
                                 command.Parameters.AddWithValue("p1", DBNull.Value);
                         }
@@ -1631,10 +1631,10 @@ namespace BLL
                             "History] WHERE ContentId=@ContentId ORDER By Id Desc"
                         };
                         selectCommand.Parameters.AddWithValue("ContentId", contentId);
-                        var oldBundleGuIdResult = selectCommand.ExecuteScalar();
+                        var oldBundleGuidResult = selectCommand.ExecuteScalar();
 
 
-                        if (oldBundleGuIdResult != null)
+                        if (oldBundleGuidResult != null)
                         {
                             string[] columnNames =
                                 listColumns.Where(c => c.FieldName != "Id").Select(c => c.FieldName).ToArray();
@@ -1649,7 +1649,7 @@ namespace BLL
 
 
                             command.Parameters.AddWithValue("NewBundleGuid", guid);
-                            command.Parameters.AddWithValue("OldBundleGuid", oldBundleGuIdResult);
+                            command.Parameters.AddWithValue("OldBundleGuid", oldBundleGuidResult);
                             command.ExecuteNonQuery();
 
                         }
@@ -2213,9 +2213,9 @@ namespace BLL
 
 
                             task.IsTerminated = true;
-                            var taskViewModel = new MCMS.Common.Models.DbModels.Task();
-                            taskViewModel.InjectFrom(task);
-                            taskBso.Update(taskViewModel);
+                            var taskEntity = new MCMS.Common.Models.DbModels.Task();
+                            taskEntity.InjectFrom(task);
+                            taskBso.Update(taskEntity);
                             using (var taskHistoryBso = new TaskHistoryBSO())
                             {
                                 taskHistoryBso.InsertTaskHistoryFromTask(task, (int)TaskActionType.AutoFinished);
@@ -2228,9 +2228,9 @@ namespace BLL
                             task.AssignedTo = null;
                             task.AssignedDate = null;
 
-                            var taskViewModel = new MCMS.Common.Models.DbModels.Task();
-                            taskViewModel.InjectFrom(task);
-                            taskBso.Update(taskViewModel);
+                            var taskEntity = new MCMS.Common.Models.DbModels.Task();
+                            taskEntity.InjectFrom(task);
+                            taskBso.Update(taskEntity);
                         }
                     }
                     catch (Exception e)
@@ -2686,9 +2686,9 @@ Where Id=@p0
             {
 
 
-                var contentBso = GetContentById(contentId);
+                var content = GetContentById(contentId);
 
-                var liveTaskId = contentBso.TaskId;
+                var liveTaskId = content.TaskId;
                 var task = TaskManager.GetTaskById(liveTaskId.Value);
 
 
@@ -2813,10 +2813,10 @@ Where Id=@p0
             //Task Control
 
 
-            var contentBso = GetContentById(contentId);
-            if (contentBso.TaskId != null)
+            var content = GetContentById(contentId);
+            if (content.TaskId != null)
             {
-                if (TaskManager.GetTaskById(contentBso.TaskId.Value).TaskType != ((int) taskType))
+                if (TaskManager.GetTaskById(content.TaskId.Value).TaskType != ((int) taskType))
                 {
                     result.Alerts.Add(new Alert("Başka bir amaçla başlatılan workflow içinde yayından kaldırma işlemi yapamazsınız", NotificationType.Error));
                     return result;
@@ -2849,8 +2849,8 @@ Where Id=@p0
             }
 
             
-            contentBso.TaskId = task.Id;
-            contentBso=UpdateContent(contentBso);
+            content.TaskId = task.Id;
+            content=UpdateContent(content);
 
 
 
@@ -2868,18 +2868,18 @@ Where Id=@p0
                     {
 
                         DeleteListItemFromLive(listId, contentId);
-                            contentBso.TaskId = null;
-                        contentBso.IsLive = false;
+                            content.TaskId = null;
+                        content.IsLive = false;
                             if (taskType==TaskType.Delete)
-                                contentBso.IsDeleted = true;
+                                content.IsDeleted = true;
 
                       
                        
                         var contentEntity = new Content();
-                        contentEntity.InjectFrom(contentBso);
-                        using (var contentBsoObj = new ContentBSO())
+                        contentEntity.InjectFrom(content);
+                        using (var contentBso = new ContentBSO())
                         {
-                            contentBsoObj.Update(contentEntity);
+                            contentBso.Update(contentEntity);
 
                         }
 
@@ -2890,9 +2890,9 @@ Where Id=@p0
                         }
 
                         task.IsTerminated = true;
-                        var taskObj = new MCMS.Common.Models.DbModels.Task();
-                        taskObj.InjectFrom(task);
-                        taskBso.Update(taskObj);
+                        var taskEntity = new MCMS.Common.Models.DbModels.Task();
+                        taskEntity.InjectFrom(task);
+                        taskBso.Update(taskEntity);
                         
                     }
                     else
@@ -2908,9 +2908,9 @@ Where Id=@p0
                         task.AssignedDate = null;
 
 
-                        var taskObj = new MCMS.Common.Models.DbModels.Task();
-                        taskObj.InjectFrom(task);
-                        taskBso.Update(taskObj);
+                        var taskEntity = new MCMS.Common.Models.DbModels.Task();
+                        taskEntity.InjectFrom(task);
+                        taskBso.Update(taskEntity);
                     }
 
                     result.ResultType = ResultType.Success;
@@ -3071,7 +3071,7 @@ Where Id=@p0
                 var list = GetListById(listId);
                 var listColumns = GetListColumnsByListId(listId);
 
-                var isLiveTask = TaskManager.GetTaskById(GetContentById(contentId).TaskId.Value);
+                var liveTask = TaskManager.GetTaskById(GetContentById(contentId).TaskId.Value);
 
 
 
@@ -3093,12 +3093,12 @@ Where Id=@p0
                           Where TaskId=@TaskId AND WfId=@WfId And ActionType=2 ORDER BY Id DESC
                         "
                         };
-                        selectCommand.Parameters.AddWithValue("TaskId", isLiveTask.Id);
-                        selectCommand.Parameters.AddWithValue("WfId", isLiveTask.WfId);
-                        var oldBundleGuIdResult = selectCommand.ExecuteScalar();
+                        selectCommand.Parameters.AddWithValue("TaskId", liveTask.Id);
+                        selectCommand.Parameters.AddWithValue("WfId", liveTask.WfId);
+                        var oldBundleGuidResult = selectCommand.ExecuteScalar();
 
 
-                        if (oldBundleGuIdResult != null)
+                        if (oldBundleGuidResult != null)
                         {
                             string[] columnNames =
                                 listColumns.Where(c => c.FieldName != "Id").Select(c => c.FieldName).ToArray();
@@ -3112,7 +3112,7 @@ Where Id=@p0
 
 
                             command.Parameters.AddWithValue("BundleGuid", guid);
-                            command.Parameters.AddWithValue("OldBundleGuid", oldBundleGuIdResult);
+                            command.Parameters.AddWithValue("OldBundleGuid", oldBundleGuidResult);
                             command.ExecuteNonQuery();
 
                         }
@@ -3315,7 +3315,7 @@ Where Id=@p0
                 try
                 {
                     Guid nextWorkflowRoleid = Guid.Empty;
-                    int listWorflowCounter = 0;
+                    int listWorkflowCounter = 0;
 
 
                    
@@ -3325,18 +3325,18 @@ Where Id=@p0
 
                         if (listWorkflow.RoleId == roleid)
                         {
-                            if ((listWorflowCounter + 1) >= listWorkflows.Count)
+                            if ((listWorkflowCounter + 1) >= listWorkflows.Count)
                             {
                                 break;
                             }
                             else
                             {
-                                nextWorkflowRoleid = listWorkflows[listWorflowCounter + 1].RoleId;
+                                nextWorkflowRoleid = listWorkflows[listWorkflowCounter + 1].RoleId;
                                 break;
 
                             }
                         }
-                        listWorflowCounter++;
+                        listWorkflowCounter++;
                     }
 
                     return nextWorkflowRoleid;
@@ -3357,22 +3357,22 @@ Where Id=@p0
                 try
                 {
 
-                    int listWorflowCounter = 0;
+                    int listWorkflowCounter = 0;
 
                     var listWorkflows = (bso.GetList(lw => lw.ListId == listId).OrderBy(lw => lw.Order)).ToList();
                     foreach (var listWorkflow in listWorkflows)
                     {
 
-                        if (listWorkflow.RoleId == roleid && (listWorflowCounter - 1) >= 0)
+                        if (listWorkflow.RoleId == roleid && (listWorkflowCounter - 1) >= 0)
                         {
 
-                            var results = new ListWorkflowViewModel();
+                            var previousWorkflow = new ListWorkflowViewModel();
 
 
-                            results.InjectFrom(listWorkflows[listWorflowCounter - 1]);
-                            return results;
+                            previousWorkflow.InjectFrom(listWorkflows[listWorkflowCounter - 1]);
+                            return previousWorkflow;
                         }
-                        listWorflowCounter++;
+                        listWorkflowCounter++;
                     }
 
 
