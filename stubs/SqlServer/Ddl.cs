@@ -1,6 +1,6 @@
 namespace SqlServerStandIn;
 
-// DDL (tsql.md D1-D6): tables, column changes, sp_rename, stored procedures.
+// DDL: tables, column changes, sp_rename, stored procedures.
 public sealed partial class Session
 {
     void Ddl(List<Tok> src)
@@ -53,7 +53,7 @@ public sealed partial class Session
         Exec("CREATE TABLE " + t[2].Sql() + " (" + string.Join(", ", defs) + ")");
     }
 
-    // D1: one column definition -> SQLite (declared type carries the T-SQL type).
+    // One column definition -> SQLite (declared type carries the T-SQL type).
     static string ColumnDefinition(List<Tok> item, string identityCol)
     {
         var name = item[0];
@@ -199,7 +199,7 @@ public sealed partial class Session
         }
     }
 
-    // D5: sp_rename 'table.column', 'new', 'COLUMN'.
+    // sp_rename 'table.column', 'new', 'COLUMN'.
     void Rename(string objName, string newName, string objType)
     {
         var parts = Lexer.Tokenize(objName).Where(x => x.IsName).Select(x => x.Text).ToList();
@@ -286,7 +286,7 @@ public sealed partial class Session
         }
     }
 
-    // D6: run a stored procedure by name with the RPC's (or EXEC's) arguments.
+    // Run a stored procedure by name with the RPC's (or EXEC's) arguments.
     bool RunProcedure(string name, List<Param> args, TdsWriter w)
     {
         try

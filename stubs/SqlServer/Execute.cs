@@ -129,7 +129,7 @@ public sealed partial class Session
         return v != null && (long)v > 0;
     }
 
-    // T4: result column names and types.
+    // Result column names and types.
     List<Col> ResultColumns(List<Tok> st, SqliteDataReader reader, List<object[]> data)
     {
         var items = SelectItems(st);

@@ -6,7 +6,7 @@ using Microsoft.Data.Sqlite;
 
 namespace SqlServerStandIn;
 
-// App-defined SQLite functions and collations where SQL Server's semantics differ (tsql.md S8-S10, T1).
+// App-defined SQLite functions and collations where SQL Server's semantics differ.
 public static class Functions
 {
     static readonly CompareInfo Compare = CultureInfo.InvariantCulture.CompareInfo;
@@ -20,7 +20,7 @@ public static class Functions
 
     const string UserTables = "m.type = 'table' AND m.name NOT LIKE 'sqlite%' AND substr(m.name, 1, 2) <> '__'";
 
-    // D7: the catalog views (the columns the project's queries read), answered from SQLite's schema and the procedure registry.
+    // The catalog views (the columns the project's queries read), answered from SQLite's schema and the procedure registry.
     static readonly string Views =
         "CREATE TEMP VIEW INFORMATION_SCHEMA_TABLES AS SELECT m.name COLLATE NOCASE AS TABLE_NAME FROM main.sqlite_master m WHERE " + UserTables + ";"
         + "CREATE TEMP VIEW INFORMATION_SCHEMA_COLUMNS AS SELECT m.name COLLATE NOCASE AS TABLE_NAME, "

@@ -236,7 +236,7 @@ public static class Lexer
         "SELECT", "INSERT", "UPDATE", "DELETE", "EXEC", "EXECUTE", "CREATE", "ALTER", "DROP", "WITH"
     };
 
-    // L4: split a batch into statements at ';' and before statement keywords at depth 0.
+    // Split a batch into statements at ';' and before statement keywords at depth 0.
     public static List<List<Tok>> Split(List<Tok> toks)
     {
         var result = new List<List<Tok>>();

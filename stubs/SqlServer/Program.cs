@@ -1,8 +1,8 @@
 // A plain stand-in for SQL Server, for this project's tests and example only: it is NOT SQL Server.
 // It speaks enough TDS (PRELOGIN without TLS, LOGIN7 with SQL authentication, SQL batches, RPC sp_executesql
 // and RPC by procedure name, transaction manager requests) on 127.0.0.1 for System.Data.SqlClient and
-// Entity Framework 6, and runs the T-SQL this project sends on SQLite, translated token by token
-// (see shared/gaps/tsql.md). Statements it cannot translate fail with an ERROR that names them.
+// Entity Framework 6, and runs the T-SQL this project sends on SQLite, translated token by token.
+// Statements it cannot translate fail with an ERROR that names them.
 // Usage: SqlServer <port> <database file> [script.sql ...]   (scripts are split into batches on GO lines)
 using System.Net;
 using System.Net.Sockets;

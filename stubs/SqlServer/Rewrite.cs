@@ -2,7 +2,7 @@ using Microsoft.Data.Sqlite;
 
 namespace SqlServerStandIn;
 
-// Token rewriting of one T-SQL statement into SQLite text (tsql.md L2-L5, S1-S10).
+// Token rewriting of one T-SQL statement into SQLite text.
 public sealed partial class Session
 {
     Dictionary<string, HashSet<string>> columnTypes;
@@ -39,7 +39,7 @@ public sealed partial class Session
         return tr;
     }
 
-    // L3: drop dbo (and a database name before it); INFORMATION_SCHEMA.X -> the INFORMATION_SCHEMA_X view.
+    // Drop dbo (and a database name before it); INFORMATION_SCHEMA.X -> the INFORMATION_SCHEMA_X view.
     static void NormalizeNames(List<Tok> t)
     {
         for (int i = 0; i + 2 < t.Count; i++)
@@ -64,7 +64,7 @@ public sealed partial class Session
         }
     }
 
-    // L5: table hints WITH (NOLOCK, ...).
+    // Table hints WITH (NOLOCK, ...).
     static void RemoveHints(List<Tok> t)
     {
         for (int i = 1; i + 1 < t.Count; i++)
@@ -150,7 +150,7 @@ public sealed partial class Session
         }
     }
 
-    // S1: SELECT [DISTINCT] TOP n / TOP (n) -> LIMIT n at the end of that SELECT.
+    // SELECT [DISTINCT] TOP n / TOP (n) -> LIMIT n at the end of that SELECT.
     static void RewriteTop(List<Tok> t)
     {
         for (int i = 0; i < t.Count; i++)
@@ -212,7 +212,7 @@ public sealed partial class Session
         }
     }
 
-    // S2: OFFSET n ROWS [FETCH NEXT m ROWS ONLY] -> LIMIT m OFFSET n.
+    // OFFSET n ROWS [FETCH NEXT m ROWS ONLY] -> LIMIT m OFFSET n.
     static void RewriteOffset(List<Tok> t)
     {
         for (int i = 0; i < t.Count; i++)
@@ -250,7 +250,7 @@ public sealed partial class Session
         "lower", "upper", "ltrim", "rtrim", "substr", "replace", "concat"
     };
 
-    // S7: '+' between strings -> '||'.
+    // '+' between strings -> '||'.
     void RewriteConcat(List<Tok> t)
     {
         for (int i = 1; i + 1 < t.Count; i++)
@@ -357,7 +357,7 @@ public sealed partial class Session
 
     static readonly string[] Comparisons = { "=", "<>", "!=", "<", ">", "<=", ">=" };
 
-    // T2/T3: string values assigned to or compared with typed columns are converted as SQL Server converts them.
+    // String values assigned to or compared with typed columns are converted as SQL Server converts them.
     void CoerceValues(List<Tok> t)
     {
         if (t[0].Is("INSERT") && t.Count > 4 && t[3].IsOp("("))
@@ -466,7 +466,7 @@ public sealed partial class Session
         return d;
     }
 
-    // S6: UPDATE T SET T.c = S.c FROM T INNER JOIN T AS S ON cond [WHERE w] -> UPDATE T SET c = S.c FROM T AS S WHERE cond AND w.
+    // UPDATE T SET T.c = S.c FROM T INNER JOIN T AS S ON cond [WHERE w] -> UPDATE T SET c = S.c FROM T AS S WHERE cond AND w.
     static void RewriteUpdate(List<Tok> t)
     {
         var target = t[1];
@@ -530,7 +530,7 @@ public sealed partial class Session
         }
     }
 
-    // P5: variables -> positional SQLite parameters (names are case-insensitive in T-SQL).
+    // Variables -> positional SQLite parameters (names are case-insensitive in T-SQL).
     void BindVars(List<Tok> t, Translated tr)
     {
         var map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
