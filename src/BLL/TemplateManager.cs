@@ -11,18 +11,18 @@ namespace BLL
     {
         public static void SaveTemplate(TemplatesView temp, List<TemplateAreaView> tempareas, List<TemplateDatasView> tempdatas)
         {
-            using (var T = new TemplatesBSO())
+            using (var bso = new TemplatesBSO())
             {
-                T.InsertUpdateTemplate(temp, tempareas, tempdatas);
+                bso.InsertUpdateTemplate(temp, tempareas, tempdatas);
             }
         }
 
 
         public static List<TemplateDatasView> GetTemplateData(int TemplateId)
         {
-            using (var T = new TemplateDatasBSO())
+            using (var bso = new TemplateDatasBSO())
             {
-                return T.GetTemplateData(TemplateId);
+                return bso.GetTemplateData(TemplateId);
             }
 
         }
@@ -30,18 +30,18 @@ namespace BLL
 
         public static TemplatesView GetTemplate(int TemplateId)
         {
-            using (var T = new TemplatesBSO())
+            using (var bso = new TemplatesBSO())
             {
-                return T.GetTemplate(TemplateId);
+                return bso.GetTemplate(TemplateId);
             }
 
         }
 
         public static List<TemplateAreaView> GetTemplateArea(int TemplateId)
         {
-            using (var T = new TemplateAreaBSO())
+            using (var bso = new TemplateAreaBSO())
             {
-                return T.GetTemplateArea(TemplateId);
+                return bso.GetTemplateArea(TemplateId);
             }
 
         }
